@@ -1,0 +1,34 @@
+namespace Sollevia {
+	/// <summary>
+	/// Count must stay last, since it gives the number of keys. Adding entries before it shifts
+	/// every later value.
+	/// </summary>
+	public enum AIStateKey {
+		HasTarget = 0,
+		TargetDead,
+		TargetRange,
+		TargetVisible,
+		FullHealthAndArmor,
+		SelectedWeapon,
+		CanUseMachineGun,
+		CanUseShotgun,
+		CanUseBananaCocktail,
+		CanUseRocketLauncher,
+		CanUseShockRifle,
+		CanUseCocoFlash,
+		DistanceToMachineGun,
+		DistanceToShotgun,
+		DistanceToBananaCocktail,
+		DistanceToRocketLauncher,
+		DistanceToShockRifle,
+		DistanceToCocoFlash,
+		DistanceToClosestItem,
+		DistanceToHealthOrArmorItem,
+		TeamMateHasEnemyFlag,
+		HasEnemyFlag,
+		FriendlyFlagAtHome,
+		FriendlyFlagDropped,
+		EnemyFlagCaptured,
+		Count
+	}
+}

@@ -1,0 +1,111 @@
+using System;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+
+namespace Sollevia
+{
+    public class AttackAction : Action
+    {
+        WeaponType weaponType;
+        /// <summary>
+        /// Costs indexed by weapon type value and target range value; the bounds of 7 and 4 limit
+        /// how many values each enum may have.
+        /// </summary>
+        float[,] attackCosts = new float[7, 4];
+
+        public AttackAction(WeaponType weaponType)
+        {
+            this.weaponType = weaponType;
+            effects[(int)AIStateKey.EnemyHit] = true;
+            preconditions[(int)AIStateKey.HasWeapon] = weaponType;
+            switch (weaponType)
+            {
+                case WeaponType.Katana:
+                    preconditions[(int)AIStateKey.TargetRange] = TargetRange.MeleeRange;
+                    break;
+                case WeaponType.MachineGun:
+                    preconditions[(int)AIStateKey.EnemyVisible] = true;
+                    preconditions[(int)AIStateKey.SeeEnemy] = true;
+                    break;
+                case WeaponType.Shotgun:
+                    preconditions[(int)AIStateKey.EnemyVisible] = true;
+                    preconditions[(int)AIStateKey.HasShotgunAmmo] = true;
+                    break;
+                case WeaponType.BananaCocktail:
+                    preconditions[(int)AIStateKey.EnemyVisible] = true;
+                    preconditions[(int)AIStateKey.HasBananaCocktailAmmo] = true;
+                    break;
+                case WeaponType.RocketLauncher:
+                    preconditions[(int)AIStateKey.EnemyVisible] = true;
+                    preconditions[(int)AIStateKey.HasRocketLauncherAmmo] = true;
+                    break;
+                case WeaponType.ShockRifle:
+                    preconditions[(int)AIStateKey.EnemyVisible] = true;
+                    preconditions[(int)AIStateKey.HasShockRifleAmmo] = true;
+                    break;
+                default:
+                    throw new ArgumentOutOfRangeException("weaponType");
+            }
+
+            // All entries default to 1 so pairs not set below still cost something.
+            for (int i = 0; i < 7; ++i)
+            {
+                for (int j = 0; j < 4; ++j)
+                {
+                    attackCosts[i, j] = 1.0f;
+                }
+            }
+
+            attackCosts[1, 0] = 10.0f;
+            attackCosts[1, 1] = 5.0f;
+            attackCosts[1, 2] = 2.0f;
+            attackCosts[1, 3] = 5.0f;
+
+            attackCosts[2, 0] = 1.0f;
+            attackCosts[2, 1] = 2.0f;
+            attackCosts[2, 2] = 5.0f;
+            attackCosts[2, 3] = 10.0f;
+
+            attackCosts[3, 0] = 20.0f;
+            attackCosts[3, 1] = 10.0f;
+            attackCosts[3, 2] = 5.0f;
+            attackCosts[3, 3] = 1.0f;
+
+            attackCosts[4, 0] = 20.0f;
+            attackCosts[4, 1] = 5.0f;
+            attackCosts[4, 2] = 1.0f;
+            attackCosts[4, 3] = 1.0f;
+
+            attackCosts[5, 0] = 10.0f;
+            attackCosts[5, 1] = 5.0f;
+            attackCosts[5, 2] = 1.0f;
+            attackCosts[5, 3] = 1.0f;
+
+        }
+
+        /// <summary>
+        /// With no known target range the cost is int.MaxValue, so the planner will prefer any
+        /// other attack.
+        /// </summary>
+        public override float GetCost(WorldState worldState)
+        {
+            TargetRange targetRange = (TargetRange)worldState[AIStateKey.TargetRange];
+            if (targetRange == TargetRange.None) return int.MaxValue;
+            // Throws if a weapon or range value falls outside the 7 by 4 table.
+            float cost = attackCosts[(sbyte)weaponType, (sbyte)targetRange];
+            return cost;
+        }
+
+        public override void ActivateAction(BotComponent botComponent)
+        {
+            botComponent.ActionsDown |= MyActionType.Strafe;
+
+            botComponent.StrafeRandomly(botComponent.TargetPosition);
+        }
+
+        public override string ToString()
+        {
+            return "Attack with " + weaponType;
+        }
+    }
+}

@@ -1,0 +1,27 @@
+namespace Sollevia
+{
+    class CaptureEnemyFlagAction : Action
+    {
+        /// <summary>
+        /// Planner rule: usable once the bot is at the enemy, and results in holding the enemy
+        /// flag.
+        /// </summary>
+        public CaptureEnemyFlagAction()
+        {
+            effects[(int)BotState.Stateful.hasEnemyFlag] = true;
+            preconditions[(int)BotState.Stateful.isAtEnemy] = true;
+        }
+
+        public override void ActivateAction(BotComponent botComponent)
+        {
+            // Heads for the bot's own flag home, where the carried flag is scored.
+            botComponent.FindPathToMovingPosition(botComponent.FriendlyFlagHomePosition);
+            botComponent.FollowPath(botComponent.FriendlyFlagHomePosition);
+        }
+
+        public override string ToString()
+        {
+            return "Capture Enemy Flag";
+        }
+    }
+}

@@ -1,0 +1,28 @@
+namespace Sollevia
+{
+    class FindTargetAction : Action
+    {
+        public FindTargetAction()
+        {
+            effects[WorldState.TargetFound] = true;
+            cost = 1;
+        }
+
+        public override void ActivateAction(BotComponent botComponent)
+        {
+            // A new random destination is requested only when no path search is running, so
+            // searches are not restarted every frame.
+            if (botComponent.PathFinderIdle)
+            {
+                botComponent.FindPathToRandomPlace();
+            }
+
+            botComponent.FollowPath();
+        }
+
+        public override string ToString()
+        {
+            return "Find target";
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Sollevia
+{
+    /// <summary>
+    /// Which buttons a message box shows.
+    /// </summary>
+    public enum MessageBoxButtons
+    {
+        None,
+        OK,
+        YesNo,
+    }
+}

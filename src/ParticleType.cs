@@ -1,0 +1,12 @@
+namespace Sollevia
+{
+    /// <summary>
+    /// Particle orientation mode.
+    /// </summary>
+    public enum ParticleType
+    {
+        Parallel,
+        Perpendicular,
+        Point,
+    }
+}

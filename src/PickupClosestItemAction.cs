@@ -1,0 +1,45 @@
+using System;
+using Microsoft.Xna.Framework;
+
+namespace Sollevia
+{
+    public class PickupClosestItemAction : Action
+    {
+        /// <summary>
+        /// These are the world-state effects the planner may expect after taking this action.
+        /// </summary>
+        public PickupClosestItemAction()
+        {
+            effects[(int)AIStateKey.ClosestItemPickedUp] = true;
+            effects[(int)AIStateKey.SpawnWeaponAvailable] = true;
+
+            effects[(int)AIStateKey.SpawnShotgunAvailable] = true;
+            effects[(int)AIStateKey.SpawnAssaultRifleAvailable] = true;
+            effects[(int)AIStateKey.SpawnRocketLauncherAvailable] = true;
+            effects[(int)AIStateKey.SpawnShockRifleAvailable] = true;
+            effects[(int)AIStateKey.SpawnBananaCocktailAvailable] = true;
+        }
+
+        public override float GetCost(WorldState worldState)
+        {
+            // Only the integer part of the distance counts. For example, 12.7 becomes 12, which
+            // gives a cost of 3.6.
+            return 0.3f * (int)worldState[AIStateKey.DistanceToClosestItem];
+        }
+
+        public override void ActivateAction(BotComponent botComponent)
+        {
+            // A new path is requested only when the path finder is idle. Otherwise the bot keeps
+            // following its current path.
+            if (botComponent.PathFinderIdle)
+                botComponent.FindPathToClosestItem();
+
+            botComponent.FollowPath();
+        }
+
+        public override string ToString()
+        {
+            return "Pickup closest item";
+        }
+    }
+}

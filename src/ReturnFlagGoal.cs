@@ -1,0 +1,17 @@
+namespace Sollevia
+{
+    // Using statements
+
+    public class ReturnFlagGoal : Goal
+    {
+        /// <summary>
+        /// A shared instance for planners that need this goal without allocating a new one.
+        /// </summary>
+        public static readonly ReturnFlagGoal Instance = new ReturnFlagGoal();
+
+        public ReturnFlagGoal()
+        {
+            goals[AIStateKey.ReturnedFlag] = true;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Sollevia
+{
+    /// <summary>
+    /// Node state during a path search.
+    /// </summary>
+    public enum SearchState
+    {
+        None,
+        Open,
+        Closed
+    }
+}

@@ -1,0 +1,7 @@
+namespace Sollevia
+{
+    /// <summary>
+    /// Raised when settings change.
+    /// </summary>
+    public delegate void SettingsChangedEventHandler();
+}

@@ -1,0 +1,7 @@
+namespace Sollevia
+{
+    /// <summary>
+    /// Raised for synchronisation events.
+    /// </summary>
+    public delegate void SynchronizeEventHandler();
+}
