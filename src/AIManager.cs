@@ -46,7 +46,7 @@ namespace Sollevia
             // Bot updates run on their own thread, and Synchronize is the hook for copying game
             // state across between updates.
             ComponentBase<ThreadManager>.Instance.CreateNewThread("AI", 
-                (int)Thread.Bot, 
+                (int)WorkerThreadIndex.Bot, 
                 UpdateInThread, 
                 Synchronize,
                 0);

@@ -34,10 +34,10 @@ namespace Sollevia
             nodesStack = new Stack<WorldStateNode>();
 
             // Loop through all weapons
-            for (int i = 0; i < ComponentBase<WeaponManager>.Instance.WeaponCount; ++i)
+            for (int i = 0; i < (int)WeaponType.Count; ++i)
             {
                 // Attack
-                if (i != (int)WeaponType.Shock) // Shock rifle doesn't have a "primary attack" - it requires a combo
+                if (i != (int)WeaponType.ShockRifle) // Shock rifle doesn't have a "primary attack" - it requires a combo
                     actions.Add(new AttackAction((WeaponType)i));
 
                 // SelectWeapon action

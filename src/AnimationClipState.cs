@@ -178,7 +178,7 @@ namespace Sollevia
                         ClipReachedEnd(this);
                     }
 
-                    if (endBehaviour == AnimationEndBehaviour.Repeat)
+                    if (endBehaviour == AnimationEndBehaviour.Loop)
                     {
                         // Repeat keeps the overshoot; for example 1.05 s into a 1 s clip continues
                         // at 0.05 s.
@@ -254,7 +254,7 @@ namespace Sollevia
                     else
                     {
                         // we reached the last keyframe (movement will jump to starting position)
-                        if (endBehaviour == AnimationEndBehaviour.Repeat)
+                        if (endBehaviour == AnimationEndBehaviour.Loop)
                         {
                             // When repeating, the last key blends into the first across the clip
                             // wrap.
@@ -276,7 +276,7 @@ namespace Sollevia
                     else
                     {
                         // we reached the first keyframe (movement will jump to starting position)
-                        if (endBehaviour == AnimationEndBehaviour.Repeat)
+                        if (endBehaviour == AnimationEndBehaviour.Loop)
                         {
                             // Before the first key, a repeating clip blends in from the last key.
                             previousKeyFrame = keyframes.Count - 1;

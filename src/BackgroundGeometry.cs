@@ -36,7 +36,7 @@ namespace Sollevia
         private void CreateGeometry()
         {
             string tex;
-            if (Game.Instance.Theme == ThemeType.Desert)
+            if (Game.Instance.Theme == Theme.Desert)
                 tex = "Blocks/Desert/wall_white";
             else
                 tex = "Blocks/Jungle/clay_jungle";

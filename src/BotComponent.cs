@@ -666,7 +666,7 @@ namespace Sollevia
                     enemyFlag = gameMode.BlueFlag;
                 }
 
-                if (ctfRole == CtfRole.Both || enemyFlag.Carrier == self)
+                if (ctfRole == CtfRole.Attacker || enemyFlag.Carrier == self)
                 {
                     // Decide whether to return or capture first.
                     if (friendlyFlag.IsDropped)

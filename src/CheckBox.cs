@@ -5,8 +5,6 @@ using Microsoft.Xna.Framework.Input;
 
 namespace Sollevia
 {
-	public delegate void CheckBoxValueChangedEventHandler(CheckBox sender);
-
 	/// <summary>
 	/// A CheckBox that shows a label and check box.
 	/// </summary>

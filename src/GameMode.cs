@@ -3,8 +3,6 @@ namespace Sollevia
     using System;
     using Microsoft.Xna.Framework.Net;
 
-    public enum GameModeType { DeathMatch, TeamDeathMatch, CaptureTheFlag, Tutorial }
-
     /// <summary>
     /// A GameMode is a a set of rules that are applied to a level and the game during play.
     /// Examples of this are Deathmatch and Capture the flag.
@@ -134,7 +132,7 @@ namespace Sollevia
                 {
                     // Local players with a LocalPlayerIndex of -1 are skipped; only bots and local
                     // players with an index are respawned.
-                    if (player.PlayerType == PlayerType.Bot || (player.PlayerType == PlayerType.Local && (int)player.LocalPlayerIndex != -1))
+                    if (player.PlayerType == PlayerType.Bot || (player.PlayerType == PlayerType.Human && (int)player.LocalPlayerIndex != -1))
                     {
                         player.Respawn();
                     }

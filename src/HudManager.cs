@@ -779,7 +779,7 @@ namespace Sollevia
             }
 
             Rectangle source;
-            if (player.PlayerType == PlayerType.Dog)
+            if (player.PlayerType == PlayerType.Menu)
             {
                 source = minimapDot;
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
 namespace Sollevia
@@ -102,7 +103,7 @@ namespace Sollevia
             {
                 Player player = playerRef.Target;
 
-                if (player != null && player.PlayerType == PlayerType.Local)
+                if (player != null && player.PlayerType == PlayerType.Human)
                 {
                     // An index of -1 means no controller is bound to this player yet; the else
                     // branch waits for one.
@@ -113,10 +114,10 @@ namespace Sollevia
                             // Detect action inputs from mapping
                             int newActionsDown = 0;
                             int index = (int)player.LocalPlayerIndex;
-                            for (int action = 0; action < (int)InputAction.NumActions; action++)
+                            for (int action = 0; action < (int)InputAction.Count; action++)
                             {
                                 // Each action takes bit (1 << action), which IsActionFlagOn
-                                // decodes; NumActions must stay at or below 31 so the bits fit in
+                                // decodes; Count must stay at or below 31 so the bits fit in
                                 // an int.
                                 if (actionMappings[index, action].IsDown)
                                     newActionsDown |= (1 << action);
@@ -143,7 +144,7 @@ namespace Sollevia
                             Camera cam = player.Camera;
                             float elapsedTimeSeconds = (float)elapsedTime.TotalSeconds;
                             Vector2 lastPos = player.CrosshairNormalisedPosition;
-                            if (player.ControlStyle == PlayerPawn.PlayerControlStyle.ThirdPerson)
+                            if (player.ControlStyle == ControlStyle.Classic)
                             {
                                 // Stick deflection is scaled by elapsed seconds, so aim speed does
                                 // not depend on frame rate; stick up is positive Y but screen up
@@ -265,7 +266,7 @@ namespace Sollevia
                 
                 Vector2 autoAimNormalizedScreenSpace = new Vector2();
 
-                if (player.ControlStyle == PlayerPawn.PlayerControlStyle.ThirdPerson)
+                if (player.ControlStyle == ControlStyle.Classic)
                 {
                     // Dividing by the longer side keeps units square; e.g. on a 1280x720 pane the
                     // centre maps to (0,0) and the right edge to X = 1.
@@ -387,7 +388,7 @@ namespace Sollevia
         {
             base.Initialize();
 
-            int numActions = (int)InputAction.NumActions;
+            int numActions = (int)InputAction.Count;
             actionMappings = new ActionMap[InputManager.NumGamePads, numActions];
             for (int i = 0; i < InputManager.NumGamePads; i++)
             {
@@ -420,18 +421,18 @@ namespace Sollevia
             // Space to jump
             actionMappings[(int)PlayerIndex.One, (int)InputAction.Jump].Bind(Keys.Space);
 
-            // ctrl to crouch, shift to rush
-            actionMappings[(int)PlayerIndex.One, (int)InputAction.Crouch].Bind(Keys.LeftControl);
-            actionMappings[(int)PlayerIndex.One, (int)InputAction.Rush].Bind(Keys.LeftShift);
-            actionMappings[(int)PlayerIndex.One, (int)InputAction.SlotDown].Bind(Keys.Down);
-            actionMappings[(int)PlayerIndex.One, (int)InputAction.SlotUp].Bind(Keys.Up);
-            actionMappings[(int)PlayerIndex.One, (int)InputAction.Slot1].Bind(Keys.D1);
-            actionMappings[(int)PlayerIndex.One, (int)InputAction.Slot2].Bind(Keys.D2);
-            actionMappings[(int)PlayerIndex.One, (int)InputAction.Slot3].Bind(Keys.D3);
-            actionMappings[(int)PlayerIndex.One, (int)InputAction.Slot4].Bind(Keys.D4);
-            actionMappings[(int)PlayerIndex.One, (int)InputAction.Slot5].Bind(Keys.D5);
-            actionMappings[(int)PlayerIndex.One, (int)InputAction.Slot6].Bind(Keys.D6);
-            actionMappings[(int)PlayerIndex.One, (int)InputAction.Slot7].Bind(Keys.D7);
+            // ctrl to fire, shift to alt-fire
+            actionMappings[(int)PlayerIndex.One, (int)InputAction.Fire].Bind(Keys.LeftControl);
+            actionMappings[(int)PlayerIndex.One, (int)InputAction.AltFire].Bind(Keys.LeftShift);
+            actionMappings[(int)PlayerIndex.One, (int)InputAction.NextWeapon].Bind(Keys.Down);
+            actionMappings[(int)PlayerIndex.One, (int)InputAction.PreviousWeapon].Bind(Keys.Up);
+            actionMappings[(int)PlayerIndex.One, (int)InputAction.SelectKatana].Bind(Keys.D1);
+            actionMappings[(int)PlayerIndex.One, (int)InputAction.SelectMachineGun].Bind(Keys.D2);
+            actionMappings[(int)PlayerIndex.One, (int)InputAction.SelectShotgun].Bind(Keys.D3);
+            actionMappings[(int)PlayerIndex.One, (int)InputAction.SelectBananaCocktail].Bind(Keys.D4);
+            actionMappings[(int)PlayerIndex.One, (int)InputAction.SelectRocketLauncher].Bind(Keys.D5);
+            actionMappings[(int)PlayerIndex.One, (int)InputAction.SelectShockRifle].Bind(Keys.D6);
+            actionMappings[(int)PlayerIndex.One, (int)InputAction.SelectCocoFlash].Bind(Keys.D7);
             actionMappings[(int)PlayerIndex.One, (int)InputAction.Reload].Bind(Keys.R);
 
             for (int i = 0; i < InputManager.NumGamePads; i++)
@@ -444,17 +445,17 @@ namespace Sollevia
 
         private void SetDefaultPadActionMap(PlayerIndex playerIndex)
         {
-            // Triggers to crouch and rush
-            this.actionMappings[(int)playerIndex, (int)InputAction.Crouch].Bind(Buttons.RightTrigger);
-            this.actionMappings[(int)playerIndex, (int)InputAction.Rush].Bind(Buttons.LeftTrigger);
+            // Triggers to fire and alt-fire
+            this.actionMappings[(int)playerIndex, (int)InputAction.Fire].Bind(Buttons.RightTrigger);
+            this.actionMappings[(int)playerIndex, (int)InputAction.AltFire].Bind(Buttons.LeftTrigger);
 
             // D Pad down/up to change slot
-            this.actionMappings[(int)playerIndex, (int)InputAction.SlotDown].Bind(Buttons.DPadDown);
-            this.actionMappings[(int)playerIndex, (int)InputAction.SlotUp].Bind(Buttons.DPadUp);
+            this.actionMappings[(int)playerIndex, (int)InputAction.NextWeapon].Bind(Buttons.DPadDown);
+            this.actionMappings[(int)playerIndex, (int)InputAction.PreviousWeapon].Bind(Buttons.DPadUp);
 
             // Bumpers to change slot
-            this.actionMappings[(int)playerIndex, (int)InputAction.SlotDown].Bind(Buttons.RightShoulder);
-            this.actionMappings[(int)playerIndex, (int)InputAction.SlotUp].Bind(Buttons.LeftShoulder);
+            this.actionMappings[(int)playerIndex, (int)InputAction.NextWeapon].Bind(Buttons.RightShoulder);
+            this.actionMappings[(int)playerIndex, (int)InputAction.PreviousWeapon].Bind(Buttons.LeftShoulder);
 
             // A to jump
             this.actionMappings[(int)playerIndex, (int)InputAction.Jump].Bind(Buttons.A);
@@ -462,8 +463,8 @@ namespace Sollevia
             // X to reload
             this.actionMappings[(int)playerIndex, (int)InputAction.Reload].Bind(Buttons.X);
 
-            // Right stick click to shoot
-            this.actionMappings[(int)playerIndex, (int)InputAction.Shoot].Bind(Buttons.RightStick);
+            // Right stick click to turn around
+            this.actionMappings[(int)playerIndex, (int)InputAction.TurnAround].Bind(Buttons.RightStick);
         }
         #endregion
 

@@ -135,8 +135,8 @@ namespace Sollevia
             try
             {
                 NetworkSessionProperties properties = new NetworkSessionProperties();
-                // Only sessions whose game mode property matches Tdm are returned by the search.
-                properties[(int)NetworkManager.SessionProperties.GameMode] = (int)GameModeType.Tdm;
+                // Only sessions whose game mode property matches TeamDeathMatch are returned by the search.
+                properties[(int)SessionProperty.GameMode] = (int)GameModeType.TeamDeathMatch;
                 asyncResult = NetworkSession.BeginFind(NetworkManager.Instance.NetworkType, new SignedInGamer[] { gamer }, properties, FinishedFindingSessions, null);
             }
             catch(Exception e)
@@ -330,7 +330,7 @@ namespace Sollevia
                     string mapName = string.Empty;
                     // The host may not have set the map property, and an index outside the local
                     // map list is shown as a blank name.
-                    int? mapIndex = availableSession.SessionProperties[(int)NetworkManager.SessionProperties.MapIndex];
+                    int? mapIndex = availableSession.SessionProperties[(int)SessionProperty.Map];
                     if (mapIndex != null)
                     {
                         List<MapInfo> mapList = GuiManager.Instance.GameSettingsWindow.MapList;
@@ -339,7 +339,7 @@ namespace Sollevia
                     }
 
                     string gameModeString = string.Empty;
-                    int? gameModeInt = availableSession.SessionProperties[(int)NetworkManager.SessionProperties.GameMode];
+                    int? gameModeInt = availableSession.SessionProperties[(int)SessionProperty.GameMode];
                     if (gameModeInt != null)
                     {
                         gameModeString = ((GameModeType)gameModeInt.Value).Description();

@@ -52,7 +52,7 @@ namespace Sollevia
         {
             Player pl = (Player)Entity;
 
-            packetWriter.Write(PacketType.Player);
+            packetWriter.Write(PacketType.PlayerUpdate);
             packetWriter.WritePosition(pl.Position);
             packetWriter.WriteVelocity(pl.Velocity);
             packetWriter.WritePosition(pl.RayHitPosition);
@@ -140,7 +140,7 @@ namespace Sollevia
         private void SelectedWeaponChanged(Player player)
         {
             PacketWriter packetWriter = ComponentBase<NetworkManager>.Instance.PacketWriter;
-            packetWriter.Write(PacketType.PlayerSelectedWeapon);
+            packetWriter.Write(PacketType.PlayerWeaponChanged);
             packetWriter.Write((sbyte)player.SelectedWeapon.WeaponType);
             networkGamer.SendData(packetWriter, SendDataOptions.ReliableInOrder);
         }
@@ -148,7 +148,7 @@ namespace Sollevia
         private void WeaponFired(Player sender)
         {
             PacketWriter packetWriter = ComponentBase<NetworkManager>.Instance.PacketWriter;
-            packetWriter.Write(PacketType.WeaponFire);
+            packetWriter.Write(PacketType.PlayerWeaponFire);
             packetWriter.Write((byte)sender.SelectedWeapon.AmmoInClip);
             packetWriter.Write((byte)sender.SelectedWeapon.SpareAmmo);
             networkGamer.SendData(packetWriter, SendDataOptions.ReliableInOrder);
@@ -157,7 +157,7 @@ namespace Sollevia
         private void WeaponAltFired(Player sender)
         {
             PacketWriter packetWriter = ComponentBase<NetworkManager>.Instance.PacketWriter;
-            packetWriter.Write(PacketType.WeaponAltFire);
+            packetWriter.Write(PacketType.PlayerWeaponAltFire);
             packetWriter.Write((byte)sender.SelectedWeapon.AmmoInClip);
             packetWriter.Write((byte)sender.SelectedWeapon.SpareAmmo);
             networkGamer.SendData(packetWriter, SendDataOptions.ReliableInOrder);
@@ -166,7 +166,7 @@ namespace Sollevia
         private void StartReload(Player sender)
         {
             PacketWriter packetWriter = ComponentBase<NetworkManager>.Instance.PacketWriter;
-            packetWriter.Write(PacketType.Reload);
+            packetWriter.Write(PacketType.PlayerStartReload);
             networkGamer.SendData(packetWriter, SendDataOptions.ReliableInOrder);
         }
 
@@ -177,7 +177,7 @@ namespace Sollevia
             if (katana != null)
             {
                 PacketWriter packetWriter = ComponentBase<NetworkManager>.Instance.PacketWriter;
-                packetWriter.Write(PacketType.TryBlock);
+                packetWriter.Write(PacketType.PlayerTryBlock);
                 packetWriter.Write(katana.TryBlock);
                 networkGamer.SendData(packetWriter, SendDataOptions.ReliableInOrder);
             }
@@ -186,7 +186,7 @@ namespace Sollevia
         private void EnterPortalEvent(Portal portal)
         {
             PacketWriter packetWriter = ComponentBase<NetworkManager>.Instance.PacketWriter;
-            packetWriter.Write(PacketType.EnterPortal);
+            packetWriter.Write(PacketType.PlayerEnterPortal);
             // Sent as an index, so every machine must hold the portals in the same order.
             int num = ComponentBase<BlockManager>.Instance.Portals.IndexOf(portal);
             packetWriter.Write((byte)num);

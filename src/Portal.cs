@@ -321,7 +321,7 @@ namespace Sollevia
 
             // Only the server-side copy of an entity is ported, so clients do not teleport on
             // their own.
-            if (entity.NetworkType != NetworkType.Server)
+            if (entity.NetworkType != EntityNetworkType.Local)
                 return;
 
             // All entities have port components, so this should always pass.

@@ -3,8 +3,6 @@ using Microsoft.Xna.Framework.Audio;
 
 namespace Sollevia
 {
-    public delegate void PortalEventHandler(Portal portal);
-
     /// <summary>
     /// Hides an entity while it travels between two linked portals, then restores it at the exit
     /// with its pose and velocity carried through the portal transform.

@@ -537,7 +537,7 @@ namespace Sollevia
             
             // The notification query runs only if the filter selects some layer and someone is
             // subscribed.
-            if (contactNotificationFilter.LayerFlags != PhysicsLayerFlags.None && bc != null && PhysicsManager.Instance.RigidBodyIntersection(this, contactNotificationFilter, out info, out maybeBody))
+            if (contactNotificationFilter.LayerFlags != 0 && bc != null && PhysicsManager.Instance.RigidBodyIntersection(this, contactNotificationFilter, out info, out maybeBody))
             {
                 bc(info, maybeBody);
             }

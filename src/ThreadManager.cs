@@ -22,6 +22,7 @@ namespace Sollevia
         /// worker's initial ready signal.
         /// </summary>
         bool busy = true;
+        volatile bool terminate;
         private TimeSpan elapsedTime;
         int processor;
 
@@ -41,14 +42,16 @@ namespace Sollevia
         }
 
         /// <summary>
-        /// Slam kill thread.
+        /// Ends the thread once its current round is done.
         /// </summary>
         public void TerminateThread()
         {
-            // Waits for the current round to finish, so the abort hits the worker while it is
-            // blocked on go rather than in the middle of its work.
+            // Waits for the current round to finish, so the worker is blocked on go, not in the
+            // middle of its work, when it is released to end.
             WaitForThread();
-            thread.Abort();
+            terminate = true;
+            go.Set();
+            thread.Join();
         }
 
         /// <summary>
@@ -124,8 +127,8 @@ namespace Sollevia
             // Pins the worker to the given Xbox 360 hardware thread.
             thread.SetProcessorAffinity(new int[] { processor });
 
-            // The loop never exits. The thread ends only through the Abort in TerminateThread.
-            while (!false)
+            // The loop exits once TerminateThread has set terminate and released go.
+            while (!terminate)
             {
                 // Reports idle before blocking, so a signal is already waiting right after Start.
                 ready.Set();
@@ -134,7 +137,7 @@ namespace Sollevia
                 go.WaitOne();
 
                 // Do the work.
-                if (DoWorkEvent != null)
+                if (DoWorkEvent != null && !terminate)
                 {
                     DoWorkEvent(elapsedTime);
                 }

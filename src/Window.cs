@@ -7,8 +7,6 @@ using Microsoft.Xna.Framework.GamerServices;
 
 namespace Sollevia
 {
-    public delegate void WindowClosedEventHandler(Window window);
-
     /// <summary>
     /// A bordered window drawn from nine sprite-sheet pieces: four corners, four edges and a
     /// centre. Its widgets are drawn clipped to the inner area.

@@ -1,0 +1,9 @@
+namespace SolleviaContent
+{
+    static class SoundBanks
+    {
+        public static void Build(string contentDir)
+        {
+        }
+    }
+}

@@ -1,0 +1,16 @@
+// DEV-ONLY CONTRACT PLACEHOLDER: deleted once the real class exists; never lands.
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+namespace Sollevia
+{
+    public class CommandBuffer<T>
+    {
+        public CommandBuffer(Action<T> processor) { throw new NotImplementedException(); }
+        public void Enqueue(T input) { throw new NotImplementedException(); }
+        public void UpdateInThread() { throw new NotImplementedException(); }
+        public void Synchronize() { throw new NotImplementedException(); }
+    }
+}

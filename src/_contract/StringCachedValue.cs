@@ -1,0 +1,13 @@
+// DEV-ONLY CONTRACT PLACEHOLDER: deleted once the real class exists; never lands.
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+namespace Sollevia
+{
+    public class StringCachedValue
+    {
+        public StringBuilder GetString(int value) { throw new NotImplementedException(); }
+    }
+}
