@@ -29,6 +29,12 @@ namespace Sollevia {
 		FriendlyFlagAtHome,
 		FriendlyFlagDropped,
 		EnemyFlagCaptured,
+		HealthAtLeast10,
+		HealthAtLeast150,
+		ArmorAtLeast25,
+		ArmorAtLeast100,
+		HasAmmo,
+		ProtectedByFriendlyBot,
 		Count
 	}
 }

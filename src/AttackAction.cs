@@ -16,32 +16,32 @@ namespace Sollevia
         public AttackAction(WeaponType weaponType)
         {
             this.weaponType = weaponType;
-            effects[(int)AIStateKey.EnemyHit] = true;
-            preconditions[(int)AIStateKey.HasWeapon] = weaponType;
+            effects[(int)AIStateKey.TargetDead] = true;
+            preconditions[(int)AIStateKey.SelectedWeapon] = weaponType;
             switch (weaponType)
             {
                 case WeaponType.Katana:
                     preconditions[(int)AIStateKey.TargetRange] = TargetRange.MeleeRange;
                     break;
                 case WeaponType.MachineGun:
-                    preconditions[(int)AIStateKey.EnemyVisible] = true;
-                    preconditions[(int)AIStateKey.SeeEnemy] = true;
+                    preconditions[(int)AIStateKey.TargetVisible] = true;
+                    preconditions[(int)AIStateKey.TargetVisible] = true;
                     break;
                 case WeaponType.Shotgun:
-                    preconditions[(int)AIStateKey.EnemyVisible] = true;
-                    preconditions[(int)AIStateKey.HasShotgunAmmo] = true;
+                    preconditions[(int)AIStateKey.TargetVisible] = true;
+                    preconditions[(int)AIStateKey.CanUseShotgun] = true;
                     break;
                 case WeaponType.BananaCocktail:
-                    preconditions[(int)AIStateKey.EnemyVisible] = true;
-                    preconditions[(int)AIStateKey.HasBananaCocktailAmmo] = true;
+                    preconditions[(int)AIStateKey.TargetVisible] = true;
+                    preconditions[(int)AIStateKey.CanUseBananaCocktail] = true;
                     break;
                 case WeaponType.RocketLauncher:
-                    preconditions[(int)AIStateKey.EnemyVisible] = true;
-                    preconditions[(int)AIStateKey.HasRocketLauncherAmmo] = true;
+                    preconditions[(int)AIStateKey.TargetVisible] = true;
+                    preconditions[(int)AIStateKey.CanUseRocketLauncher] = true;
                     break;
                 case WeaponType.ShockRifle:
-                    preconditions[(int)AIStateKey.EnemyVisible] = true;
-                    preconditions[(int)AIStateKey.HasShockRifleAmmo] = true;
+                    preconditions[(int)AIStateKey.TargetVisible] = true;
+                    preconditions[(int)AIStateKey.CanUseShockRifle] = true;
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("weaponType");
@@ -98,7 +98,6 @@ namespace Sollevia
 
         public override void ActivateAction(BotComponent botComponent)
         {
-            botComponent.ActionsDown |= MyActionType.Strafe;
 
             botComponent.StrafeRandomly(botComponent.TargetPosition);
         }

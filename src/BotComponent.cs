@@ -165,7 +165,7 @@ namespace Sollevia
                     if (travelTime > StuckTeleportTime)
                     {
                         Link link = GetNextLink();
-                        if ((link.Flags & Link.LinkFlag.IsOneWay) != 0)
+                        if ((link.Flags & LinkFlags.PortalLink) != 0)
                         {
                             player.Position = link.Origin.Position;
                         }
@@ -293,6 +293,11 @@ namespace Sollevia
             worldState[AIStateKey.TargetVisible] = targetVisible;
             worldState[AIStateKey.FullHealthAndArmor] = (self.Health == 150 &&
                                                          self.Armor == 100);
+            worldState[AIStateKey.HealthAtLeast10] = self.Health >= 10;
+            worldState[AIStateKey.HealthAtLeast150] = self.Health >= 150;
+            worldState[AIStateKey.ArmorAtLeast25] = self.Armor >= 25;
+            worldState[AIStateKey.ArmorAtLeast100] = self.Armor >= 100;
+            worldState[AIStateKey.HasAmmo] = self.SelectedWeapon.TotalAmmo > 0;
             worldState[AIStateKey.SelectedWeapon] = (StateValue)self.SelectedWeapon.WeaponType;
             worldState[AIStateKey.CanUseMachineGun] = self.CanSelectWeapon(WeaponType.MachineGun);
             worldState[AIStateKey.CanUseShotgun] = self.CanSelectWeapon(WeaponType.Shotgun);
@@ -378,6 +383,8 @@ namespace Sollevia
                 worldState[AIStateKey.FriendlyFlagAtHome] = friendlyFlag.IsAtHome;
                 worldState[AIStateKey.FriendlyFlagDropped] = !friendlyFlag.IsAtHome && friendlyFlag.Carrier == null;
                 worldState[AIStateKey.EnemyFlagCaptured] = false;
+                worldState[AIStateKey.ProtectedByFriendlyBot] = !self_has_enemy_flag && enemyFlag.Carrier != null &&
+                    Vector3.DistanceSquared(position, enemyFlag.Carrier.Position) < 30.0f * 30.0f;
             }
         }
 
@@ -911,7 +918,7 @@ namespace Sollevia
             if (currentPath.Count > 0)
             {
                 Link link = GetNextLink();
-                if ((link.Flags & Link.LinkFlag.IsOneWay) != 0)
+                if ((link.Flags & LinkFlags.PortalLink) != 0)
                 {
                     // Head to the center of the portal.
                     moveDirection = link.Origin.Position - position;
@@ -923,7 +930,7 @@ namespace Sollevia
                         PopPathLink();
                     }
                 }
-                else if ((link.Flags & Link.LinkFlag.IsJumpPad) != 0)
+                else if ((link.Flags & LinkFlags.JumpPad) != 0)
                 {
                     // linkState stays at Start until the pad has launched the bot (airborne and
                     // rising). Until then it walks onto the pad's origin.
@@ -1010,11 +1017,11 @@ namespace Sollevia
                     {
                         PopPathLink();
                     }
-                    else if (diffDist > 20.0f * 20.0f && (link.Flags & Link.LinkFlag.IsJumpPad) == 0)
+                    else if (diffDist > 20.0f * 20.0f && (link.Flags & LinkFlags.JumpPad) == 0)
                     {
                         ResetPath();
                     }
-                    else if ((link.Flags & (Link.LinkFlag.MediumJump | Link.LinkFlag.LongJump)) != 0 &&
+                    else if ((link.Flags & (LinkFlags.Jump | LinkFlags.KatanaJump)) != 0 &&
                              (stateFlags & Player.StateFlag.OnGround) != 0 &&
                              diffDist < 10.0f * 10.0f && diffDist > 7.0f * 7.0f &&
                              Util.SafeNormalize(ref diff))
@@ -1037,7 +1044,7 @@ namespace Sollevia
                             // A long jump also fires the katana and starts a two-repeat timer.
                             // UpdateInThread then presses Jump on the last repeat and Primary
                             // around it.
-                            if ((link.Flags & Link.LinkFlag.LongJump) != 0)
+                            if ((link.Flags & LinkFlags.KatanaJump) != 0)
                             {
                                 actionsDown |= Player.ActionFlags.ShootKatana;
                                 katanaJumpTimer.Play(2);

@@ -8,8 +8,8 @@ namespace Sollevia
         /// </summary>
         public CaptureEnemyFlagAction()
         {
-            effects[(int)BotState.Stateful.hasEnemyFlag] = true;
-            preconditions[(int)BotState.Stateful.isAtEnemy] = true;
+            effects[(int)AIStateKey.EnemyFlagCaptured] = true;
+            preconditions[(int)AIStateKey.HasEnemyFlag] = true;
         }
 
         public override void ActivateAction(BotComponent botComponent)

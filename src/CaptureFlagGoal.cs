@@ -11,7 +11,7 @@ namespace Sollevia
         public CaptureFlagGoal() {
             // This single flag is the only state the goal asks for. Bots with this goal head to
             // wherever the enemy flag is held.
-            goals[(int)ActionState.EnemyHasFlag] = true;
+            goals[(int)AIStateKey.EnemyFlagCaptured] = true;
         }
 
         /// <summary>

@@ -4,7 +4,7 @@ namespace Sollevia
     {
         public FindTargetAction()
         {
-            effects[WorldState.TargetFound] = true;
+            effects[(int)AIStateKey.HasTarget] = true;
             cost = 1;
         }
 

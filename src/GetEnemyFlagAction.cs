@@ -11,8 +11,8 @@ namespace Sollevia
     {
         public GetEnemyFlagAction()
         {
-            effects[AIStateKey.HasEnemyFlag] = true;
-            preconditions[AIStateKey.CarryingFlag] = false;
+            effects[(int)AIStateKey.HasEnemyFlag] = true;
+            preconditions[(int)AIStateKey.HasEnemyFlag] = false;
         }
 
         public override void ActivateAction(BotComponent botComponent)

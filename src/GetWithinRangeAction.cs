@@ -23,21 +23,21 @@ namespace Sollevia
 
             // Crossing more range bands costs more. Going from Far to Close costs 20, which is
             // four times the cost of a single step.
-            rangeCosts[(int)TargetRange.Far, (int)TargetRange.Close] = 20;
-            rangeCosts[(int)TargetRange.Far, (int)TargetRange.SomeDistance] = 10;
-            rangeCosts[(int)TargetRange.Far, (int)TargetRange.Near] = 5;
+            rangeCosts[(int)TargetRange.LongRange, (int)TargetRange.MeleeRange] = 20;
+            rangeCosts[(int)TargetRange.LongRange, (int)TargetRange.CloseRange] = 10;
+            rangeCosts[(int)TargetRange.LongRange, (int)TargetRange.MediumRange] = 5;
 
-            rangeCosts[(int)TargetRange.Near, (int)TargetRange.Close] = 10;
-            rangeCosts[(int)TargetRange.Near, (int)TargetRange.SomeDistance] = 5;
-            rangeCosts[(int)TargetRange.Near, (int)TargetRange.Far] = 5;
+            rangeCosts[(int)TargetRange.MediumRange, (int)TargetRange.MeleeRange] = 10;
+            rangeCosts[(int)TargetRange.MediumRange, (int)TargetRange.CloseRange] = 5;
+            rangeCosts[(int)TargetRange.MediumRange, (int)TargetRange.LongRange] = 5;
 
-            rangeCosts[(int)TargetRange.SomeDistance, (int)TargetRange.Close] = 5;
-            rangeCosts[(int)TargetRange.SomeDistance, (int)TargetRange.Near] = 5;
-            rangeCosts[(int)TargetRange.SomeDistance, (int)TargetRange.Far] = 10;
+            rangeCosts[(int)TargetRange.CloseRange, (int)TargetRange.MeleeRange] = 5;
+            rangeCosts[(int)TargetRange.CloseRange, (int)TargetRange.MediumRange] = 5;
+            rangeCosts[(int)TargetRange.CloseRange, (int)TargetRange.LongRange] = 10;
 
-            rangeCosts[(int)TargetRange.Close, (int)TargetRange.SomeDistance] = 5;
-            rangeCosts[(int)TargetRange.Close, (int)TargetRange.Near] = 10;
-            rangeCosts[(int)TargetRange.Close, (int)TargetRange.Far] = 20;
+            rangeCosts[(int)TargetRange.MeleeRange, (int)TargetRange.CloseRange] = 5;
+            rangeCosts[(int)TargetRange.MeleeRange, (int)TargetRange.MediumRange] = 10;
+            rangeCosts[(int)TargetRange.MeleeRange, (int)TargetRange.LongRange] = 20;
         }
 
         public override void ActivateAction(BotComponent botComponent)
@@ -58,14 +58,14 @@ namespace Sollevia
             // around the target.
             const float GoalRadius = 2;
             if (goal.X < -GoalRadius)
-                botComponent.ActionsDown |= ActionType.MoveLeft;
+                botComponent.ActionsDown |= 1 << (int)InputAction.MoveLeft;
             else if (goal.X > GoalRadius)
-                botComponent.ActionsDown |= ActionType.MoveRight;
+                botComponent.ActionsDown |= 1 << (int)InputAction.MoveRight;
 
             if (goal.Z < -GoalRadius)
-                botComponent.ActionsDown |= ActionType.MoveBackwards;
+                botComponent.ActionsDown |= 1 << (int)InputAction.MoveDown;
             else if (goal.Z > GoalRadius)
-                botComponent.ActionsDown |= ActionType.MoveForwards;
+                botComponent.ActionsDown |= 1 << (int)InputAction.MoveUp;
         }
 
         public override float GetCost(WorldState worldState)

@@ -7,7 +7,7 @@ namespace Sollevia
     {
         public KillEnemyFlagCarrierAction()
         {
-            effects[(int)AIStateKey.FriendlyFlagTaken] = true;
+            effects[(int)AIStateKey.FriendlyFlagDropped] = true;
         }
 
         public override void ActivateAction(BotComponent botComponent)

@@ -355,7 +355,7 @@ namespace Sollevia
                 {
                     dist += jumpAdditionalCost;
                 }
-                if ((flags & LinkFlags.Katana) != 0)
+                if ((flags & LinkFlags.KatanaJump) != 0)
                 {
                     dist += katanaJumpAdditionalCost;
                 }
@@ -444,7 +444,7 @@ namespace Sollevia
                 }
                 if (neighbourSquareOppositeLevel <= sqaureNeighbourLevel + 11.0f)
                 {
-                    flags |= LinkFlags.Katana;
+                    flags |= LinkFlags.KatanaJump;
                     return true;
                 }
                 return false;
@@ -803,7 +803,7 @@ namespace Sollevia
                                 DebugDraw.Instance.AddVertex(start, Color.White);
                                 DebugDraw.Instance.AddVertex(end, Color.Red);
                             }
-                            else if ((link.Flags & LinkFlags.Katana) != 0)
+                            else if ((link.Flags & LinkFlags.KatanaJump) != 0)
                             {
                                 DebugDraw.Instance.AddVertex(start, Color.White);
                                 DebugDraw.Instance.AddVertex(start + 0.5f * firstHalf, Color.Green);

@@ -10,14 +10,14 @@ namespace Sollevia
         /// </summary>
         public PickupClosestItemAction()
         {
-            effects[(int)AIStateKey.ClosestItemPickedUp] = true;
-            effects[(int)AIStateKey.SpawnWeaponAvailable] = true;
+            effects[(int)AIStateKey.HealthAtLeast10] = true;
+            effects[(int)AIStateKey.HealthAtLeast150] = true;
 
-            effects[(int)AIStateKey.SpawnShotgunAvailable] = true;
-            effects[(int)AIStateKey.SpawnAssaultRifleAvailable] = true;
-            effects[(int)AIStateKey.SpawnRocketLauncherAvailable] = true;
-            effects[(int)AIStateKey.SpawnShockRifleAvailable] = true;
-            effects[(int)AIStateKey.SpawnBananaCocktailAvailable] = true;
+            effects[(int)AIStateKey.ArmorAtLeast25] = true;
+            effects[(int)AIStateKey.ArmorAtLeast100] = true;
+            effects[(int)AIStateKey.HasAmmo] = true;
+            effects[(int)AIStateKey.CanUseCocoFlash] = true;
+            effects[(int)AIStateKey.HasEnemyFlag] = true;
         }
 
         public override float GetCost(WorldState worldState)

@@ -12,7 +12,7 @@ namespace Sollevia
     {
         public PickupHealthOrArmorAction()
         {
-            effects[AIStateKey.PickedUpItem] = true;
+            effects[(int)AIStateKey.FullHealthAndArmor] = true;
         }
 
         public override float GetCost(WorldState worldState)

@@ -9,7 +9,7 @@ namespace Sollevia
 
         public PickupHealthOrArmorGoal()
         {
-            goals[(int)AIStateKey.NeedHealthOrArmor] = true;
+            goals[(int)AIStateKey.FullHealthAndArmor] = true;
         }
     }
 }

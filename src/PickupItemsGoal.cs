@@ -12,13 +12,13 @@ namespace Sollevia
         {
             // Every item-related state a bot can want is set, so a bot with this goal heads for
             // any pickup: health, armor, ammo, flare ammo or a flag.
-            goals[(int)ActionState.HealthAtLeast10] = true;
-            goals[(int)ActionState.HealthAtLeast150] = true;
-            goals[(int)ActionState.ArmorAtLeast25] = true;
-            goals[(int)ActionState.ArmorAtLeast100] = true;
-            goals[(int)ActionState.HasAmmo] = true;
-            goals[(int)ActionState.HasAmmoFlare] = true;
-            goals[(int)ActionState.HasFlag] = true;
+            goals[(int)AIStateKey.HealthAtLeast10] = true;
+            goals[(int)AIStateKey.HealthAtLeast150] = true;
+            goals[(int)AIStateKey.ArmorAtLeast25] = true;
+            goals[(int)AIStateKey.ArmorAtLeast100] = true;
+            goals[(int)AIStateKey.HasAmmo] = true;
+            goals[(int)AIStateKey.CanUseCocoFlash] = true;
+            goals[(int)AIStateKey.HasEnemyFlag] = true;
         }
 
         /// <summary>

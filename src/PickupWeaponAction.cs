@@ -16,22 +16,22 @@ namespace Sollevia
                 case WeaponType.MachineGun:
                     // Only the matching Have flag is set; the katana is missing here, so it throws
                     // like any other unlisted type.
-                    this.effects[(int)AIStateKey.HaveMachineGun] = true;
+                    this.effects[(int)AIStateKey.CanUseMachineGun] = true;
                     break;
                 case WeaponType.Shotgun:
-                    this.effects[(int)AIStateKey.HaveShotgun] = true;
+                    this.effects[(int)AIStateKey.CanUseShotgun] = true;
                     break;
                 case WeaponType.BananaCocktail:
-                    this.effects[(int)AIStateKey.HaveBanana] = true;
+                    this.effects[(int)AIStateKey.CanUseBananaCocktail] = true;
                     break;
                 case WeaponType.RocketLauncher:
-                    this.effects[(int)AIStateKey.HaveRocketLauncher] = true;
+                    this.effects[(int)AIStateKey.CanUseRocketLauncher] = true;
                     break;
                 case WeaponType.ShockRifle:
-                    this.effects[(int)AIStateKey.HaveShockRifle] = true;
+                    this.effects[(int)AIStateKey.CanUseShockRifle] = true;
                     break;
                 case WeaponType.CocoFlash:
-                    this.effects[(int)AIStateKey.HaveFlash] = true;
+                    this.effects[(int)AIStateKey.CanUseCocoFlash] = true;
                     break;
                 default:
                     throw new NotImplementedException();

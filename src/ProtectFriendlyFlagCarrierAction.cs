@@ -4,9 +4,9 @@ namespace Sollevia
     {
         public ProtectFriendlyFlagCarrierAction()
         {
-            effects[WorldState.ProtectedByFriendlyBot] = true;
+            effects[(int)AIStateKey.ProtectedByFriendlyBot] = true;
             // This action is planned only while a teammate carries the flag.
-            preconditions[WorldState.FriendlyCarryingFlag] = true;
+            preconditions[(int)AIStateKey.TeamMateHasEnemyFlag] = true;
         }
 
         public override void ActivateAction(BotComponent botComponent)

@@ -11,7 +11,7 @@ namespace Sollevia
 
         public ReturnFlagGoal()
         {
-            goals[AIStateKey.ReturnedFlag] = true;
+            goals[(int)AIStateKey.FriendlyFlagAtHome] = true;
         }
     }
 }

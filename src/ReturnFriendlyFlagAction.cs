@@ -8,7 +8,7 @@ namespace Sollevia
     {
         public ReturnFriendlyFlagAction()
         {
-            effects[(int)AIStateKey.FriendlyFlagInBase] = true;
+            effects[(int)AIStateKey.FriendlyFlagAtHome] = true;
             preconditions[(int)AIStateKey.FriendlyFlagDropped] = true;
         }
 

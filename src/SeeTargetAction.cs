@@ -4,9 +4,9 @@ namespace Sollevia
     {
         public SeeTargetAction()
         {
-            // Seeing the target lets the planner satisfy CanGetToTarget, at a cost of 5 against
+            // Seeing the target lets the planner satisfy TargetVisible, at a cost of 5 against
             // FindTargetAction's 1.
-            effects[WorldState.CanGetToTarget] = true;
+            effects[(int)AIStateKey.TargetVisible] = true;
             cost = 5;
         }
 

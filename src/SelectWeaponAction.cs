@@ -13,28 +13,28 @@ namespace Sollevia
             this.weaponType = weaponType;
 
             // What does this action achieve?
-            this.effects[(int)AIStateKey.CurrentWeapon] = (StateValue)weaponType;
+            this.effects[(int)AIStateKey.SelectedWeapon] = (StateValue)weaponType;
 
             // What needs to happen for this action to run correctly?
             switch (weaponType)
             {
                 case WeaponType.MachineGun:
-                    this.preconditions[(int)AIStateKey.HaveMachineGun] = true;
+                    this.preconditions[(int)AIStateKey.CanUseMachineGun] = true;
                     break;
                 case WeaponType.Shotgun:
-                    this.preconditions[(int)AIStateKey.HaveShotgun] = true;
+                    this.preconditions[(int)AIStateKey.CanUseShotgun] = true;
                     break;
                 case WeaponType.BananaCocktail:
-                    this.preconditions[(int)AIStateKey.HaveBanana] = true;
+                    this.preconditions[(int)AIStateKey.CanUseBananaCocktail] = true;
                     break;
                 case WeaponType.RocketLauncher:
-                    this.preconditions[(int)AIStateKey.HaveRocketLauncher] = true;
+                    this.preconditions[(int)AIStateKey.CanUseRocketLauncher] = true;
                     break;
                 case WeaponType.ShockRifle:
-                    this.preconditions[(int)AIStateKey.HaveShockRifle] = true;
+                    this.preconditions[(int)AIStateKey.CanUseShockRifle] = true;
                     break;
                 case WeaponType.CocoFlash:
-                    this.preconditions[(int)AIStateKey.HaveFlash] = true;
+                    this.preconditions[(int)AIStateKey.CanUseCocoFlash] = true;
                     break;
                 // The katana has no precondition, so it can always be selected.
                 case WeaponType.Katana:
@@ -50,25 +50,25 @@ namespace Sollevia
             {
                 case WeaponType.Katana:
                     // Select buttons are combined with OR so other held buttons stay set.
-                    botComponent.ActionsDown |= HeldButtons.SelectKatana;
+                    botComponent.ActionsDown |= 1 << (int)InputAction.SelectKatana;
                     break;
                 case WeaponType.MachineGun:
-                    botComponent.ActionsDown |= HeldButtons.SelectMachineGun;
+                    botComponent.ActionsDown |= 1 << (int)InputAction.SelectMachineGun;
                     break;
                 case WeaponType.Shotgun:
-                    botComponent.ActionsDown |= HeldButtons.SelectShotgun;
+                    botComponent.ActionsDown |= 1 << (int)InputAction.SelectShotgun;
                     break;
                 case WeaponType.BananaCocktail:
-                    botComponent.ActionsDown |= HeldButtons.SelectBananaCocktail;
+                    botComponent.ActionsDown |= 1 << (int)InputAction.SelectBananaCocktail;
                     break;
                 case WeaponType.RocketLauncher:
-                    botComponent.ActionsDown |= HeldButtons.SelectRocketLauncher;
+                    botComponent.ActionsDown |= 1 << (int)InputAction.SelectRocketLauncher;
                     break;
                 case WeaponType.ShockRifle:
-                    botComponent.ActionsDown |= HeldButtons.SelectShockRifle;
+                    botComponent.ActionsDown |= 1 << (int)InputAction.SelectShockRifle;
                     break;
                 case WeaponType.CocoFlash:
-                    botComponent.ActionsDown |= HeldButtons.SelectCocoFlash;
+                    botComponent.ActionsDown |= 1 << (int)InputAction.SelectCocoFlash;
                     break;
                 default:
                     throw new NotImplementedException();

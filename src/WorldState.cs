@@ -40,7 +40,7 @@ namespace Sollevia
         /// <param name="key"><see cref="AIStateKey"/>.</param>
         public StateValue this[AIStateKey key]
         {
-            // One slot per AIStateKey below Max; an index outside that range throws.
+            // One slot per AIStateKey below Count; an index outside that range throws.
             get { return states[(int)key]; }
             set { states[(int)key] = value; }
         }
@@ -58,6 +58,6 @@ namespace Sollevia
         /// <summary>
         /// The states.
         /// </summary>
-        private StateValue[] states = new StateValue[(int)AIStateKey.Max];
+        private StateValue[] states = new StateValue[(int)AIStateKey.Count];
     }
 }

@@ -109,7 +109,7 @@ namespace Sollevia
         public FindTargetGoal()
         {
             // The only goal is HasTarget being true.
-            goals[(int)StateParams.HasTarget] = true;
+            goals[(int)AIStateKey.HasTarget] = true;
         }
     }
 
