@@ -225,6 +225,8 @@ namespace Sollevia
             AddComponent(new NetworkManager());
             AddComponent(new ShadowManager());
             AddComponent(new LightManager());
+            AddComponent(new CheatsManager());
+            AddComponent(new ProfileManager());
             #region Game Modes
             // Created without being kept or added as a component; LoadingEnumerable disposes
             // whatever GameMode is current before building the real rules.
@@ -853,6 +855,7 @@ namespace Sollevia
 
                 HudManager.Instance.Draw2D();
                 GuiManager.Instance.Draw2D();
+                ProfileManager.Instance.Draw();
             }
         }
 

@@ -20,6 +20,8 @@ namespace Sollevia
             graphicsDeviceManager = new GraphicsDeviceManager(this);
             graphicsDeviceManager.PreferredBackBufferWidth = 1280;
             graphicsDeviceManager.PreferredBackBufferHeight = 720;
+            // The shadow map is a SurfaceFormat.Single render target, which needs HiDef.
+            graphicsDeviceManager.GraphicsProfile = GraphicsProfile.HiDef;
             graphicsDeviceManager.PreparingDeviceSettings +=
                 new System.EventHandler<PreparingDeviceSettingsEventArgs>(OnPreparingDeviceSettings);
             Content.RootDirectory = "Content";
