@@ -13,6 +13,12 @@ namespace SolleviaContent
             string contentDir = args[0];
             string dataDir = args[1];
             Directory.CreateDirectory(contentDir);
+            Effects.Build(contentDir);
+            Fonts.Build(contentDir);
+            Textures.Build(contentDir);
+            Models.Build(contentDir);
+            Maps.Build(contentDir, dataDir);
+            Blocks.Build(contentDir, dataDir);
             SoundBanks.Build(contentDir);
         }
     }

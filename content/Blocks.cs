@@ -1,0 +1,9 @@
+namespace SolleviaContent
+{
+    static class Blocks
+    {
+        public static void Build(string contentDir, string dataDir)
+        {
+        }
+    }
+}
