@@ -91,6 +91,29 @@ namespace Sollevia.Tests
             Assert.NotNull(model.Techniques["DrawPlayerWithShadowMap"]);
         }
 
+        /// <summary>The GLSL is compiled and linked on first draw, so each technique draws once.</summary>
+        [Fact]
+        public void EveryShaderCompilesAndLinks()
+        {
+            GraphicsDevice device = game.GraphicsDevice;
+            var triangle = new VertexPositionColorTexture[3];
+            foreach (string name in new[] { "ModelShader", "ShockBall", "ParticleEffect", "BillboardShader" })
+                foreach (EffectTechnique technique in content.Load<Effect>("Shaders/" + name).Techniques)
+                {
+                    technique.Passes[0].Apply();
+                    device.DrawUserPrimitives(PrimitiveType.TriangleList, triangle, 0, 1);
+                }
+            // The postprocessing effects have only pixel shaders, run inside SpriteBatch.
+            var sprites = new SpriteBatch(device);
+            foreach (string name in new[] { "GaussianBlur", "BloomCombine", "ToonEffect" })
+            {
+                sprites.Begin(SpriteSortMode.Immediate, BlendState.Opaque);
+                content.Load<Effect>("Shaders/" + name).CurrentTechnique.Passes[0].Apply();
+                sprites.Draw(content.Load<Texture2D>("Textures/blur"), Vector2.Zero, Color.White);
+                sprites.End();
+            }
+        }
+
         [Fact]
         public void PlayerModelPlaysAClip()
         {
