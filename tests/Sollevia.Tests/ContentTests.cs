@@ -12,8 +12,9 @@ namespace Sollevia.Tests
 {
     /// <summary>
     /// The built content loads through a ContentManager on a real graphics device, as the game
-    /// loads it.
+    /// loads it. Tests that open a graphics device share one collection, so they never run at once.
     /// </summary>
+    [Collection("Graphics")]
     public class ContentTests : IDisposable
     {
         static readonly string[] Effects = { "ModelShader", "ShockBall", "GaussianBlur", "BloomCombine", "ToonEffect", "ParticleEffect", "BillboardShader" };
