@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Sollevia.Tests
+{
+    /// <summary>
+    /// The one game of the test run. It lives on its own thread, where its GL context is current,
+    /// and every test that touches it runs there through Run.
+    /// </summary>
+    static class TestGame
+    {
+        static readonly BlockingCollection<System.Action> work = new BlockingCollection<System.Action>();
+        static XnaGame game;
+
+        static TestGame()
+        {
+            Environment.SetEnvironmentVariable("SOLLEVIA_SAVE_DIR", Path.Combine(Path.GetTempPath(), "sollevia-tests-" + Environment.ProcessId));
+            Thread thread = new Thread(() =>
+            {
+                foreach (System.Action action in work.GetConsumingEnumerable())
+                    action();
+            });
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
+        /// <summary>
+        /// Runs the action on the game's thread, starting the game at the main menu the first
+        /// time, and rethrows what it throws.
+        /// </summary>
+        public static void Run(Action<Game> action)
+        {
+            Exception error = null;
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            {
+                work.Add(() =>
+                {
+                    try
+                    {
+                        if (game == null)
+                        {
+                            game = new XnaGame();
+                            game.RunOneFrame();
+                        }
+                        action(game.SolleviaGame);
+                    }
+                    catch (Exception e)
+                    {
+                        error = e;
+                    }
+                    finally
+                    {
+                        done.Set();
+                    }
+                });
+                done.Wait();
+            }
+            if (error != null)
+                ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
+        /// <summary>
+        /// Advances the game by a number of 1/60 s frames, each updated then drawn.
+        /// </summary>
+        public static void Step(Game game, int frames)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                game.Update(TimeSpan.FromSeconds(1.0 / 60.0));
+                game.Draw();
+            }
+        }
+    }
+}
