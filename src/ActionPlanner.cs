@@ -37,14 +37,14 @@ namespace Sollevia
             for (int i = 0; i < (int)WeaponType.Count; ++i)
             {
                 // Attack
-                if (i != (int)WeaponType.ShockRifle) // Shock rifle doesn't have a "primary attack" - it requires a combo
+                if (i != (int)WeaponType.ShockRifle && i != (int)WeaponType.CocoFlash) // Shock rifle doesn't have a "primary attack" - it requires a combo; the coco flash only blinds
                     actions.Add(new AttackAction((WeaponType)i));
 
                 // SelectWeapon action
                 actions.Add(new SelectWeaponAction((WeaponType)i));
 
                 // PickupWeapon action
-                if (i != (int)WeaponType.None)
+                if (i != (int)WeaponType.Katana)
                     actions.Add(new PickupWeaponAction((WeaponType)i));
             }
 
