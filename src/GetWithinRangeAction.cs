@@ -21,8 +21,8 @@ namespace Sollevia
                 for (int j = 0; j < (int)TargetRange.Count; j++)
                     rangeCosts[i, j] = 1;
 
-            // Crossing more range bands costs more. Going from Far to Close costs 20, which is
-            // four times the cost of a single step.
+            // Crossing more range bands costs more. Going from LongRange to MeleeRange costs 20,
+            // which is four times the cost of a single step.
             rangeCosts[(int)TargetRange.LongRange, (int)TargetRange.MeleeRange] = 20;
             rangeCosts[(int)TargetRange.LongRange, (int)TargetRange.CloseRange] = 10;
             rangeCosts[(int)TargetRange.LongRange, (int)TargetRange.MediumRange] = 5;
@@ -43,29 +43,9 @@ namespace Sollevia
         public override void ActivateAction(BotComponent botComponent)
         {
             botComponent.FindPathToMovingPosition(botComponent.TargetPosition);
-            // When the path finder is idle no path was found, so the bot falls back to steering
-            // straight at the visible target.
-            if (!botComponent.PathFinderIdle)
-            {
-                botComponent.FollowPath(botComponent.TargetPosition);
-                return;
-            }
-
-            // Target may be above an unreachable platform, etc.
-            // Just get closer anyway since the target is visible.
-            Vector3 goal = botComponent.TargetPosition - botComponent.Position;
-            // Inside 2 units on an axis no move is added along that axis, which stops jitter
-            // around the target.
-            const float GoalRadius = 2;
-            if (goal.X < -GoalRadius)
-                botComponent.ActionsDown |= 1 << (int)InputAction.MoveLeft;
-            else if (goal.X > GoalRadius)
-                botComponent.ActionsDown |= 1 << (int)InputAction.MoveRight;
-
-            if (goal.Z < -GoalRadius)
-                botComponent.ActionsDown |= 1 << (int)InputAction.MoveDown;
-            else if (goal.Z > GoalRadius)
-                botComponent.ActionsDown |= 1 << (int)InputAction.MoveUp;
+            // When the path finder is idle no path was found (target may be above an unreachable
+            // platform, etc.), and FollowPath, with no links, steers straight at the target.
+            botComponent.FollowPath(botComponent.TargetPosition);
         }
 
         public override float GetCost(WorldState worldState)
