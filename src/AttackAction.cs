@@ -25,7 +25,6 @@ namespace Sollevia
                     break;
                 case WeaponType.MachineGun:
                     preconditions[(int)AIStateKey.TargetVisible] = true;
-                    preconditions[(int)AIStateKey.TargetVisible] = true;
                     break;
                 case WeaponType.Shotgun:
                     preconditions[(int)AIStateKey.TargetVisible] = true;

@@ -643,7 +643,7 @@ namespace Sollevia
 
 
         /// <summary>
-        /// Capture the flag. A bot in the Both role, or any bot carrying the enemy flag, weighs
+        /// Capture the flag. An attacker, or any bot carrying the enemy flag, weighs
         /// returning, healing, fighting and capturing. Defenders return the flag or play
         /// deathmatch.
         /// </summary>
@@ -1041,7 +1041,7 @@ namespace Sollevia
                         if (linedUp)
                         {
                             actionsDown |= Player.ActionFlags.Jump;
-                            // A long jump also fires the katana and starts a two-repeat timer.
+                            // A katana jump also fires the katana and starts a two-repeat timer.
                             // UpdateInThread then presses Jump on the last repeat and Primary
                             // around it.
                             if ((link.Flags & LinkFlags.KatanaJump) != 0)

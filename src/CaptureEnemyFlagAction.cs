@@ -3,8 +3,7 @@ namespace Sollevia
     class CaptureEnemyFlagAction : Action
     {
         /// <summary>
-        /// Planner rule: usable once the bot is at the enemy, and results in holding the enemy
-        /// flag.
+        /// Planner rule: usable once the bot holds the enemy flag, and results in capturing it.
         /// </summary>
         public CaptureEnemyFlagAction()
         {

@@ -410,7 +410,7 @@ namespace Sollevia
         private bool CanCross(GridSquare square, NeighborDirection direction, out LinkFlags flags)
         {
             // Flags mark how the step is made: none for a walk, Jump for a step up of up to 6, and
-            // Katana for one of up to 11.
+            // KatanaJump for one of up to 11.
             flags = 0;
             GridSquare neighbour = square.GetNeighbor(direction);
             if (neighbour == null)

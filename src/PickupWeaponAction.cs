@@ -14,7 +14,7 @@ namespace Sollevia
             switch (weaponType)
             {
                 case WeaponType.MachineGun:
-                    // Only the matching Have flag is set; the katana is missing here, so it throws
+                    // Only the matching CanUse flag is set; the katana is missing here, so it throws
                     // like any other unlisted type.
                     this.effects[(int)AIStateKey.CanUseMachineGun] = true;
                     break;
