@@ -135,10 +135,12 @@ namespace Sollevia
 
         /// <summary>
         /// Event handlers reuse the NetworkManager's shared writer and send at once, reliably and
-        /// in order.
+        /// in order. Without a network gamer (a local game, or still loading) they send nothing.
         /// </summary>
         private void SelectedWeaponChanged(Player player)
         {
+            if (networkGamer == null)
+                return;
             PacketWriter packetWriter = ComponentBase<NetworkManager>.Instance.PacketWriter;
             packetWriter.Write(PacketType.PlayerWeaponChanged);
             packetWriter.Write((sbyte)player.SelectedWeapon.WeaponType);
@@ -147,6 +149,8 @@ namespace Sollevia
 
         private void WeaponFired(Player sender)
         {
+            if (networkGamer == null)
+                return;
             PacketWriter packetWriter = ComponentBase<NetworkManager>.Instance.PacketWriter;
             packetWriter.Write(PacketType.PlayerWeaponFire);
             packetWriter.Write((byte)sender.SelectedWeapon.AmmoInClip);
@@ -156,6 +160,8 @@ namespace Sollevia
 
         private void WeaponAltFired(Player sender)
         {
+            if (networkGamer == null)
+                return;
             PacketWriter packetWriter = ComponentBase<NetworkManager>.Instance.PacketWriter;
             packetWriter.Write(PacketType.PlayerWeaponAltFire);
             packetWriter.Write((byte)sender.SelectedWeapon.AmmoInClip);
@@ -165,6 +171,8 @@ namespace Sollevia
 
         private void StartReload(Player sender)
         {
+            if (networkGamer == null)
+                return;
             PacketWriter packetWriter = ComponentBase<NetworkManager>.Instance.PacketWriter;
             packetWriter.Write(PacketType.PlayerStartReload);
             networkGamer.SendData(packetWriter, SendDataOptions.ReliableInOrder);
@@ -172,6 +180,8 @@ namespace Sollevia
 
         private void TryBlockChanged(Player sender)
         {
+            if (networkGamer == null)
+                return;
             // Only a katana reports blocking. Other weapons send nothing.
             Katana katana = sender.SelectedWeapon as Katana;
             if (katana != null)
@@ -185,6 +195,8 @@ namespace Sollevia
 
         private void EnterPortalEvent(Portal portal)
         {
+            if (networkGamer == null)
+                return;
             PacketWriter packetWriter = ComponentBase<NetworkManager>.Instance.PacketWriter;
             packetWriter.Write(PacketType.PlayerEnterPortal);
             // Sent as an index, so every machine must hold the portals in the same order.

@@ -86,8 +86,8 @@ namespace Sollevia {
             playerState.AimDistance = packetReader.ReadShortFloat(0, 1000);
             playerState.StateFlags = (Player.StateFlag)packetReader.ReadByte();
 
-            // A ground normal is only sent while the Alive flag is clear; alive players get Up.
-            if((playerState.StateFlags & Player.StateFlag.Alive) == 0) {
+            // A ground normal is only sent while the LegsReady flag is clear; otherwise it is Up.
+            if((playerState.StateFlags & Player.StateFlag.LegsReady) == 0) {
                 playerState.GroundNormal = packetReader.ReadNormal();
             } else {
                 playerState.GroundNormal = Vector3.Up;
