@@ -11,11 +11,9 @@ using Xunit;
 namespace Sollevia.Tests
 {
     /// <summary>
-    /// The built content loads through a ContentManager on a real graphics device, as the game
-    /// loads it. Tests that open a graphics device share one collection, so they never run at once.
+    /// The built content loads through the game's ContentManager on its graphics device.
     /// </summary>
-    [Collection("Graphics")]
-    public class ContentTests : IDisposable
+    public class ContentTests
     {
         static readonly string[] Effects = { "ModelShader", "ShockBall", "GaussianBlur", "BloomCombine", "ToonEffect", "ParticleEffect", "BillboardShader" };
         static readonly string[] Fonts = { "DebugText", "MenuFont", "ImpactBig", "ImpactMedium" };
@@ -40,23 +38,13 @@ namespace Sollevia.Tests
             "Items/armored_vest", "Items/armor_repair",
         };
 
-        readonly Microsoft.Xna.Framework.Game game = new Microsoft.Xna.Framework.Game();
-        readonly ContentManager content;
-
-        public ContentTests()
-        {
-            var graphics = new GraphicsDeviceManager(game) { GraphicsProfile = GraphicsProfile.HiDef };
-            ((IGraphicsDeviceManager)graphics).CreateDevice();
-            content = new ContentManager(game.Services, "Content");
-        }
-
-        public void Dispose()
-        {
-            game.Dispose();
-        }
-
         [Fact]
         public void EveryAssetTheCodeLoadsIsBuilt()
+        {
+            TestGame.Run(game => LoadEveryAsset(game.Content));
+        }
+
+        static void LoadEveryAsset(ContentManager content)
         {
             foreach (string name in Effects)
                 content.Load<Effect>("Shaders/" + name);
@@ -96,7 +84,11 @@ namespace Sollevia.Tests
         [Fact]
         public void EveryShaderCompilesAndLinks()
         {
-            GraphicsDevice device = game.GraphicsDevice;
+            TestGame.Run(game => DrawEveryTechnique(game.Content, game.GraphicsDevice));
+        }
+
+        static void DrawEveryTechnique(ContentManager content, GraphicsDevice device)
+        {
             var triangle = new VertexPositionColorTexture[3];
             foreach (string name in new[] { "ModelShader", "ShockBall", "ParticleEffect", "BillboardShader" })
                 foreach (EffectTechnique technique in content.Load<Effect>("Shaders/" + name).Techniques)
@@ -118,7 +110,8 @@ namespace Sollevia.Tests
         [Fact]
         public void PlayerModelPlaysAClip()
         {
-            SolleviaModel model = content.Load<SolleviaModel>("Characters/player");
+            SolleviaModel model = null;
+            TestGame.Run(game => model = game.Content.Load<SolleviaModel>("Characters/player"));
             string[] names = Enumerable.Range(0, (int)PlayerAnimationComponent.AnimationID.Count)
                 .Select(i => ((PlayerAnimationComponent.AnimationID)i).ToString()).ToArray();
             // AnimationPlayer is internal to the game.
