@@ -9,7 +9,7 @@ namespace SolleviaContent
     /// <summary>
     /// A part's effect: a BasicEffect (Effect == null) with an optional texture and diffuse colour,
     /// or an EffectMaterial that references an effect asset such as "Shaders/ModelShader", with
-    /// its Texture parameter set when Texture is given.
+    /// its Texture parameter set to the Texture asset, or else to one texel of DiffuseColor.
     /// </summary>
     class Material
     {
