@@ -152,8 +152,7 @@ namespace Sollevia
         }
 
         /// <summary>
-        /// Performs a ray cast and finds the next intersecting triangle (i.e. it does not 
-        /// find the closest one yet).
+        /// Performs a ray cast and finds the closest triangle hit from its front side.
         /// </summary>
         /// <param name="ray">The ray.</param>
         /// <param name="maxDist">The max. distance.</param>
