@@ -225,6 +225,7 @@ namespace Sollevia
             AddComponent(new NetworkManager());
             AddComponent(new ShadowManager());
             AddComponent(new LightManager());
+            AddComponent(new DebugDraw());
             #region Game Modes
             // Created without being kept or added as a component; LoadingEnumerable disposes
             // whatever GameMode is current before building the real rules.

@@ -229,5 +229,20 @@ namespace Sollevia.Tests
             for (int i = 0; i < 20; i++)
                 Assert.True(handedOut.Add(lights.CreateLight(Vector3.Zero, Color.White, 1)));
         }
+
+        [Fact]
+        public void TeamScoreTextFollowsTheScore()
+        {
+            // TeamDeathMatch is internal to the game.
+            var mode = (TeamGameMode)Activator.CreateInstance(typeof(TeamGameMode).Assembly.GetType("Sollevia.TeamDeathMatch"), true);
+            System.Text.StringBuilder blue = mode.BlueTeamScoreString;
+            Assert.Equal("0", blue.ToString());
+
+            mode.BlueTeamScore = 12;
+            mode.RedTeamScore = -3;
+            Assert.Same(blue, mode.BlueTeamScoreString);
+            Assert.Equal("12", blue.ToString());
+            Assert.Equal("-3", mode.RedTeamScoreString.ToString());
+        }
     }
 }
