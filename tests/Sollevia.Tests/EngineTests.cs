@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using Sollevia;
 using Xunit;
@@ -9,6 +10,28 @@ namespace Sollevia.Tests
     public class EngineTests
     {
         const float Tolerance = 1e-3f;
+
+        // The game's components are singletons (the last one made is Instance); a test that makes
+        // its own puts the previous ones back when it is done.
+        sealed class OwnComponents : IDisposable
+        {
+            readonly List<KeyValuePair<FieldInfo, object>> saved = new List<KeyValuePair<FieldInfo, object>>();
+
+            public OwnComponents(params Type[] types)
+            {
+                foreach (Type type in types)
+                {
+                    FieldInfo instance = typeof(ComponentBase<>).MakeGenericType(type).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
+                    saved.Add(new KeyValuePair<FieldInfo, object>(instance, instance.GetValue(null)));
+                }
+            }
+
+            public void Dispose()
+            {
+                foreach (KeyValuePair<FieldInfo, object> pair in saved)
+                    pair.Key.SetValue(null, pair.Value);
+            }
+        }
 
         // A quad as two triangles facing the side from which a, b, c, d run counter-clockwise.
         static void AddQuad(List<Triangle> triangles, Vector3 a, Vector3 b, Vector3 c, Vector3 d)
@@ -152,6 +175,7 @@ namespace Sollevia.Tests
         [Fact]
         public void PhysicsQueriesAnswerOnTheNextSynchronize()
         {
+            using var own = new OwnComponents(typeof(EntityManager), typeof(ThreadManager), typeof(PhysicsManager));
             new EntityManager();
             var threads = new ThreadManager();
             var physics = new PhysicsManager();
@@ -177,6 +201,10 @@ namespace Sollevia.Tests
                     r => { Assert.Equal(testThread, Environment.CurrentManagedThreadId); rays.Add(r); });
                 physics.QueueExplosionQuery(new Vector3(0, 2, 0), 30, new CollisionFilter(PhysicsLayerFlags.CharacterAlive),
                     r => explosions.Add(new List<RigidBody>(r.hitBodies)));
+                // A katana swing: a flat triangle cutting through the open character's capsule.
+                var cuts = new List<TriangleIntersectResult>();
+                physics.QueueTriangleIntersectionQuery(new Triangle(new Vector3(3, 2, -2), new Vector3(3, 2, 2), new Vector3(8, 2, 0)),
+                    new CollisionFilter(PhysicsLayerFlags.CharacterAlive), r => cuts.Add(r));
 
                 // The first frame hands the queries to the worker; the second delivers.
                 threads.Update(TimeSpan.FromMilliseconds(16));
@@ -188,6 +216,7 @@ namespace Sollevia.Tests
                 Assert.Equal(10, ray.hitDist.Value, 3);
                 AssertVector(-Vector3.UnitX, ray.hitNormal);
                 Assert.Equal(open, Assert.Single(Assert.Single(explosions)));
+                Assert.Equal(open, Assert.Single(cuts).hitBody);
 
                 // Nothing is delivered twice.
                 threads.Update(TimeSpan.FromMilliseconds(16));
@@ -202,6 +231,7 @@ namespace Sollevia.Tests
         [Fact]
         public void LightsAreHandedOutAndTakenBack()
         {
+            using var own = new OwnComponents(typeof(LightManager));
             var lights = new LightManager();
             foreach (float progress in lights.OnLoadLevel(null)) { }
 
@@ -233,6 +263,7 @@ namespace Sollevia.Tests
         [Fact]
         public void TeamScoreTextFollowsTheScore()
         {
+            using var own = new OwnComponents(typeof(GameMode));
             // TeamDeathMatch is internal to the game.
             var mode = (TeamGameMode)Activator.CreateInstance(typeof(TeamGameMode).Assembly.GetType("Sollevia.TeamDeathMatch"), true);
             System.Text.StringBuilder blue = mode.BlueTeamScoreString;
