@@ -114,7 +114,8 @@ namespace Sollevia.Tests
         {
             Quadtree quadtree = FloorAndCeiling().Quadtree;
 
-            // The box around floor cell (50, 50) touches its neighbours' edges: 3 x 3 cells.
+            // A box inside floor cell (50, 50) finds its two triangles; a box on the cell's edges
+            // also touches the eight cells around it, whose triangles sit in several leaves.
             quadtree.GetIntersectingTriangles(new BoundingBox(new Vector3(51, -1, 51), new Vector3(59, 1, 59)));
             Assert.Equal(2, quadtree.IntersectingTriangles.Count);
             quadtree.GetIntersectingTriangles(new BoundingBox(new Vector3(50, -1, 50), new Vector3(60, 1, 60)));
