@@ -10,7 +10,7 @@ namespace Sollevia
     /// is idle. An effect handed out joins the thread's updates at the next Synchronize, is drawn
     /// once it has been updated, and goes back to the pool at the first Synchronize that finds it
     /// expired.
-    /// 
+    ///
     /// Batched effects share static renders (InitializeRender sizes them for the whole pool): the
     /// pool fills each shared render with the systems of all live effects and draws it once.
     /// BatchedTransform effects have renders of their own, drawn together with each system's own
