@@ -225,6 +225,7 @@ namespace Sollevia
             AddComponent(new NetworkManager());
             AddComponent(new ShadowManager());
             AddComponent(new LightManager());
+            AddComponent(new DebugDraw());
             AddComponent(new CheatsManager());
             AddComponent(new ProfileManager());
             #region Game Modes
