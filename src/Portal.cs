@@ -227,17 +227,17 @@ namespace Sollevia
 
             // Set default portal color.
             if (portalColor == PortalColor.Red)
-                block.BlockColor = new Color(1, 0, 0);
+                block.BlockColor = new Color(1f, 0f, 0f);
             else if (portalColor == PortalColor.Blue)
-                block.BlockColor = new Color(0, 0, 1);
+                block.BlockColor = new Color(0f, 0f, 1f);
             else if (portalColor == PortalColor.Green)
-                block.BlockColor = new Color(0, 1, 0);
+                block.BlockColor = new Color(0f, 1f, 0f);
             else if (portalColor == PortalColor.Yellow)
-                block.BlockColor = new Color(1, 1, 0);
+                block.BlockColor = new Color(1f, 1f, 0f);
             else if (portalColor == PortalColor.Orange)
                 block.BlockColor = new Color(1, 0.5f, 0);
             else if (portalColor == PortalColor.Cyan)
-                block.BlockColor = new Color(0, 1, 1);
+                block.BlockColor = new Color(0f, 1f, 1f);
             else if (portalColor == PortalColor.Purple)
                 block.BlockColor = new Color(0.8f, 0, 1);
             else

@@ -127,6 +127,8 @@ namespace Sollevia
                             // The first part's effect is cloned, and its texture becomes the key
                             // that later parts are matched against.
                             groupedPart.Effect = part.Effect.Clone();
+                            // MonoGame's Clone drops texture values, so the texture is set again.
+                            ((BasicEffect)groupedPart.Effect).Texture = ((BasicEffect)part.Effect).Texture;
                             groupedPart.VertexDeclaration = part.VertexBuffer.VertexDeclaration;
                         }
                         else
