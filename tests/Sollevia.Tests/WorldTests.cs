@@ -143,9 +143,12 @@ namespace Sollevia.Tests
                 {
                     Player player = game.LocalPlayers[0].Target;
                     Portal portal = BlockManager.Instance.Portals.First(x => !x.ExitOnly);
-                    portal.EntityEnter(player);
-                    TestGame.Step(game, 120);
-                    Assert.False(player.GetComponent<PortalComponent>().InPortal);
+                    // Standing in the doorway, inside the portal's trigger.
+                    player.Position = portal.Block.LocalToGlobalPosition(new Vector3(15, 0, 3.5f));
+                    PortalComponent portalComponent = player.GetComponent<PortalComponent>();
+                    for (int i = 0; i < 120 && portalComponent.JustExitedPortal != portal.ExitPortal; i++)
+                        TestGame.Step(game, 1);
+                    Assert.False(portalComponent.InPortal);
                     Assert.True(Vector3.Distance(player.Position, portal.ExitPortal.Position) < 20);
                 }
                 finally
@@ -167,7 +170,7 @@ namespace Sollevia.Tests
                     GridSquare pad = Grid.Instance.GetMatchingSquares("High Jump Pad")[0];
                     player.Position = pad.GetTopCenterPosition();
                     float highest = 0;
-                    for (int i = 0; i < 60; i++)
+                    for (int i = 0; i < 60 && highest <= 20; i++)
                     {
                         TestGame.Step(game, 1);
                         highest = Math.Max(highest, player.Position.Y);
