@@ -103,8 +103,10 @@ namespace SolleviaContent
         static void WriteFlat(string contentDir, string assetName, string texture, float width, float depth)
         {
             ModelData model = new ModelData();
+            // A little above what is below, besides the depth bias of texture blocks.
+            const float y = 0.02f;
             AddFace(TexturedPart(model, texture), Vector3.Up,
-                new Vector3(0, 0, 0), new Vector3(width, 0, 0), new Vector3(width, 0, depth), new Vector3(0, 0, depth));
+                new Vector3(0, y, 0), new Vector3(width, y, 0), new Vector3(width, y, depth), new Vector3(0, y, depth));
             ModelWriter.Write(contentDir, assetName, model);
         }
 
