@@ -9,17 +9,31 @@ namespace Sollevia.Tests
 {
     public class WorldTests
     {
-        static void StartMatch(Game game, string map, GameModeType mode, Theme theme)
+        /// <summary>
+        /// Runs the test in a local match with one player, then goes back to the main menu.
+        /// </summary>
+        static void InMatch(string map, GameModeType mode, Theme theme, Action<Game> test)
         {
-            game.StartLoading(new GameSettings
+            TestGame.Run(game =>
             {
-                MapFile = "Data/Maps/" + map + ".map", GameMode = mode, Theme = theme, NumLocalPlayers = 1,
-                TimeLimit = 10, FragLimit = 10, TeamFragLimit = 10, CaptureLimit = 3,
+                game.StartLoading(new GameSettings
+                {
+                    MapFile = "Data/Maps/" + map + ".map", GameMode = mode, Theme = theme, NumLocalPlayers = 1,
+                    TimeLimit = 10, FragLimit = 10, TeamFragLimit = 10, CaptureLimit = 3,
+                });
+                for (int i = 0; i < 600 && game.GameState != GameState.InGame; i++)
+                    TestGame.Step(game, 1);
+                Assert.Equal(GameState.InGame, game.GameState);
+                TestGame.Step(game, 2);
+                try
+                {
+                    test(game);
+                }
+                finally
+                {
+                    game.ReturnToMainMenu();
+                }
             });
-            for (int i = 0; i < 600 && game.GameState != GameState.InGame; i++)
-                TestGame.Step(game, 1);
-            Assert.Equal(GameState.InGame, game.GameState);
-            TestGame.Step(game, 2);
         }
 
         static List<string> TopSections()
@@ -34,37 +48,29 @@ namespace Sollevia.Tests
         [InlineData("fortress", GameModeType.CaptureTheFlag, Theme.Desert)]
         public void EachMapLoadsIntoAMatchOfItsMode(string map, GameModeType mode, Theme theme)
         {
-            TestGame.Run(game =>
+            InMatch(map, mode, theme, game =>
             {
-                StartMatch(game, map, mode, theme);
-                try
+                List<string> tops = TopSections();
+                Assert.True(tops.Count(x => x == "Player Spawn Deathmatch") >= (map == "tutorial" ? 9 : 2));
+                if (mode == GameModeType.CaptureTheFlag)
                 {
-                    List<string> tops = TopSections();
-                    Assert.True(tops.Count(x => x == "Player Spawn Deathmatch") >= (map == "tutorial" ? 9 : 2));
-                    if (mode == GameModeType.CaptureTheFlag)
-                    {
-                        foreach (string name in new[] { "Player Spawn Red", "Player Spawn Blue", "Flag Spawn Red", "Flag Spawn Blue" })
-                            Assert.Contains(name, tops);
-                    }
-
-                    // Every entrance leads to the exit of its colour; the tutorial has all seven.
-                    List<Portal> portals = BlockManager.Instance.Portals;
-                    Assert.NotEmpty(portals);
-                    foreach (Portal portal in portals.Where(p => !p.ExitOnly))
-                    {
-                        Assert.True(portal.ExitPortal.ExitOnly);
-                        Assert.Equal(portal.Color, portal.ExitPortal.Color);
-                    }
-                    if (map == "tutorial")
-                        Assert.Equal(14, portals.Count);
-
-                    int itemSquares = tops.Count(x => ItemSpawn.WeaponItems.Contains(x) || ItemSpawn.HealthItems.Contains(x) || ItemSpawn.ArmorItems.Contains(x));
-                    Assert.Equal(itemSquares, BlockManager.Instance.ItemSpawns.Count);
+                    foreach (string name in new[] { "Player Spawn Red", "Player Spawn Blue", "Flag Spawn Red", "Flag Spawn Blue" })
+                        Assert.Contains(name, tops);
                 }
-                finally
+
+                // Every entrance leads to the exit of its colour; the tutorial has all seven.
+                List<Portal> portals = BlockManager.Instance.Portals;
+                Assert.NotEmpty(portals);
+                foreach (Portal portal in portals.Where(p => !p.ExitOnly))
                 {
-                    game.ReturnToMainMenu();
+                    Assert.True(portal.ExitPortal.ExitOnly);
+                    Assert.Equal(portal.Color, portal.ExitPortal.Color);
                 }
+                if (map == "tutorial")
+                    Assert.Equal(14, portals.Count);
+
+                int itemSquares = tops.Count(x => ItemSpawn.WeaponItems.Contains(x) || ItemSpawn.HealthItems.Contains(x) || ItemSpawn.ArmorItems.Contains(x));
+                Assert.Equal(itemSquares, BlockManager.Instance.ItemSpawns.Count);
             });
         }
 
@@ -94,93 +100,69 @@ namespace Sollevia.Tests
         [Fact]
         public void ItemPickupsChangeHealthArmourAndWeaponsAndComeBack()
         {
-            TestGame.Run(game =>
+            InMatch("arena", GameModeType.DeathMatch, Theme.Desert, game =>
             {
-                StartMatch(game, "arena", GameModeType.DeathMatch, Theme.Desert);
-                try
-                {
-                    Player player = game.LocalPlayers[0].Target;
-                    Func<ItemType, ItemSpawn> spawn = type => BlockManager.Instance.ItemSpawns.First(x => x.ItemType == type);
-                    player.Health = 100;
-                    player.Armor = 0;
+                Player player = game.LocalPlayers[0].Target;
+                Func<ItemType, ItemSpawn> spawn = type => BlockManager.Instance.ItemSpawns.First(x => x.ItemType == type);
+                player.Health = 100;
+                player.Armor = 0;
 
-                    spawn(ItemType.MegaHealthPack).RespawnTime = TimeSpan.FromSeconds(0.1);
-                    spawn(ItemType.MegaHealthPack).PlayerPickupItem(player);
-                    Assert.Equal(150, player.Health);
-                    Assert.False(spawn(ItemType.MegaHealthPack).ItemAvailable);
-                    Assert.False(spawn(ItemType.MediumHealthPack).ItemPickup.PlayerCanPickupItem(player));
+                spawn(ItemType.MegaHealthPack).RespawnTime = TimeSpan.FromSeconds(0.1);
+                spawn(ItemType.MegaHealthPack).PlayerPickupItem(player);
+                Assert.Equal(150, player.Health);
+                Assert.False(spawn(ItemType.MegaHealthPack).ItemAvailable);
+                Assert.False(spawn(ItemType.MediumHealthPack).ItemPickup.PlayerCanPickupItem(player));
 
-                    spawn(ItemType.ArmorRepair).PlayerPickupItem(player);
-                    Assert.Equal(10, player.Armor);
-                    spawn(ItemType.ArmoredVest).PlayerPickupItem(player);
-                    Assert.Equal(100, player.Armor);
-                    Assert.False(spawn(ItemType.ArmorRepair).ItemPickup.PlayerCanPickupItem(player));
+                spawn(ItemType.ArmorRepair).PlayerPickupItem(player);
+                Assert.Equal(10, player.Armor);
+                spawn(ItemType.ArmoredVest).PlayerPickupItem(player);
+                Assert.Equal(100, player.Armor);
+                Assert.False(spawn(ItemType.ArmorRepair).ItemPickup.PlayerCanPickupItem(player));
 
-                    spawn(ItemType.Helmet).PlayerPickupItem(player);
-                    Assert.True(player.HasHelmet);
+                spawn(ItemType.Helmet).PlayerPickupItem(player);
+                Assert.True(player.HasHelmet);
 
-                    Assert.False(player.CanSelectWeapon(WeaponType.Shotgun));
-                    spawn(ItemType.Shotgun).PlayerPickupItem(player);
-                    Assert.True(player.CanSelectWeapon(WeaponType.Shotgun));
+                Assert.False(player.CanSelectWeapon(WeaponType.Shotgun));
+                spawn(ItemType.Shotgun).PlayerPickupItem(player);
+                Assert.True(player.CanSelectWeapon(WeaponType.Shotgun));
 
-                    TestGame.Step(game, 20);
-                    Assert.True(spawn(ItemType.MegaHealthPack).ItemAvailable);
-                }
-                finally
-                {
-                    game.ReturnToMainMenu();
-                }
+                TestGame.Step(game, 20);
+                Assert.True(spawn(ItemType.MegaHealthPack).ItemAvailable);
             });
         }
 
         [Fact]
         public void PortalMovesThePlayerToItsExit()
         {
-            TestGame.Run(game =>
+            InMatch("arena", GameModeType.DeathMatch, Theme.Desert, game =>
             {
-                StartMatch(game, "arena", GameModeType.DeathMatch, Theme.Desert);
-                try
-                {
-                    Player player = game.LocalPlayers[0].Target;
-                    Portal portal = BlockManager.Instance.Portals.First(x => !x.ExitOnly);
-                    // Standing in the doorway, inside the portal's trigger.
-                    player.Position = portal.Block.LocalToGlobalPosition(new Vector3(15, 0, 3.5f));
-                    PortalComponent portalComponent = player.GetComponent<PortalComponent>();
-                    for (int i = 0; i < 120 && portalComponent.JustExitedPortal != portal.ExitPortal; i++)
-                        TestGame.Step(game, 1);
-                    Assert.False(portalComponent.InPortal);
-                    Assert.True(Vector3.Distance(player.Position, portal.ExitPortal.Position) < 20);
-                }
-                finally
-                {
-                    game.ReturnToMainMenu();
-                }
+                Player player = game.LocalPlayers[0].Target;
+                Portal portal = BlockManager.Instance.Portals.First(x => !x.ExitOnly);
+                // Standing in the doorway, inside the portal's trigger.
+                player.Position = portal.Block.LocalToGlobalPosition(new Vector3(15, 0, 3.5f));
+                PortalComponent portalComponent = player.GetComponent<PortalComponent>();
+                for (int i = 0; i < 120 && portalComponent.JustExitedPortal != portal.ExitPortal; i++)
+                    TestGame.Step(game, 1);
+                Assert.False(portalComponent.InPortal);
+                Assert.True(Vector3.Distance(player.Position, portal.ExitPortal.Position) < 20);
             });
         }
 
         [Fact]
         public void JumpPadThrowsThePlayerUp()
         {
-            TestGame.Run(game =>
+            InMatch("arena", GameModeType.DeathMatch, Theme.Desert, game =>
             {
-                StartMatch(game, "arena", GameModeType.DeathMatch, Theme.Desert);
-                try
+                Player player = game.LocalPlayers[0].Target;
+                GridSquare pad = Grid.Instance.GetMatchingSquares("High Jump Pad")[0];
+                player.Position = pad.GetTopCenterPosition();
+                float highest = 0;
+                for (int i = 0; i < 60 && highest <= 20; i++)
                 {
-                    Player player = game.LocalPlayers[0].Target;
-                    GridSquare pad = Grid.Instance.GetMatchingSquares("High Jump Pad")[0];
-                    player.Position = pad.GetTopCenterPosition();
-                    float highest = 0;
-                    for (int i = 0; i < 60 && highest <= 20; i++)
-                    {
-                        TestGame.Step(game, 1);
-                        highest = Math.Max(highest, player.Position.Y);
-                    }
-                    Assert.True(highest > 20);
+                    TestGame.Step(game, 1);
+                    highest = Math.Max(highest, player.Position.Y);
                 }
-                finally
-                {
-                    game.ReturnToMainMenu();
-                }
+                Assert.True(highest > 20);
             });
         }
 
