@@ -109,7 +109,7 @@ namespace Sollevia
             if (result.hitBody != null && result.hitBody.PhysicsLayer == PhysicsLayer.CharacterAlive)
             {
                 Player player = (Player)result.hitBody.Entity;
-                if (!player.TryBlock(result.input.ray.Direction, Sollevia.WeaponType.ShockRifle))
+                if (!player.TryBlock(result.input.ray.Direction, Sollevia.WeaponType.Shotgun))
                 {
                     ParticleManager.Instance.CreateBloodSplat(hitPos, normal, 7);
                     DecalManager.Instance.CreateSmallBloodSplat(hitPos, 1, 20.0f, 0.0f,
