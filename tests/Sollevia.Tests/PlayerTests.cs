@@ -1,0 +1,120 @@
+using System;
+using System.Linq;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Sollevia.Tests
+{
+    public class PlayerTests
+    {
+        [Fact]
+        public void ButtonsHeldWhenAMenuClosesAreNoPress()
+        {
+            Player player = new Player(PlayerType.Menu);
+
+            player.ActionsDown = 1 << (int)InputAction.Jump;
+            Assert.True(player.IsActionPressed(InputAction.Jump));
+            player.ActionsDown = 1 << (int)InputAction.Jump;
+            Assert.False(player.IsActionPressed(InputAction.Jump));
+
+            player.OverrideActionsDown(1 << (int)InputAction.Fire);
+            Assert.True(player.IsActionDown(InputAction.Fire));
+            Assert.False(player.IsActionPressed(InputAction.Fire));
+        }
+
+        [Fact]
+        public void HitsTakeArmourThenHealthAndTheKillIsScored()
+        {
+            InDeathMatch((game, player, other) =>
+            {
+                player.Armor = 20;
+                GameMode.Instance.OnDamage(player, other, 50, DamageType.MachineGun, Vector3.UnitX);
+                Assert.Equal(0, player.Armor);
+                Assert.Equal(70, player.Health);
+
+                GameMode.Instance.OnDamage(player, other, 70, DamageType.MachineGun, Vector3.UnitX);
+                Assert.False(player.Alive);
+                Assert.Equal(1, player.Deaths);
+                Assert.Equal(1, other.Kills);
+                Assert.Empty(player.Weapons);
+            });
+        }
+
+        [Fact]
+        public void TheDeadRespawnWhenTheTimerRunsOut()
+        {
+            InDeathMatch((game, player, other) =>
+            {
+                GameMode.Instance.OnDamage(player, other, 1000, DamageType.Katana, Vector3.UnitX);
+                TestGame.Step(game, 170);
+                Assert.False(player.Alive);
+                TestGame.Step(game, 20);
+                Assert.True(player.Alive);
+                Assert.Equal(100, player.Health);
+                Assert.Equal(new[] { WeaponType.Katana, WeaponType.MachineGun }, player.Weapons.Select(w => w.WeaponType));
+                Assert.Equal(WeaponType.MachineGun, player.SelectedWeapon.WeaponType);
+            });
+        }
+
+        [Fact]
+        public void PickupsAddOrTopUpAndSelectionFollowsTheRules()
+        {
+            InDeathMatch((game, player, other) =>
+            {
+                SettingsManager.Instance.GetSettings(PlayerIndex.One).AutoSwitchType = AutoSwitchType.MorePowerful;
+                player.LoadPlayerSettings();
+
+                player.PickupWeapon(EntityManager.Instance.GetShotgun());
+                Assert.Equal(WeaponType.Shotgun, player.SelectedWeapon.WeaponType);
+
+                // A second machine gun goes into the other hand; it is less powerful than the shotgun
+                player.PickupWeapon(EntityManager.Instance.GetMachineGun());
+                MachineGun machineGun = player.GetWeapon<MachineGun>();
+                Assert.Equal(3, player.Weapons.Count);
+                Assert.True(machineGun.DualWield);
+                Assert.Equal(90, machineGun.SpareAmmo);
+                Assert.Equal(WeaponType.Shotgun, player.SelectedWeapon.WeaponType);
+
+                Assert.False(player.CanSelectWeapon(WeaponType.RocketLauncher));
+                player.SelectedWeapon.AmmoInClip = 0;
+                Assert.False(player.CanSelectWeapon(WeaponType.Shotgun));
+                Assert.True(player.CanSelectWeapon(WeaponType.Katana));
+
+                // An empty weapon is put away for the most powerful one left
+                TestGame.Step(game, 1);
+                Assert.Same(machineGun, player.SelectedWeapon);
+            });
+        }
+
+        /// <summary>
+        /// A local deathmatch with two local players. The second never joins, so nothing but the
+        /// test touches the first.
+        /// </summary>
+        static void InDeathMatch(Action<Game, Player, Player> test)
+        {
+            TestGame.Run(game =>
+            {
+                GameSettings settings = new GameSettings();
+                settings.MapFile = "Data/Maps/arena.map";
+                settings.GameMode = GameModeType.DeathMatch;
+                settings.TimeLimit = 10;
+                settings.FragLimit = 25;
+                settings.NumLocalPlayers = 2;
+                game.StartLoading(settings);
+                for (int i = 0; i < 2000 && game.GameState != GameState.InGame; i++)
+                    TestGame.Step(game, 1);
+                // The first frame in game begins the match
+                TestGame.Step(game, 1);
+                try
+                {
+                    test(game, game.LocalPlayers[0].Target, game.LocalPlayers[1].Target);
+                }
+                finally
+                {
+                    game.ReturnToMainMenu();
+                    TestGame.Step(game, 2);
+                }
+            });
+        }
+    }
+}
