@@ -160,6 +160,7 @@ namespace Sollevia
         TimeSpan timeDead = RespawnTime;
 
         static BasicEffect crosshairEffect;
+        static readonly Vector2[] crosshairArms = { Vector2.UnitX, -Vector2.UnitX, Vector2.UnitY, -Vector2.UnitY };
         static VertexPositionColor[] crosshairVertices = new VertexPositionColor[8];
         #endregion
 
@@ -777,11 +778,10 @@ namespace Sollevia
             Viewport viewport = camera.Viewport;
             Vector2 centre = GetCrosshairScreenPosition(viewport);
             Color color = obstacleInTheWay ? Color.Red : Color.White;
-            Vector2[] arms = { Vector2.UnitX, -Vector2.UnitX, Vector2.UnitY, -Vector2.UnitY };
-            for (int i = 0; i < arms.Length; i++)
+            for (int i = 0; i < crosshairArms.Length; i++)
             {
-                Vector2 start = centre + arms[i] * CrosshairGap;
-                Vector2 end = centre + arms[i] * CrosshairSize;
+                Vector2 start = centre + crosshairArms[i] * CrosshairGap;
+                Vector2 end = centre + crosshairArms[i] * CrosshairSize;
                 crosshairVertices[i * 2] = new VertexPositionColor(new Vector3(start, 0.0f), color);
                 crosshairVertices[i * 2 + 1] = new VertexPositionColor(new Vector3(end, 0.0f), color);
             }
@@ -791,7 +791,7 @@ namespace Sollevia
             crosshairEffect.Projection = Matrix.CreateOrthographicOffCenter(0, viewport.Width, viewport.Height, 0, 0, 1);
             graphicsDevice.DepthStencilState = DepthStencilState.None;
             crosshairEffect.CurrentTechnique.Passes[0].Apply();
-            graphicsDevice.DrawUserPrimitives(PrimitiveType.LineList, crosshairVertices, 0, arms.Length);
+            graphicsDevice.DrawUserPrimitives(PrimitiveType.LineList, crosshairVertices, 0, crosshairArms.Length);
             graphicsDevice.DepthStencilState = Util.DefaultDepthStencilState;
         }
         #endregion
@@ -1153,11 +1153,10 @@ namespace Sollevia
                     cancelReload = true;
                 return;
             }
-            if (coolDownTimer.Enabled)
-                return;
-
             if (weapon.CanReload && (weapon.NeedsReload || IsActionPressed(InputAction.Reload)))
                 StartReload();
+            else if (coolDownTimer.Enabled)
+                return;
             else if (weapon.CanFire && IsActionDown(InputAction.Fire) && (katana == null || !katana.TryBlock))
                 WeaponFire();
             else if (weapon.CanAltFire && IsActionDown(InputAction.AltFire))
