@@ -14,10 +14,11 @@ namespace Sollevia
     public class Player : Entity
     {
         /// <summary>
-        /// Sent to other machines as one byte, so all flags fit in eight bits.
+        /// Sent to other machines as one byte: the flags up to Shooting fit in its eight bits, and
+        /// Active, which only the bot that owns the player reads, stays behind.
         /// </summary>
         [Flags]
-        public enum StateFlag : byte
+        public enum StateFlag
         {
             Alive = 0x01,
             OnGround = 0x02,
@@ -33,15 +34,20 @@ namespace Sollevia
             /// The legs take move and jump input.
             /// </summary>
             LegsReady = 0x10,
-            Reloading = 0x20,
+            /// <summary>
+            /// The body is posed by its animation clips, the spine turned by hand on top; a dead
+            /// body plays its death clip alone.
+            /// </summary>
+            Ragdoll = 0x20,
+            Reloading = 0x40,
             /// <summary>
             /// Set for one update when the selected weapon fires or alt-fires.
             /// </summary>
-            Shooting = 0x40,
+            Shooting = 0x80,
             /// <summary>
             /// Alive while the game is running, so the player acts.
             /// </summary>
-            Active = 0x80,
+            Active = 0x100,
         }
 
         /// <summary>
@@ -182,7 +188,7 @@ namespace Sollevia
                 StateFlag stateFlags = 0;
                 if (alive)
                 {
-                    stateFlags |= StateFlag.Alive | StateFlag.LegsReady;
+                    stateFlags |= StateFlag.Alive | StateFlag.LegsReady | StateFlag.Ragdoll;
                     if (!ComponentBase<GameMode>.Instance.GameHasEnded)
                         stateFlags |= StateFlag.Active;
                 }

@@ -529,9 +529,10 @@ namespace Sollevia
                 oldTimeFraction = animationPlayer.GetClipState((int)lowerAnimation).TimeFraction;
             }
 
-            // While alive the hips and spine bones are turned by us on top of the animation; a dead
-            // body plays its death clip alone.
-            animationPlayer.EnableManualTransforms = (stateFlags & Player.StateFlag.Alive) == Player.StateFlag.Alive;
+            // When in ragdoll mode update the animation and enable manual transforms by using the animation
+            // As a result, the hips and spine bones will animated by us, the other ones will be simulated by
+            // the ragdoll.
+            animationPlayer.EnableManualTransforms = (stateFlags & Player.StateFlag.Ragdoll) == Player.StateFlag.Ragdoll;
             animationPlayer.Update(elapsedTime);
 
             // Check for footprint
@@ -624,8 +625,8 @@ namespace Sollevia
         /// <param name="elapsedTime">The time passed since last call.</param>
         void UpdateAnimations(TimeSpan elapsedTime)
         {
-            // Only a living player starts new animations
-            if ((stateFlags & Player.StateFlag.Alive) != 0)
+            // Do not start new animations when we're in respawn
+            if ((stateFlags & Player.StateFlag.Ragdoll) != 0)
             {
                 // Restart all clips again when spawning
                 if (!wasAlive)
@@ -876,7 +877,7 @@ namespace Sollevia
             playAnimationCommands.UpdateInThread();
 
             // Update state-depending variables for the next update of this routine
-            wasAlive = (stateFlags & Player.StateFlag.Alive) != 0;
+            wasAlive = (stateFlags & Player.StateFlag.Ragdoll) != 0;
             // These are compared against the next frame's flags to detect landings, respawns and
             // reload starts and ends.
             wasOnGround = (stateFlags & Player.StateFlag.OnGround) != 0;
@@ -1013,8 +1014,8 @@ namespace Sollevia
         /// <param name="elapsedTime">The time passed since the last call.</param>
         void UpdateRotationRelativeToGround(TimeSpan elapsedTime)
         {
-            // A dead body lies along the surface
-            if ((stateFlags & Player.StateFlag.Alive) == 0)
+            // Align to surface
+            if ((stateFlags & Player.StateFlag.Ragdoll) == 0)
             {
                 // Restrict the surface normal rotation up to 45 degrees from the default
                 // when falling off an edge.
@@ -1072,7 +1073,7 @@ namespace Sollevia
             }
             else
             {
-                // A living player stands upright, so a body starts upright when it falls.
+                // In ragdoll the up axis resets, so alignment restarts from upright after respawn.
                 currentUpAxis = Vector3.Up;
             }
         }
