@@ -66,6 +66,32 @@ namespace Sollevia.Tests
         }
 
         /// <summary>
+        /// Loads a local match the way the match setup starts one, runs the test in it once it
+        /// has begun, then goes back to the main menu.
+        /// </summary>
+        public static void InMatch(GameSettings settings, Action<Game> test)
+        {
+            Run(game =>
+            {
+                game.StartLoading(settings);
+                for (int i = 0; i < 2000 && game.GameState != GameState.InGame; i++)
+                    Step(game, 1);
+                Assert.Equal(GameState.InGame, game.GameState);
+                // The first frame in game begins the match.
+                Step(game, 1);
+                try
+                {
+                    test(game);
+                }
+                finally
+                {
+                    game.ReturnToMainMenu();
+                    Step(game, 2);
+                }
+            });
+        }
+
+        /// <summary>
         /// Advances the game by a number of 1/60 s frames, each updated then drawn.
         /// </summary>
         public static void Step(Game game, int frames)
