@@ -34,8 +34,8 @@ namespace Sollevia.Tests
         {
             TestGame.Run(game =>
             {
-                // At the main menu there is no camera, so the listener is at the origin.
-                Assert.Empty(CameraManager.Instance.Cameras);
+                // With no camera (as before the first match) the listener is at the origin.
+                CameraManager.Instance.SetNumSplitScreen(0);
                 Entity entity = new Entity();
                 entity.Position = new Vector3(30, 0, 40);
                 EntityManager.Instance.AddEntity(entity);
