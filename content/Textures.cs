@@ -87,7 +87,7 @@ namespace SolleviaContent
 
             BuildGuiSheet(contentDir);
             BuildHudSheet(contentDir);
-            BuildMainMenuSheet(contentDir, label);
+            BuildMainMenuSheet(contentDir, new Font("DejaVuSansCondensed-Bold.ttf", 20));
         }
 
         static void WriteLabel(string contentDir, string assetName, Font font, string text, Color color)
@@ -275,12 +275,19 @@ namespace SolleviaContent
             for (int i = 0; i < items.Length; i++)
             {
                 // Mainmenu shows "_selected" for an idle item and "_default" for the highlighted one.
-                Rectangle idle = sheet.Add(items[i] + "_selected", 150, 44, new Color(30, 40, 70, 180));
-                sheet.Image.Text(font, labels[i], idle.Center.X - font.Measure(labels[i]) / 2, idle.Y + 8, new Color(200, 200, 210));
-                Rectangle lit = sheet.Add(items[i] + "_default", 150, 44, new Color(240, 190, 40));
-                sheet.Image.Text(font, labels[i], lit.Center.X - font.Measure(labels[i]) / 2, lit.Y + 8, Color.Black);
+                // Its places overlap (Credits 750..900, Quit Game 870..1020), so each label sits on
+                // a box 112 wide in the middle of a transparent 150.
+                Label(sheet, items[i] + "_selected", font, labels[i], new Color(30, 40, 70, 180), new Color(200, 200, 210));
+                Label(sheet, items[i] + "_default", font, labels[i], new Color(240, 190, 40), Color.Black);
             }
             sheet.Save(contentDir, "MainMenu/SpriteSheet");
+        }
+
+        static void Label(Sheet sheet, string name, Font font, string text, Color box, Color color)
+        {
+            Rectangle r = sheet.Add(name, 150, 44, Color.Transparent);
+            sheet.Image.Fill(new Rectangle(r.X + 19, r.Y, 112, 44), box);
+            sheet.Image.Text(font, text, r.Center.X - font.Measure(text) / 2, r.Y + 22 - font.LineSpacing / 2, color);
         }
 
         static Color Hue(float h)
