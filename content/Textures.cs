@@ -123,7 +123,9 @@ namespace SolleviaContent
         }
 
         /// <summary>
-        /// A sprite sheet being packed: sprites go left to right in rows of a 512-wide picture.
+        /// A sprite sheet being packed: sprites go left to right in rows of a 512-wide picture,
+        /// each in a 1-pixel frame of its own edge pixels (stretched sprites are sampled half a
+        /// texel past their edge, which would otherwise blend in the neighbour).
         /// </summary>
         class Sheet
         {
@@ -134,16 +136,16 @@ namespace SolleviaContent
 
             public Rectangle Add(string name, int width, int height, Color color)
             {
-                if (x + width > Image.Width)
+                if (x + width + 2 > Image.Width)
                 {
                     x = 0;
                     y += rowHeight;
                     rowHeight = 0;
                 }
-                var r = new Rectangle(x, y, width, height);
+                var r = new Rectangle(x + 1, y + 1, width, height);
                 Image.Fill(r, color);
-                x += width;
-                rowHeight = Math.Max(rowHeight, height);
+                x += width + 2;
+                rowHeight = Math.Max(rowHeight, height + 2);
                 Names[name] = Rectangles.Count;
                 Rectangles.Add(r);
                 return r;
@@ -151,6 +153,10 @@ namespace SolleviaContent
 
             public void Save(string contentDir, string assetName)
             {
+                foreach (Rectangle r in Rectangles)
+                    for (int j = r.Top - 1; j <= r.Bottom; j++)
+                        for (int i = r.Left - 1; i <= r.Right; i++)
+                            Image.Pixels[j * Image.Width + i] = Image.Pixels[MathHelper.Clamp(j, r.Top, r.Bottom - 1) * Image.Width + MathHelper.Clamp(i, r.Left, r.Right - 1)];
                 var xnb = new Xnb("Sollevia.SpriteSheetReader, Sollevia");
                 xnb.Type(Xnb.Reader + "Texture2DReader");
                 TextureWriter.WriteData(xnb.W, Premultiply(Image.Crop(y + rowHeight)));
