@@ -167,7 +167,7 @@ namespace SolleviaContent
             Clip("LightCocktail", 0.6, C(EpauleG, t => Arm(0.6f * Bump(t)) * Matrix.CreateRotationZ(-0.4f * Bump(t))));
             // The settings preview: a slow look around and a wave.
             Clip("SettingsAnim", 2.0, C(Cou, t => Matrix.CreateRotationX(0.4f * Wave(t))),
-                C(EpauleG, t => Arm(2.2f) * Matrix.CreateRotationX(0.4f * Wave(2 * t))),
+                C(EpauleG, t => Arm(1.6f) * Matrix.CreateRotationX(0.4f * Wave(2 * t))),
                 C(Vertebre2, t => Matrix.CreateRotationX(0.15f * Wave(t))));
         }
 

@@ -190,22 +190,26 @@ namespace SolleviaContent
                 sheet.Add("button_center" + states[i], 16, 40, buttonColors[i]);
                 sheet.Add("button_right" + states[i], 12, 40, buttonColors[i]);
             }
-            Rectangle box = sheet.Add("checkbox_checked", 32, 32, new Color(200, 200, 200));
-            sheet.Image.Fill(new Rectangle(box.X + 8, box.Y + 8, 16, 16), new Color(30, 120, 30));
-            sheet.Add("checkbox_unchecked", 32, 32, new Color(200, 200, 200));
+            // CheckBox and ComboBox draw their sprites at 1.5 times and stack rows of that height.
+            Rectangle box = sheet.Add("checkbox_checked", 24, 24, Color.Transparent);
+            sheet.Image.Fill(new Rectangle(box.X + 3, box.Y + 3, 18, 18), new Color(200, 200, 200));
+            sheet.Image.Fill(new Rectangle(box.X + 7, box.Y + 7, 10, 10), new Color(30, 120, 30));
+            box = sheet.Add("checkbox_unchecked", 24, 24, Color.Transparent);
+            sheet.Image.Fill(new Rectangle(box.X + 3, box.Y + 3, 18, 18), new Color(200, 200, 200));
             Rectangle colors = sheet.Add("slider_colors", 256, 24, Color.White);
             for (int x = 0; x < 256; x++)
                 sheet.Image.Fill(new Rectangle(colors.X + x, colors.Y, 1, 24), Hue(x / 256f));
             sheet.Add("slider_selection", 8, 32, Color.White);
-            Rectangle left = sheet.Add("combo_left", 24, 32, new Color(70, 90, 130));
-            sheet.Image.Text(font, "<", left.X + 5, left.Y + 2, Color.White);
-            Rectangle right = sheet.Add("combo_right", 24, 32, new Color(70, 90, 130));
-            sheet.Image.Text(font, ">", right.X + 5, right.Y + 2, Color.White);
-            sheet.Add("combo_center", 16, 32, new Color(45, 55, 80));
-            left = sheet.Add("combo_left_selected", 24, 32, new Color(110, 140, 200));
-            sheet.Image.Text(font, "<", left.X + 5, left.Y + 2, Color.White);
-            right = sheet.Add("combo_right_selected", 24, 32, new Color(110, 140, 200));
-            sheet.Image.Text(font, ">", right.X + 5, right.Y + 2, Color.White);
+            Font arrow = new Font("DejaVuSans-Bold.ttf", 16);
+            Rectangle left = sheet.Add("combo_left", 16, 24, new Color(70, 90, 130));
+            sheet.Image.Text(arrow, "<", left.X + 3, left.Y + 2, Color.White);
+            Rectangle right = sheet.Add("combo_right", 16, 24, new Color(70, 90, 130));
+            sheet.Image.Text(arrow, ">", right.X + 3, right.Y + 2, Color.White);
+            sheet.Add("combo_center", 16, 24, new Color(45, 55, 80));
+            left = sheet.Add("combo_left_selected", 16, 24, new Color(110, 140, 200));
+            sheet.Image.Text(arrow, "<", left.X + 3, left.Y + 2, Color.White);
+            right = sheet.Add("combo_right_selected", 16, 24, new Color(110, 140, 200));
+            sheet.Image.Text(arrow, ">", right.X + 3, right.Y + 2, Color.White);
             sheet.Add("horizontal_line", 16, 4, new Color(180, 180, 200));
             sheet.Add("panel_center", 16, 16, new Color(30, 35, 50, 200));
             sheet.Add("progressbar_left", 12, 32, new Color(50, 50, 60));
