@@ -44,9 +44,10 @@ namespace Sollevia {
 
             // The limit 2.1 rather than 2.0 allows for float drift in the repeated adding so that
             // the last step is still included. Entries come from float.ToString, which depends on
-            // the current culture.
+            // the current culture; seven digits hide the drift (1.4, not 1.4000001), as the .NET
+            // Framework printed a float.
             for(float i = 0.2f; i <= 2.1f; i += 0.2f) {
-                sensitivityCombo.AddValue(i.ToString());
+                sensitivityCombo.AddValue(i.ToString("G7"));
             }
             // "1" must match one entry exactly, so the default selection depends on that
             // formatting.
