@@ -245,16 +245,19 @@ namespace SolleviaContent
             sheet.Add("hud_health_red", 32, 128, new Color(220, 40, 30));
             sheet.Add("hud_health", 32, 32, new Color(230, 60, 60));
             sheet.Add("hud_armor", 32, 32, new Color(90, 120, 200));
-            sheet.Add("hud_gunselection_corner", 16, 16, new Color(230, 200, 40));
+            // Sizes as PlayerHudComponent lays them out: panel corners about 6 wide, the mini ammo
+            // bar (a frame drawn over its fill) in a 23-high row, icons 35 wide at 0.7 scale.
+            sheet.Add("hud_gunselection_corner", 6, 6, new Color(230, 200, 40));
             sheet.Add("hud_gunselection_yellow", 64, 40, new Color(230, 200, 40, 160));
-            sheet.Add("hud_gunselection_miniammo_border", 8, 40, new Color(40, 40, 40));
-            sheet.Add("hud_gunselection_miniammo_center", 8, 40, new Color(230, 200, 40));
+            Rectangle bar = sheet.Add("hud_gunselection_miniammo_border", 6, 23, new Color(40, 40, 40));
+            sheet.Image.Fill(new Rectangle(bar.X + 1, bar.Y + 1, 4, 21), Color.Transparent);
+            sheet.Add("hud_gunselection_miniammo_center", 6, 23, new Color(230, 200, 40));
             string[] guns = { "katana", "machinegun", "shotgun", "banana", "rocket", "shockrifle", "cocoflash" };
             string[] labels = { "KAT", "MG", "SG", "BAN", "RL", "SR", "CF" };
             for (int i = 0; i < guns.Length; i++)
             {
-                Rectangle gun = sheet.Add("hud_gunselection_" + guns[i], 64, 40, new Color(50, 50, 50, 200));
-                sheet.Image.Text(small, labels[i], gun.X + 4, gun.Y + 12, Color.White);
+                Rectangle gun = sheet.Add("hud_gunselection_" + guns[i], 50, 40, new Color(50, 50, 50, 200));
+                sheet.Image.Text(small, labels[i], gun.Center.X - small.Measure(labels[i]) / 2, gun.Y + 12, Color.White);
             }
             sheet.Add("minimap_dot", 8, 8, Color.White);
             sheet.Add("minimap_triangle", 12, 12, Color.White);
@@ -266,8 +269,9 @@ namespace SolleviaContent
             sheet.Add("hud_flag_taken", 40, 40, new Color(120, 120, 120));
             sheet.Add("hud_score_blue", 96, 40, new Color(40, 70, 220, 200));
             sheet.Add("hud_score_red", 96, 40, new Color(220, 40, 40, 200));
+            // The rank badge is drawn at (27, 20) from the head's corner, under the head.
             Rectangle head = sheet.Add("hud_dm_head", 64, 64, Color.Transparent);
-            sheet.Image.Blob(head, new Color(240, 200, 150), 0.9f);
+            sheet.Image.Blob(new Rectangle(head.X, head.Y, 36, 40), new Color(240, 200, 150), 0.9f);
             sheet.Add("hud_dm_head_back", 40, 40, Color.White);
             for (int i = 1; i <= 9; i++)
             {
