@@ -87,7 +87,7 @@ namespace SolleviaContent
 
             BuildGuiSheet(contentDir);
             BuildHudSheet(contentDir);
-            BuildMainMenuSheet(contentDir, label);
+            BuildMainMenuSheet(contentDir, new Font("DejaVuSansCondensed-Bold.ttf", 20));
         }
 
         static void WriteLabel(string contentDir, string assetName, Font font, string text, Color color)
@@ -123,7 +123,9 @@ namespace SolleviaContent
         }
 
         /// <summary>
-        /// A sprite sheet being packed: sprites go left to right in rows of a 512-wide picture.
+        /// A sprite sheet being packed: sprites go left to right in rows of a 512-wide picture,
+        /// each in a 1-pixel frame of its own edge pixels (stretched sprites are sampled half a
+        /// texel past their edge, which would otherwise blend in the neighbour).
         /// </summary>
         class Sheet
         {
@@ -134,16 +136,16 @@ namespace SolleviaContent
 
             public Rectangle Add(string name, int width, int height, Color color)
             {
-                if (x + width > Image.Width)
+                if (x + width + 2 > Image.Width)
                 {
                     x = 0;
                     y += rowHeight;
                     rowHeight = 0;
                 }
-                var r = new Rectangle(x, y, width, height);
+                var r = new Rectangle(x + 1, y + 1, width, height);
                 Image.Fill(r, color);
-                x += width;
-                rowHeight = Math.Max(rowHeight, height);
+                x += width + 2;
+                rowHeight = Math.Max(rowHeight, height + 2);
                 Names[name] = Rectangles.Count;
                 Rectangles.Add(r);
                 return r;
@@ -151,6 +153,10 @@ namespace SolleviaContent
 
             public void Save(string contentDir, string assetName)
             {
+                foreach (Rectangle r in Rectangles)
+                    for (int j = r.Top - 1; j <= r.Bottom; j++)
+                        for (int i = r.Left - 1; i <= r.Right; i++)
+                            Image.Pixels[j * Image.Width + i] = Image.Pixels[MathHelper.Clamp(j, r.Top, r.Bottom - 1) * Image.Width + MathHelper.Clamp(i, r.Left, r.Right - 1)];
                 var xnb = new Xnb("Sollevia.SpriteSheetReader, Sollevia");
                 xnb.Type(Xnb.Reader + "Texture2DReader");
                 TextureWriter.WriteData(xnb.W, Premultiply(Image.Crop(y + rowHeight)));
@@ -184,22 +190,26 @@ namespace SolleviaContent
                 sheet.Add("button_center" + states[i], 16, 40, buttonColors[i]);
                 sheet.Add("button_right" + states[i], 12, 40, buttonColors[i]);
             }
-            Rectangle box = sheet.Add("checkbox_checked", 32, 32, new Color(200, 200, 200));
-            sheet.Image.Fill(new Rectangle(box.X + 8, box.Y + 8, 16, 16), new Color(30, 120, 30));
-            sheet.Add("checkbox_unchecked", 32, 32, new Color(200, 200, 200));
+            // CheckBox and ComboBox draw their sprites at 1.5 times and stack rows of that height.
+            Rectangle box = sheet.Add("checkbox_checked", 24, 24, Color.Transparent);
+            sheet.Image.Fill(new Rectangle(box.X + 3, box.Y + 3, 18, 18), new Color(200, 200, 200));
+            sheet.Image.Fill(new Rectangle(box.X + 7, box.Y + 7, 10, 10), new Color(30, 120, 30));
+            box = sheet.Add("checkbox_unchecked", 24, 24, Color.Transparent);
+            sheet.Image.Fill(new Rectangle(box.X + 3, box.Y + 3, 18, 18), new Color(200, 200, 200));
             Rectangle colors = sheet.Add("slider_colors", 256, 24, Color.White);
             for (int x = 0; x < 256; x++)
                 sheet.Image.Fill(new Rectangle(colors.X + x, colors.Y, 1, 24), Hue(x / 256f));
             sheet.Add("slider_selection", 8, 32, Color.White);
-            Rectangle left = sheet.Add("combo_left", 24, 32, new Color(70, 90, 130));
-            sheet.Image.Text(font, "<", left.X + 5, left.Y + 2, Color.White);
-            Rectangle right = sheet.Add("combo_right", 24, 32, new Color(70, 90, 130));
-            sheet.Image.Text(font, ">", right.X + 5, right.Y + 2, Color.White);
-            sheet.Add("combo_center", 16, 32, new Color(45, 55, 80));
-            left = sheet.Add("combo_left_selected", 24, 32, new Color(110, 140, 200));
-            sheet.Image.Text(font, "<", left.X + 5, left.Y + 2, Color.White);
-            right = sheet.Add("combo_right_selected", 24, 32, new Color(110, 140, 200));
-            sheet.Image.Text(font, ">", right.X + 5, right.Y + 2, Color.White);
+            Font arrow = new Font("DejaVuSans-Bold.ttf", 16);
+            Rectangle left = sheet.Add("combo_left", 16, 24, new Color(70, 90, 130));
+            sheet.Image.Text(arrow, "<", left.X + 3, left.Y + 2, Color.White);
+            Rectangle right = sheet.Add("combo_right", 16, 24, new Color(70, 90, 130));
+            sheet.Image.Text(arrow, ">", right.X + 3, right.Y + 2, Color.White);
+            sheet.Add("combo_center", 16, 24, new Color(45, 55, 80));
+            left = sheet.Add("combo_left_selected", 16, 24, new Color(110, 140, 200));
+            sheet.Image.Text(arrow, "<", left.X + 3, left.Y + 2, Color.White);
+            right = sheet.Add("combo_right_selected", 16, 24, new Color(110, 140, 200));
+            sheet.Image.Text(arrow, ">", right.X + 3, right.Y + 2, Color.White);
             sheet.Add("horizontal_line", 16, 4, new Color(180, 180, 200));
             sheet.Add("panel_center", 16, 16, new Color(30, 35, 50, 200));
             sheet.Add("progressbar_left", 12, 32, new Color(50, 50, 60));
@@ -235,16 +245,19 @@ namespace SolleviaContent
             sheet.Add("hud_health_red", 32, 128, new Color(220, 40, 30));
             sheet.Add("hud_health", 32, 32, new Color(230, 60, 60));
             sheet.Add("hud_armor", 32, 32, new Color(90, 120, 200));
-            sheet.Add("hud_gunselection_corner", 16, 16, new Color(230, 200, 40));
+            // Sizes as PlayerHudComponent lays them out: panel corners about 6 wide, the mini ammo
+            // bar (a frame drawn over its fill) in a 23-high row, icons 35 wide at 0.7 scale.
+            sheet.Add("hud_gunselection_corner", 6, 6, new Color(230, 200, 40));
             sheet.Add("hud_gunselection_yellow", 64, 40, new Color(230, 200, 40, 160));
-            sheet.Add("hud_gunselection_miniammo_border", 8, 40, new Color(40, 40, 40));
-            sheet.Add("hud_gunselection_miniammo_center", 8, 40, new Color(230, 200, 40));
+            Rectangle bar = sheet.Add("hud_gunselection_miniammo_border", 6, 23, new Color(40, 40, 40));
+            sheet.Image.Fill(new Rectangle(bar.X + 1, bar.Y + 1, 4, 21), Color.Transparent);
+            sheet.Add("hud_gunselection_miniammo_center", 6, 23, new Color(230, 200, 40));
             string[] guns = { "katana", "machinegun", "shotgun", "banana", "rocket", "shockrifle", "cocoflash" };
             string[] labels = { "KAT", "MG", "SG", "BAN", "RL", "SR", "CF" };
             for (int i = 0; i < guns.Length; i++)
             {
-                Rectangle gun = sheet.Add("hud_gunselection_" + guns[i], 64, 40, new Color(50, 50, 50, 200));
-                sheet.Image.Text(small, labels[i], gun.X + 4, gun.Y + 12, Color.White);
+                Rectangle gun = sheet.Add("hud_gunselection_" + guns[i], 50, 40, new Color(50, 50, 50, 200));
+                sheet.Image.Text(small, labels[i], gun.Center.X - small.Measure(labels[i]) / 2, gun.Y + 12, Color.White);
             }
             sheet.Add("minimap_dot", 8, 8, Color.White);
             sheet.Add("minimap_triangle", 12, 12, Color.White);
@@ -256,8 +269,9 @@ namespace SolleviaContent
             sheet.Add("hud_flag_taken", 40, 40, new Color(120, 120, 120));
             sheet.Add("hud_score_blue", 96, 40, new Color(40, 70, 220, 200));
             sheet.Add("hud_score_red", 96, 40, new Color(220, 40, 40, 200));
+            // The rank badge is drawn at (27, 20) from the head's corner, under the head.
             Rectangle head = sheet.Add("hud_dm_head", 64, 64, Color.Transparent);
-            sheet.Image.Blob(head, new Color(240, 200, 150), 0.9f);
+            sheet.Image.Blob(new Rectangle(head.X, head.Y, 36, 40), new Color(240, 200, 150), 0.9f);
             sheet.Add("hud_dm_head_back", 40, 40, Color.White);
             for (int i = 1; i <= 9; i++)
             {
@@ -275,12 +289,19 @@ namespace SolleviaContent
             for (int i = 0; i < items.Length; i++)
             {
                 // Mainmenu shows "_selected" for an idle item and "_default" for the highlighted one.
-                Rectangle idle = sheet.Add(items[i] + "_selected", 150, 44, new Color(30, 40, 70, 180));
-                sheet.Image.Text(font, labels[i], idle.Center.X - font.Measure(labels[i]) / 2, idle.Y + 8, new Color(200, 200, 210));
-                Rectangle lit = sheet.Add(items[i] + "_default", 150, 44, new Color(240, 190, 40));
-                sheet.Image.Text(font, labels[i], lit.Center.X - font.Measure(labels[i]) / 2, lit.Y + 8, Color.Black);
+                // Its places overlap (Credits 750..900, Quit Game 870..1020), so each label sits on
+                // a box 112 wide in the middle of a transparent 150.
+                Label(sheet, items[i] + "_selected", font, labels[i], new Color(30, 40, 70, 180), new Color(200, 200, 210));
+                Label(sheet, items[i] + "_default", font, labels[i], new Color(240, 190, 40), Color.Black);
             }
             sheet.Save(contentDir, "MainMenu/SpriteSheet");
+        }
+
+        static void Label(Sheet sheet, string name, Font font, string text, Color box, Color color)
+        {
+            Rectangle r = sheet.Add(name, 150, 44, Color.Transparent);
+            sheet.Image.Fill(new Rectangle(r.X + 19, r.Y, 112, 44), box);
+            sheet.Image.Text(font, text, r.Center.X - font.Measure(text) / 2, r.Y + 22 - font.LineSpacing / 2, color);
         }
 
         static Color Hue(float h)
