@@ -195,7 +195,7 @@ namespace Sollevia {
             camera = new Camera(CameraManager.Instance.DefaultViewPort, false);
             playerModel.Initialize();
             camera.Initialize();
-            camera.LookAt = new Vector3(0, 3.5f, 0);
+            camera.LookAt = new Vector3(0, 3f, 0);
             camera.Position = new Vector3(0, 5, 10);
         }
 
