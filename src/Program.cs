@@ -41,7 +41,9 @@ namespace Sollevia
                 // pass them on; with no screenshot they stay null and 0.
                 try
                 {
-                    using (XnaGame game = new XnaGame())
+                    // A game that throws is not disposed: MonoGame would quit SDL and leave its GL
+                    // context for the error window's loop to delete, which crashes.
+                    XnaGame game = new XnaGame();
                     {
                         try
                         {
@@ -53,8 +55,7 @@ namespace Sollevia
                             // one up
                             try
                             {
-                                // The screenshot is taken inside the using block, before the game
-                                // is disposed.
+                                // The screenshot is taken while the game's device is still alive.
                                 screenShot = game.SolleviaGame.GetScreenshot(out screenShotWidth, out screenShotHeight);
                             }
                             catch (Exception)
@@ -65,6 +66,7 @@ namespace Sollevia
                             // the one rethrown.
                             throw;
                         }
+                        game.Dispose();
                     }
                 }
                 catch (Exception e)

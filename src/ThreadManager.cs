@@ -38,6 +38,9 @@ namespace Sollevia
             this.order = order;
             thread = new Thread(ThreadBody);
             thread.Name = name;
+            // A background thread does not keep the process alive after a crash, when
+            // TerminateThreads is never called.
+            thread.IsBackground = true;
             thread.Start();
         }
 
