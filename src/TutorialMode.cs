@@ -725,6 +725,12 @@ namespace Sollevia
                             if (relativePosition.LengthSquared() > 100)
                                 this.movementObjectives[0].Complete = true;
 
+                            // The aim is worked out an update late, so just after the respawn the
+                            // look still points from where the player was; the spawn direction is
+                            // taken while a window (the welcome box) holds the input.
+                            if (GuiManager.Instance.HasFocus)
+                                this.initialLookDirection = player.LookDirection;
+
                             // Check the player orientation.
                             float viewDot = Vector3.Dot(player.LookDirection, this.initialLookDirection);
                             // A dot product of unit look directions below 0.9 means a turn of
