@@ -42,6 +42,12 @@ namespace Sollevia
             defaultViewPort = Game.Instance.GraphicsDevice.Viewport;
         }
 
+        public override void OnUnloadLevel()
+        {
+            // The menus have no camera (the sound listener is then at the origin).
+            cameras.Clear();
+        }
+
         /// <summary>
         /// Sets the number of split screens.
         /// </summary>
