@@ -10,7 +10,8 @@ namespace SolleviaContent
     /// <summary>
     /// Maps/MapList (List&lt;MapInfo&gt;) from Data/Maps/*.map, and a thumbnail per map and theme.
     /// A map allows CTF when it has both flag spawns; it is a demo map (playable in trial mode)
-    /// when it is the tutorial or its root element has Demo="true".
+    /// when its root element has Demo="true" (arena and fortress; the tutorial map is not, so the
+    /// match setup shows it locked, while the tutorial itself starts from the main menu).
     /// </summary>
     static class Maps
     {
@@ -43,7 +44,7 @@ namespace SolleviaContent
                 xnb.W.Write(width);
                 xnb.W.Write(height);
                 xnb.W.Write(types.Contains("Flag Spawn Blue") && types.Contains("Flag Spawn Red"));
-                xnb.W.Write(name == "tutorial" || (string)root.Attribute("Demo") == "true");
+                xnb.W.Write((string)root.Attribute("Demo") == "true");
 
                 Image thumbnail = Thumbnail(squares, width, height);
                 TextureWriter.Write(contentDir, "Thumbnails/Desert/" + name, thumbnail);

@@ -73,7 +73,7 @@ namespace Sollevia.Tests
             {
                 GameSettingsWindow window = GuiManager.Instance.GameSettingsWindow;
                 GameSettings settings = window.GameSettings;
-                settings.MapFile = "Data/Maps/fortress.map";
+                settings.MapFile = "Data/Maps/tutorial.map";
                 GuiManager.Instance.AddWindow(window);
                 window.GameSettings = settings;
 
