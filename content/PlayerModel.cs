@@ -157,8 +157,8 @@ namespace SolleviaContent
             Die("DieFlyForwards", t => Matrix.CreateRotationZ(MathHelper.PiOver2 * t));
             Die("DieSideways", t => Matrix.CreateRotationX(MathHelper.PiOver2 * t));
 
-            Clip("AttackKatana", 0.5, C(EpauleD, t => Arm(1.6f - 2.4f * t) * Matrix.CreateRotationZ(0.8f * t)),
-                C(Vertebre3, t => Matrix.CreateRotationX(-0.6f * Bump(t))));
+            Clip("AttackKatana", 0.5, C(EpauleD, t => Arm(2.4f - 2.2f * t) * Matrix.CreateRotationZ(0.8f * t - 0.4f)),
+                C(PoignetD, t => Matrix.CreateRotationX(MathHelper.PiOver2)), C(Vertebre3, t => Matrix.CreateRotationX(-0.6f * Bump(t))));
             Clip("BlockKatana1", 0.4, C(EpauleD, t => Arm(-0.6f * t) * Matrix.CreateRotationZ(-1.2f * t)));
             Clip("BlockKatana2", 0.4, C(EpauleD, t => Arm(1.8f * t)), C(EpauleG, t => Arm(1.8f * t)));
             Clip("SmokeCocktail", 1.5, C(EpauleG, t => Arm(1.4f * Bump(t))), C(CoudeG, t => Arm(1.0f * Bump(t))));

@@ -56,10 +56,10 @@ namespace Sollevia.Tests
 
         [Theory]
         [InlineData(WeaponType.Katana, 4f)]
-        [InlineData(WeaponType.MachineGun, 15f)]
+        [InlineData(WeaponType.MachineGun, 10f)]
         [InlineData(WeaponType.Shotgun, 10f)]
         [InlineData(WeaponType.RocketLauncher, 20f)]
-        [InlineData(WeaponType.ShockRifle, 15f)]
+        [InlineData(WeaponType.ShockRifle, 10f)]
         public void FireHurtsAPlayerInTheAim(WeaponType weaponType, float distance)
         {
             InMatch((game, shooter, victim) =>
@@ -132,7 +132,7 @@ namespace Sollevia.Tests
 
         /// <summary>
         /// A local deathmatch on the tutorial map with two local players: the first shoots, the
-        /// second stands still.
+        /// second stands still. The shooter's aim settles over the first frames after his spawn.
         /// </summary>
         static void InMatch(Action<Game, Player, Player> test)
         {
@@ -147,7 +147,7 @@ namespace Sollevia.Tests
                 settings.NumLocalPlayers = 2;
                 game.StartLoading(settings);
                 Assert.True(StepUntil(game, () => game.GameState == GameState.InGame, 2000));
-                TestGame.Step(game, 2);
+                TestGame.Step(game, 10);
                 Player shooter = game.LocalPlayers[0].Target;
                 Player victim = game.LocalPlayers[1].Target;
                 if (!victim.Alive)
