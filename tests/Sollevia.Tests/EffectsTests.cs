@@ -136,31 +136,21 @@ namespace Sollevia.Tests
         /// </summary>
         static void InMatch(Action<Game, Player, Player> test)
         {
-            TestGame.Run(game =>
+            GameSettings settings = new GameSettings();
+            settings.MapFile = "Data/Maps/tutorial.map";
+            settings.GameMode = GameModeType.DeathMatch;
+            settings.Theme = Theme.Desert;
+            settings.TimeLimit = 10;
+            settings.FragLimit = 25;
+            settings.NumLocalPlayers = 2;
+            TestGame.InMatch(settings, game =>
             {
-                GameSettings settings = new GameSettings();
-                settings.MapFile = "Data/Maps/tutorial.map";
-                settings.GameMode = GameModeType.DeathMatch;
-                settings.Theme = Theme.Desert;
-                settings.TimeLimit = 10;
-                settings.FragLimit = 25;
-                settings.NumLocalPlayers = 2;
-                game.StartLoading(settings);
-                Assert.True(StepUntil(game, () => game.GameState == GameState.InGame, 2000));
-                TestGame.Step(game, 10);
+                TestGame.Step(game, 9);
                 Player shooter = game.LocalPlayers[0].Target;
                 Player victim = game.LocalPlayers[1].Target;
                 if (!victim.Alive)
                     victim.Respawn();
-                try
-                {
-                    test(game, shooter, victim);
-                }
-                finally
-                {
-                    game.ReturnToMainMenu();
-                    TestGame.Step(game, 2);
-                }
+                test(game, shooter, victim);
             });
         }
 

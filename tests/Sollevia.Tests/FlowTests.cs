@@ -14,26 +14,12 @@ namespace Sollevia.Tests
         /// </summary>
         static void InMatch(string map, GameModeType mode, int bots, Action<Game, Player, List<Player>> test)
         {
-            TestGame.Run(game =>
+            TestGame.InMatch(new GameSettings
             {
-                game.IsActive = true;
-                game.StartLoading(new GameSettings
-                {
-                    MapFile = "Data/Maps/" + map + ".map", GameMode = mode, Theme = Theme.Desert, BotSkill = BotSkill.Easy,
-                    NumLocalPlayers = 1, NumBots = bots, TimeLimit = 10, FragLimit = 2, TeamFragLimit = 2, CaptureLimit = 1,
-                });
-                for (int i = 0; i < 600 && game.GameState != GameState.InGame; i++)
-                    TestGame.Step(game, 1);
-                TestGame.Step(game, 1);
-                try
-                {
-                    test(game, game.LocalPlayers[0].Target, EntityManager.Instance.PlayerEntities.Where(p => p.PlayerType == PlayerType.Bot).ToList());
-                }
-                finally
-                {
-                    game.ReturnToMainMenu();
-                }
-            });
+                MapFile = "Data/Maps/" + map + ".map", GameMode = mode, Theme = Theme.Desert, BotSkill = BotSkill.Easy,
+                NumLocalPlayers = 1, NumBots = bots, TimeLimit = 10, FragLimit = 2, TeamFragLimit = 2, CaptureLimit = 1,
+            },
+            game => test(game, game.LocalPlayers[0].Target, EntityManager.Instance.PlayerEntities.Where(p => p.PlayerType == PlayerType.Bot).ToList()));
         }
 
         /// <summary>

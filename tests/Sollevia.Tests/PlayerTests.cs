@@ -92,29 +92,13 @@ namespace Sollevia.Tests
         /// </summary>
         static void InDeathMatch(Action<Game, Player, Player> test)
         {
-            TestGame.Run(game =>
-            {
-                GameSettings settings = new GameSettings();
-                settings.MapFile = "Data/Maps/arena.map";
-                settings.GameMode = GameModeType.DeathMatch;
-                settings.TimeLimit = 10;
-                settings.FragLimit = 25;
-                settings.NumLocalPlayers = 2;
-                game.StartLoading(settings);
-                for (int i = 0; i < 2000 && game.GameState != GameState.InGame; i++)
-                    TestGame.Step(game, 1);
-                // The first frame in game begins the match
-                TestGame.Step(game, 1);
-                try
-                {
-                    test(game, game.LocalPlayers[0].Target, game.LocalPlayers[1].Target);
-                }
-                finally
-                {
-                    game.ReturnToMainMenu();
-                    TestGame.Step(game, 2);
-                }
-            });
+            GameSettings settings = new GameSettings();
+            settings.MapFile = "Data/Maps/arena.map";
+            settings.GameMode = GameModeType.DeathMatch;
+            settings.TimeLimit = 10;
+            settings.FragLimit = 25;
+            settings.NumLocalPlayers = 2;
+            TestGame.InMatch(settings, game => test(game, game.LocalPlayers[0].Target, game.LocalPlayers[1].Target));
         }
     }
 }

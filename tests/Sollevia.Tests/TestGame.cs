@@ -73,6 +73,8 @@ namespace Sollevia.Tests
         {
             Run(game =>
             {
+                // An inactive window pauses a local match.
+                game.IsActive = true;
                 game.StartLoading(settings);
                 for (int i = 0; i < 2000 && game.GameState != GameState.InGame; i++)
                     Step(game, 1);
