@@ -110,8 +110,8 @@ namespace Sollevia
 
                 // Fires only when the target ray reached the target and no katana jump is in
                 // progress. Ranged weapons need the aim to be within 10 degrees of the target
-                // direction. With the katana, Secondary is used only while the plan's head is a
-                // health or armor pickup.
+                // direction. With the katana, Secondary is used while the plan's head is a
+                // health or armor pickup, and Primary while the target is in melee range.
                 if (!katanaJumpTimer.Enabled && (bool)worldState[AIStateKey.TargetVisible])
                 {
                     if (worldState[AIStateKey.SelectedWeapon] != (StateValue)WeaponType.Katana)
@@ -130,6 +130,10 @@ namespace Sollevia
                     else if (actionPlan.Count > 0 && actionPlan.Peek() is PickupHealthOrArmorAction)
                     {
                         actionsDown |= Player.ActionFlags.Secondary;
+                    }
+                    else if (worldState[AIStateKey.TargetRange] == (StateValue)TargetRange.MeleeRange)
+                    {
+                        actionsDown |= Player.ActionFlags.Primary;
                     }
                 }
             }
