@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Microsoft.Xna.Framework;
 using Xunit;
 
 namespace Sollevia.Tests
@@ -87,21 +89,17 @@ namespace Sollevia.Tests
         }
 
         /// <summary>
-        /// Deathmatch on a 16 x 5 map: a spawn at each end of the bottom row, a shotgun between
-        /// them, and an invisible wall on each side of the shotgun that leaves only the top row
-        /// open, so the bot must follow the path graph round it.
+        /// Writes a map of width x height squares, each topped by the block type typeAt names (or
+        /// empty for null), and runs the test in a deathmatch with one player and one Hard bot.
         /// </summary>
-        [Fact]
-        public void ABotWalksThePathGraphToAnItem()
+        static void InMatch(int width, int height, Func<int, int, string> typeAt, Action<Game, Player> test)
         {
-            StringBuilder map = new StringBuilder("<Map Author=\"tests\" Version=\"1\"><Squares Width=\"16\" Height=\"5\">");
-            for (int z = 0; z < 5; z++)
+            StringBuilder map = new StringBuilder("<Map Author=\"tests\" Version=\"1\"><Squares Width=\"" + width + "\" Height=\"" + height + "\">");
+            for (int z = 0; z < height; z++)
             {
-                for (int x = 0; x < 16; x++)
+                for (int x = 0; x < width; x++)
                 {
-                    string typeName = (x == 0 || x == 15) && z == 0 ? "Player Spawn Deathmatch" :
-                                      x == 8 && z == 0 ? "Shotgun" :
-                                      (x == 4 || x == 11) && z < 4 ? "Invisible Wall" : null;
+                    string typeName = typeAt(x, z);
                     map.Append(typeName == null ? "<Square/>" : "<Square><Layer Index=\"0\" Rotation=\"0\" TypeName=\"" + typeName + "\"/></Square>");
                 }
             }
@@ -124,15 +122,52 @@ namespace Sollevia.Tests
                 game.IsActive = true;
                 for (int i = 0; i < 600 && game.GameState != GameState.InGame; i++)
                     TestGame.Step(game, 1);
-                Player bot = EntityManager.Instance.PlayerEntities.Single(player => player.PlayerType == PlayerType.Bot);
+                TestGame.Step(game, 2);
+                try
+                {
+                    test(game, EntityManager.Instance.PlayerEntities.Single(player => player.PlayerType == PlayerType.Bot));
+                }
+                finally
+                {
+                    game.ReturnToMainMenu();
+                }
+            });
+        }
 
+        /// <summary>
+        /// Deathmatch on a 16 x 5 map: a spawn at each end of the bottom row, a shotgun between
+        /// them, and an invisible wall on each side of the shotgun that leaves only the top row
+        /// open, so the bot must follow the path graph round it.
+        /// </summary>
+        [Fact]
+        public void ABotWalksThePathGraphToAnItem()
+        {
+            InMatch(16, 5, (x, z) => (x == 0 || x == 15) && z == 0 ? "Player Spawn Deathmatch" :
+                                     x == 8 && z == 0 ? "Shotgun" :
+                                     (x == 4 || x == 11) && z < 4 ? "Invisible Wall" : null, (game, bot) =>
+            {
                 // The human spawns at the other end, over 50 units away, so the bot has no target
                 // and goes for the items.
                 for (int i = 0; i < 30 * 60 && !bot.CanSelectWeapon(WeaponType.Shotgun); i++)
                     TestGame.Step(game, 1);
-                bool pickedUp = bot.CanSelectWeapon(WeaponType.Shotgun);
-                game.ReturnToMainMenu();
-                Assert.True(pickedUp);
+                Assert.True(bot.CanSelectWeapon(WeaponType.Shotgun));
+            });
+        }
+
+        [Fact]
+        public void ABotLeftWithTheKatanaSwingsItAtATargetInMeleeRange()
+        {
+            InMatch(8, 3, (x, z) => (x == 0 || x == 7) && z == 1 ? "Player Spawn Deathmatch" : null, (game, bot) =>
+            {
+                int swings = 0;
+                bot.WeaponFired += player => swings++;
+                bot.RemoveWeapons();
+                bot.AddWeapon(EntityManager.Instance.GetKatana());
+                bot.SelectWeapon(WeaponType.Katana);
+                bot.Position = game.LocalPlayers[0].Target.Position + new Vector3(6, 0, 0);
+                for (int i = 0; i < 5 * 60 && swings == 0; i++)
+                    TestGame.Step(game, 1);
+                Assert.True(swings > 0);
             });
         }
     }
