@@ -106,31 +106,21 @@ namespace Sollevia.Tests
             string mapFile = Path.Combine(Path.GetTempPath(), "sollevia-ai-test.map");
             File.WriteAllText(mapFile, map.Append("</Squares></Map>").ToString());
 
-            TestGame.Run(game =>
+            TestGame.InMatch(new GameSettings
             {
-                game.StartLoading(new GameSettings
-                {
-                    MapFile = mapFile,
-                    GameMode = GameModeType.DeathMatch,
-                    Theme = Theme.Desert,
-                    BotSkill = BotSkill.Hard,
-                    TimeLimit = 10,
-                    FragLimit = 10,
-                    NumLocalPlayers = 1,
-                    NumBots = 1,
-                });
-                game.IsActive = true;
-                for (int i = 0; i < 600 && game.GameState != GameState.InGame; i++)
-                    TestGame.Step(game, 1);
-                TestGame.Step(game, 2);
-                try
-                {
-                    test(game, EntityManager.Instance.PlayerEntities.Single(player => player.PlayerType == PlayerType.Bot));
-                }
-                finally
-                {
-                    game.ReturnToMainMenu();
-                }
+                MapFile = mapFile,
+                GameMode = GameModeType.DeathMatch,
+                Theme = Theme.Desert,
+                BotSkill = BotSkill.Hard,
+                TimeLimit = 10,
+                FragLimit = 10,
+                NumLocalPlayers = 1,
+                NumBots = 1,
+            },
+            game =>
+            {
+                TestGame.Step(game, 1);
+                test(game, EntityManager.Instance.PlayerEntities.Single(player => player.PlayerType == PlayerType.Bot));
             });
         }
 

@@ -14,25 +14,15 @@ namespace Sollevia.Tests
         /// </summary>
         static void InMatch(string map, GameModeType mode, Theme theme, Action<Game> test)
         {
-            TestGame.Run(game =>
+            TestGame.InMatch(new GameSettings
             {
-                game.StartLoading(new GameSettings
-                {
-                    MapFile = "Data/Maps/" + map + ".map", GameMode = mode, Theme = theme, NumLocalPlayers = 1,
-                    TimeLimit = 10, FragLimit = 10, TeamFragLimit = 10, CaptureLimit = 3,
-                });
-                for (int i = 0; i < 600 && game.GameState != GameState.InGame; i++)
-                    TestGame.Step(game, 1);
-                Assert.Equal(GameState.InGame, game.GameState);
-                TestGame.Step(game, 2);
-                try
-                {
-                    test(game);
-                }
-                finally
-                {
-                    game.ReturnToMainMenu();
-                }
+                MapFile = "Data/Maps/" + map + ".map", GameMode = mode, Theme = theme, NumLocalPlayers = 1,
+                TimeLimit = 10, FragLimit = 10, TeamFragLimit = 10, CaptureLimit = 3,
+            },
+            game =>
+            {
+                TestGame.Step(game, 1);
+                test(game);
             });
         }
 
