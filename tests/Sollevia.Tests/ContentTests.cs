@@ -114,16 +114,13 @@ namespace Sollevia.Tests
             TestGame.Run(game => model = game.Content.Load<SolleviaModel>("Characters/player"));
             string[] names = Enumerable.Range(0, (int)PlayerAnimationComponent.AnimationID.Count)
                 .Select(i => ((PlayerAnimationComponent.AnimationID)i).ToString()).ToArray();
-            // AnimationPlayer is internal to the game.
-            Type type = typeof(SolleviaModel).Assembly.GetType("Sollevia.AnimationPlayer");
-            object player = Activator.CreateInstance(type, model, names);
-            type.GetMethod("PlayClip").Invoke(player, new object[] { (int)PlayerAnimationComponent.AnimationID.Run,
-                AnimationStartBehaviour.StartInstantly, AnimationEndBehaviour.Loop });
-            type.GetMethod("Update").Invoke(player, new object[] { TimeSpan.FromSeconds(0.2) });
+            AnimationPlayer player = new AnimationPlayer(model, names);
+            player.PlayClip((int)PlayerAnimationComponent.AnimationID.Run, AnimationStartBehaviour.StartInstantly, AnimationEndBehaviour.Loop);
+            player.Update(TimeSpan.FromSeconds(0.2));
 
             int foot = model.GetBoneIndexFromName("cheville_gauche");
-            Matrix[] world = (Matrix[])type.GetProperty("WorldTransforms").GetValue(player);
-            Matrix[] skin = (Matrix[])type.GetProperty("SkinTransforms").GetValue(player);
+            Matrix[] world = player.WorldTransforms;
+            Matrix[] skin = player.SkinTransforms;
             // A quarter into the run the left leg has swung forwards, off its bind pose.
             Assert.True(world[foot].Translation.Z > 0.5f);
             Assert.Equal(Matrix.Identity.Translation, skin[model.GetBoneIndexFromName("tete")].Translation, new Vector3Comparer());

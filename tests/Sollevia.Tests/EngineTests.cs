@@ -265,8 +265,7 @@ namespace Sollevia.Tests
         public void TeamScoreTextFollowsTheScore()
         {
             using var own = new OwnComponents(typeof(GameMode));
-            // TeamDeathMatch is internal to the game.
-            var mode = (TeamGameMode)Activator.CreateInstance(typeof(TeamGameMode).Assembly.GetType("Sollevia.TeamDeathMatch"), true);
+            var mode = new TeamDeathMatch();
             System.Text.StringBuilder blue = mode.BlueTeamScoreString;
             Assert.Equal("0", blue.ToString());
 
