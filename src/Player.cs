@@ -346,7 +346,9 @@ namespace Sollevia
         public Vector2 MoveDirection { get { return moveDirection; } set { moveDirection = value; } }
 
         /// <summary>
-        /// From the aiming eye to the aim point.
+        /// From the aiming eye to the aim point. In Chasecam an aim point behind the player (the
+        /// crosshair ray met a wall or a portal frame between the camera and him) gives the way
+        /// the camera faces.
         /// </summary>
         public Vector3 LookDirection { get { return lookDirection; } }
         public Vector3 GroundNormal { get { return groundNormal; } set { groundNormal = value; } }
@@ -680,6 +682,8 @@ namespace Sollevia
         void UpdateLookDirection()
         {
             Vector3 direction = aimPosition - aimEyePosition;
+            if (controlStyle == ControlStyle.Chasecam && Vector3.Dot(direction, ChaseForward) < 0.0f)
+                direction = ChaseForward;
             if (Util.SafeNormalize(ref direction))
                 lookDirection = direction;
         }
@@ -720,6 +724,18 @@ namespace Sollevia
             return turnAmount;
         }
 
+        /// <summary>
+        /// The way the chase camera faces, in the XZ plane.
+        /// </summary>
+        Vector3 ChaseForward
+        {
+            get
+            {
+                float angle = (float)Math.Atan2(crosshairNormalisedPosition.Y, crosshairNormalisedPosition.X);
+                return new Vector3((float)Math.Cos(angle), 0.0f, (float)Math.Sin(angle));
+            }
+        }
+
         public override void SetCameraPosition(Camera camera)
         {
             if (controlStyle != ControlStyle.Chasecam)
@@ -728,8 +744,7 @@ namespace Sollevia
                 return;
             }
 
-            float angle = (float)Math.Atan2(crosshairNormalisedPosition.Y, crosshairNormalisedPosition.X);
-            Vector3 forward = new Vector3((float)Math.Cos(angle), 0.0f, (float)Math.Sin(angle));
+            Vector3 forward = ChaseForward;
             camera.LookAt = Position + forward * ChaseLookAhead;
             camera.Position = Position - forward * ChaseDistance + Vector3.UnitY * ChaseHeight;
         }
@@ -1119,6 +1134,13 @@ namespace Sollevia
             // Remote players act on what the network tells
             if (playerType == PlayerType.Remote)
                 return;
+
+            // Infinite ammo keeps a local player's spare ammo at its most
+            if (playerType == PlayerType.Human && ComponentBase<CheatsManager>.Instance.InfiniteAmmo)
+            {
+                foreach (Weapon heldWeapon in weapons)
+                    heldWeapon.SpareAmmo = heldWeapon.MaxSpareAmmo;
+            }
 
             Weapon weapon = selectedWeapon;
             if (weapon == null || weapon.CanSwitchWeapon)

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 namespace Sollevia.Tests
@@ -83,6 +86,68 @@ namespace Sollevia.Tests
                 // An empty weapon is put away for the most powerful one left
                 TestGame.Step(game, 1);
                 Assert.Same(machineGun, player.SelectedWeapon);
+            });
+        }
+
+        [Fact]
+        public void InfiniteAmmoKeepsTheSpareAmmoFullThroughAReload()
+        {
+            InDeathMatch((game, player, other) =>
+            {
+                Weapon machineGun = player.SelectedWeapon;
+                CheatsManager.Instance.InfiniteAmmo = true;
+                machineGun.AmmoInClip = 0;
+                TestGame.Step(game, 180);
+                CheatsManager.Instance.InfiniteAmmo = false;
+                Assert.Equal(machineGun.MaxAmmoInClip, machineGun.AmmoInClip);
+                Assert.Equal(machineGun.MaxSpareAmmo, machineGun.SpareAmmo);
+
+                machineGun.AmmoInClip = 0;
+                TestGame.Step(game, 180);
+                Assert.Equal(machineGun.MaxAmmoInClip, machineGun.AmmoInClip);
+                Assert.Equal(machineGun.MaxSpareAmmo - machineGun.MaxAmmoInClip, machineGun.SpareAmmo);
+            });
+        }
+
+        [Fact]
+        public void TheChaseCameraWalksThePlayerOutOfTheGreenExitWithTheMachineGun()
+        {
+            GameSettings settings = new GameSettings();
+            settings.MapFile = "Data/Maps/tutorial.map";
+            settings.GameMode = GameModeType.DeathMatch;
+            settings.TimeLimit = 10;
+            settings.FragLimit = 25;
+            settings.NumLocalPlayers = 1;
+            TestGame.InMatch(settings, game =>
+            {
+                Player player = game.LocalPlayers[0].Target;
+                SettingsManager.Instance.GetSettings(PlayerIndex.One).ControlStyle = ControlStyle.Chasecam;
+                player.LoadPlayerSettings();
+                Portal portal = BlockManager.Instance.Portals.First(p => p.Color == Portal.PortalColor.Green && !p.ExitOnly);
+                // Walked into the doorway facing the portal, the way the game turns him through it.
+                player.Position = portal.Block.LocalToGlobalPosition(new Vector3(15, 0, 3.5f));
+                Vector3 facing = portal.Position - player.Position;
+                player.CrosshairNormalisedPosition = 0.2f * Vector2.Normalize(new Vector2(facing.X, facing.Z));
+                PortalComponent portalComponent = player.GetComponent<PortalComponent>();
+                for (int i = 0; i < 120 && portalComponent.JustExitedPortal != portal.ExitPortal; i++)
+                    TestGame.Step(game, 1);
+                TestGame.Step(game, 5);
+                Assert.Equal(WeaponType.MachineGun, player.SelectedWeapon.WeaponType);
+                Vector3 start = player.Position;
+
+                // W held down, as MonoGame's window sees it
+                List<Keys> keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                keys.Add(Keys.W);
+                try
+                {
+                    TestGame.Step(game, 60);
+                }
+                finally
+                {
+                    keys.Clear();
+                }
+                // Further into the Shotgun room, away from the exit and the wall behind it
+                Assert.True(Vector3.Distance(player.Position, portal.ExitPortal.Position) > Vector3.Distance(start, portal.ExitPortal.Position) + 10);
             });
         }
 
