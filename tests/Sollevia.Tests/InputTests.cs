@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Reflection;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
@@ -19,17 +17,7 @@ namespace Sollevia.Tests
             TestGame.InMatch(settings, game =>
             {
                 Player player = game.LocalPlayers[0].Target;
-                // The keys MonoGame's window has seen held down.
-                List<Keys> keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-                keys.AddRange(new[] { Keys.LeftControl, Keys.LeftShift, Keys.D3, Keys.Down });
-                try
-                {
-                    TestGame.Step(game, 1);
-                }
-                finally
-                {
-                    keys.Clear();
-                }
+                TestGame.StepWithKeys(game, 1, Keys.LeftControl, Keys.LeftShift, Keys.D3, Keys.Down);
                 Assert.True(player.IsActionDown(InputAction.Fire));
                 Assert.True(player.IsActionDown(InputAction.AltFire));
                 Assert.True(player.IsActionDown(InputAction.SelectShotgun));

@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
@@ -135,17 +133,7 @@ namespace Sollevia.Tests
                 Assert.Equal(WeaponType.MachineGun, player.SelectedWeapon.WeaponType);
                 Vector3 start = player.Position;
 
-                // W held down, as MonoGame's window sees it
-                List<Keys> keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-                keys.Add(Keys.W);
-                try
-                {
-                    TestGame.Step(game, 60);
-                }
-                finally
-                {
-                    keys.Clear();
-                }
+                TestGame.StepWithKeys(game, 60, Keys.W);
                 // Further into the Shotgun room, away from the exit and the wall behind it
                 Assert.True(Vector3.Distance(player.Position, portal.ExitPortal.Position) > Vector3.Distance(start, portal.ExitPortal.Position) + 10);
             });

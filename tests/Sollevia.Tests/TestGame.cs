@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -102,6 +105,24 @@ namespace Sollevia.Tests
             {
                 game.Update(TimeSpan.FromSeconds(1.0 / 60.0));
                 game.Draw();
+            }
+        }
+
+        /// <summary>
+        /// Advances the game by a number of frames with the keys held down, as MonoGame's window
+        /// sees them, then lets them go.
+        /// </summary>
+        public static void StepWithKeys(Game game, int frames, params Keys[] held)
+        {
+            List<Keys> keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            keys.AddRange(held);
+            try
+            {
+                Step(game, frames);
+            }
+            finally
+            {
+                keys.Clear();
             }
         }
     }
