@@ -96,7 +96,12 @@ namespace Sollevia
             {
                 // Stops before the vertex array overflows; remaining points of this chain and
                 // later chains in the same update are dropped.
-                if (updatingRenderData.vertexCount + 2 > updatingRenderData.vertices.Length) return;
+                if (updatingRenderData.vertexCount + 2 > updatingRenderData.vertices.Length)
+                {
+                    // The previous point already wrote indices for a quad reaching this point.
+                    if (i > 0) updatingRenderData.indexCount -= 6;
+                    return;
+                }
 
                 BillboardChain.Element element = chain.Elements[i];
 
