@@ -79,7 +79,10 @@ namespace Sollevia
                     followEntity.Target.Camera = null;
                 }
                 followEntity.Target = value;
-                value.Camera = this;
+                if (value != null)
+                {
+                    value.Camera = this;
+                }
             }
         }
 
