@@ -494,6 +494,7 @@ namespace Sollevia
                         // use the shared default decoding.
                         Team flagTeam = (Team)packetReader.ReadByte();
                         Flag flag = flagTeam == Team.Blue ? blueFlag : redFlag;
+                        flag.DropFlag();
                         flag.Position = packetReader.ReadPosition();
                         break;
                     }
