@@ -12,7 +12,7 @@ namespace Sollevia
     struct CollisionPlane : ICollisionShape
     {
         /// <summary>
-        /// An unbounded collision shape. Bodies are tested against its signed distance (DotNormal)
+        /// An unbounded collision shape. Bodies are tested against its signed distance (DotCoordinate)
         /// and pushed out along its normal.
         /// </summary>
         Plane plane;
@@ -58,10 +58,10 @@ namespace Sollevia
                     Vector3 p1 = Vector3.Transform(capsule.P1, rigidBody.WorldMatrix);
                     Vector3 p2 = Vector3.Transform(capsule.P2, rigidBody.WorldMatrix);
 
-                    // DotNormal gives the height above the plane along the normal. The end point
+                    // DotCoordinate gives the height above the plane along the normal. The end point
                     // nearer the plane decides the capsule's penetration.
-                    float dist1 = plane.DotNormal(p1);
-                    float dist2 = plane.DotNormal(p2);
+                    float dist1 = plane.DotCoordinate(p1);
+                    float dist2 = plane.DotCoordinate(p2);
 
                     // A capsule only touches when at least one of its end spheres is within radius
                     // of the plane or behind it.
@@ -90,7 +90,7 @@ namespace Sollevia
                 {
                     CollisionSphere sphere = (CollisionSphere)shape;
                     Vector3 pos = Vector3.Transform(sphere.Position, rigidBody.WorldMatrix);
-                    float dist = plane.DotNormal(pos);
+                    float dist = plane.DotCoordinate(pos);
 
                     if (!(dist > sphere.Radius))
                     {
