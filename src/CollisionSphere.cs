@@ -50,7 +50,7 @@ namespace Sollevia {
             float maxProjection = Vector3.Dot(ray.Direction, toSphere);
 
             // Check if it lies in the range we're interested in
-            if(maxProjection >= 0 && maxProjection <= maxDist) {
+            if(maxProjection + radius >= 0 && maxProjection - radius <= maxDist) {
                 // Find the point closest to the sphere centre
                 Vector3 closestPoint = Util.GetPosition(ray, maxProjection);
                 // toSphere is reused to hold the offset from the centre to the closest point on
@@ -64,7 +64,9 @@ namespace Sollevia {
                 float radiusSq = radius * radius;
 
                 // Check if our shortest distance is within the sphere.
-                if(shortestDist <= radiusSq) {
+                if(shortestDist <= radiusSq
+                    && maxProjection + (float)Math.Sqrt(radiusSq - shortestDist) >= 0
+                    && maxProjection - (float)Math.Sqrt(radiusSq - shortestDist) <= maxDist) {
                     // Work out the distance from the intersection to the closest point
                     float distToClosest = (float)Math.Sqrt(radiusSq - shortestDist);
                     // Step back from the closest point to the entry surface. Example: centre 10
