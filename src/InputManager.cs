@@ -402,10 +402,10 @@ namespace Sollevia
 
             SetDefaultActionMap();
 
+            defaultMousePosX = Game.Instance.GraphicsDevice.Viewport.Width / 2;
+            defaultMousePosY = Game.Instance.GraphicsDevice.Viewport.Height / 2;
             if (mouseLookEnabled && Game.Instance.IsActive)
             {
-                defaultMousePosX = Game.Instance.GraphicsDevice.Viewport.Width / 2;
-                defaultMousePosY = Game.Instance.GraphicsDevice.Viewport.Height / 2;
                 Mouse.SetPosition(defaultMousePosX, defaultMousePosY);
             }
         }
@@ -559,7 +559,7 @@ namespace Sollevia
         {
             // The delta is only meaningful while the cursor is re-centred each frame, so an
             // inactive window gives 0.
-            if (Game.Instance.IsActive)
+            if (mouseLookEnabled && Game.Instance.IsActive)
                 return currentMouseState.X - defaultMousePosX;
             else
                 return 0;
@@ -567,7 +567,7 @@ namespace Sollevia
 
         public int GetMouseYMovement()
         {
-            if (Game.Instance.IsActive)
+            if (mouseLookEnabled && Game.Instance.IsActive)
                 return currentMouseState.Y - defaultMousePosY;
             else
                 return 0;
