@@ -461,7 +461,7 @@ namespace Sollevia
 
                     Triangle t2 = new Triangle(trailPoints[trailPoints.Count - 1].P1,
                                                trailPoints[trailPoints.Count - 2].P2,
-                                               trailPoints[trailPoints.Count - 1].P2);
+                                               trailPoints[trailPoints.Count - 2].P1);
 
                     // Collide with players' capsules only
                     CollisionFilter filter = new CollisionFilter();
