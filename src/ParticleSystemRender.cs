@@ -232,6 +232,7 @@ namespace Sollevia
                     break;
             }
 
+            effectWorldParameter.SetValue(worldMatrix);
             effectCameraPositionParameter.SetValue(camera.Position);
             effectViewParameter.SetValue(camera.ViewMatrix);
             effectProjectionParameter.SetValue(camera.ProjectionMatrix);
