@@ -523,8 +523,8 @@ namespace Sollevia
 
         ExplosionResult ProcessExplosionQuery(ExplosionQuery input)
         {
-            // The explosion result hands out this shared list itself. The next explosion query
-            // clears and refills it, so a callback must copy it to keep it.
+            // This shared list holds the candidates while the query runs. The result gets its own
+            // copy of it, so a later explosion query does not change it.
             cachedExplosionRigidBodies.Clear();
             float radiusSquared = input.radius * input.radius;
 
@@ -575,7 +575,7 @@ namespace Sollevia
             // Create a result struct
             ExplosionResult result = new ExplosionResult();
             result.input = input;
-            result.hitBodies = cachedExplosionRigidBodies;
+            result.hitBodies = new List<RigidBody>(cachedExplosionRigidBodies);
             return result;
         }
 
