@@ -365,6 +365,7 @@ namespace Sollevia
 
                 // The elevation angle of the original segment
                 float angle = (float)Math.Atan2(direction.Y, Vector3.Dot(direction, horzDirection));
+                float originalAngle = angle;
                 // Downward shots measure their allowed raise from horizontal, so the 10-degree
                 // limit is counted from 0 instead of from a negative angle.
                 float startAngle = angle;
@@ -541,7 +542,7 @@ namespace Sollevia
                 // If the angle went too far, adjust down to the original elevation angle
                 if (obstacleInTheWay)
                 {
-                    angle = startAngle;
+                    angle = originalAngle;
                 }
 
                 // Compute the elevation height and move the end position up to that point
