@@ -35,8 +35,8 @@ namespace Sollevia
             /// </summary>
             LegsReady = 0x10,
             /// <summary>
-            /// The body is posed by its animation clips, the spine turned by hand on top; a dead
-            /// body plays its death clip alone.
+            /// Dead: the body plays its death clip alone and stands upright. A living body plays its
+            /// clips, its hips and spine turned by hand, and tilts with the ground.
             /// </summary>
             Ragdoll = 0x20,
             Reloading = 0x40,
@@ -188,10 +188,12 @@ namespace Sollevia
                 StateFlag stateFlags = 0;
                 if (alive)
                 {
-                    stateFlags |= StateFlag.Alive | StateFlag.LegsReady | StateFlag.Ragdoll;
+                    stateFlags |= StateFlag.Alive | StateFlag.LegsReady;
                     if (!ComponentBase<GameMode>.Instance.GameHasEnded)
                         stateFlags |= StateFlag.Active;
                 }
+                else
+                    stateFlags |= StateFlag.Ragdoll;
                 if (onGround)
                     stateFlags |= StateFlag.OnGround;
                 if (jumped)

@@ -529,10 +529,10 @@ namespace Sollevia
                 oldTimeFraction = animationPlayer.GetClipState((int)lowerAnimation).TimeFraction;
             }
 
-            // When in ragdoll mode update the animation and enable manual transforms by using the animation
-            // As a result, the hips and spine bones will animated by us, the other ones will be simulated by
-            // the ragdoll.
-            animationPlayer.EnableManualTransforms = (stateFlags & Player.StateFlag.Ragdoll) == Player.StateFlag.Ragdoll;
+            // While alive, update the animation and enable manual transforms on top of it
+            // As a result, the hips and spine bones will be turned by us towards the aim, the other
+            // ones follow the clips alone.
+            animationPlayer.EnableManualTransforms = (stateFlags & Player.StateFlag.Ragdoll) == 0;
             animationPlayer.Update(elapsedTime);
 
             // Check for footprint
@@ -626,7 +626,7 @@ namespace Sollevia
         void UpdateAnimations(TimeSpan elapsedTime)
         {
             // Do not start new animations when we're in respawn
-            if ((stateFlags & Player.StateFlag.Ragdoll) != 0)
+            if ((stateFlags & Player.StateFlag.Ragdoll) == 0)
             {
                 // Restart all clips again when spawning
                 if (!wasAlive)
@@ -877,7 +877,7 @@ namespace Sollevia
             playAnimationCommands.UpdateInThread();
 
             // Update state-depending variables for the next update of this routine
-            wasAlive = (stateFlags & Player.StateFlag.Ragdoll) != 0;
+            wasAlive = (stateFlags & Player.StateFlag.Ragdoll) == 0;
             // These are compared against the next frame's flags to detect landings, respawns and
             // reload starts and ends.
             wasOnGround = (stateFlags & Player.StateFlag.OnGround) != 0;
