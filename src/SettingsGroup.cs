@@ -1,6 +1,7 @@
 namespace Sollevia
 {
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Text;
 
     /// <summary>
@@ -134,7 +135,7 @@ namespace Sollevia
 
             for (int i = 0; i < values.Length; ++i)
             {
-                value.Append(values[i]);
+                value.Append(values[i].ToString(CultureInfo.InvariantCulture));
                 if (i < values.Length - 1)
                     value.Append(",");
             }
