@@ -211,10 +211,29 @@ namespace Sollevia
                 Matrix transform = parts[i].Second;
 
                 int numPartVerteces = part.VertexBuffer.VertexCount;
-                // Source vertices are always read as position, normal and texture. The 24-byte
-                // branch below then keeps only position and normal.
+                // Position, normal and texture are read from the source by their declared offsets,
+                // whatever the source layout is. The 24-byte branch below then keeps only position
+                // and normal.
                 VertexPositionNormalTexture[] vertices = new VertexPositionNormalTexture[numPartVerteces];
-                part.VertexBuffer.GetData(vertices);
+                int sourceStride = part.VertexBuffer.VertexDeclaration.VertexStride;
+                Vector3[] sourcePositions = new Vector3[numPartVerteces];
+                Vector3[] sourceNormals = new Vector3[numPartVerteces];
+                Vector2[] sourceTexCoords = new Vector2[numPartVerteces];
+                foreach (VertexElement element in part.VertexBuffer.VertexDeclaration.GetVertexElements())
+                {
+                    if (element.UsageIndex != 0)
+                        continue;
+                    if (element.VertexElementUsage == VertexElementUsage.Position && element.VertexElementFormat == VertexElementFormat.Vector3)
+                        part.VertexBuffer.GetData(element.Offset, sourcePositions, 0, numPartVerteces, sourceStride);
+                    else if (element.VertexElementUsage == VertexElementUsage.Normal && element.VertexElementFormat == VertexElementFormat.Vector3)
+                        part.VertexBuffer.GetData(element.Offset, sourceNormals, 0, numPartVerteces, sourceStride);
+                    else if (element.VertexElementUsage == VertexElementUsage.TextureCoordinate && element.VertexElementFormat == VertexElementFormat.Vector2)
+                        part.VertexBuffer.GetData(element.Offset, sourceTexCoords, 0, numPartVerteces, sourceStride);
+                }
+                for (int j = 0; j < numPartVerteces; ++j)
+                {
+                    vertices[j] = new VertexPositionNormalTexture(sourcePositions[j], sourceNormals[j], sourceTexCoords[j]);
+                }
 
                 // transform data
                 for (int j = 0; j < vertices.Length; ++j)
