@@ -202,6 +202,10 @@ namespace Sollevia.Tests
                     r => { Assert.Equal(testThread, Environment.CurrentManagedThreadId); rays.Add(r); });
                 physics.QueueExplosionQuery(new Vector3(0, 2, 0), 30, new CollisionFilter(PhysicsLayerFlags.CharacterAlive),
                     r => explosions.Add(new List<RigidBody>(r.hitBodies)));
+                // A second blast in the same frame, reaching only the hidden character.
+                var secondExplosions = new List<List<RigidBody>>();
+                physics.QueueExplosionQuery(new Vector3(15, 2, 0), 3, new CollisionFilter(PhysicsLayerFlags.CharacterAlive),
+                    r => secondExplosions.Add(new List<RigidBody>(r.hitBodies)));
                 // A katana swing: a flat triangle cutting through the open character's capsule.
                 var cuts = new List<TriangleIntersectResult>();
                 physics.QueueTriangleIntersectionQuery(new Triangle(new Vector3(3, 2, -2), new Vector3(3, 2, 2), new Vector3(8, 2, 0)),
@@ -217,6 +221,7 @@ namespace Sollevia.Tests
                 Assert.Equal(10, ray.hitDist.Value, 3);
                 AssertVector(-Vector3.UnitX, ray.hitNormal);
                 Assert.Equal(open, Assert.Single(Assert.Single(explosions)));
+                Assert.Equal(hidden, Assert.Single(Assert.Single(secondExplosions)));
                 Assert.Equal(open, Assert.Single(cuts).hitBody);
 
                 // Nothing is delivered twice.

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Net;
 using Xunit;
 
 namespace Sollevia.Tests
@@ -98,6 +100,18 @@ namespace Sollevia.Tests
                     player.Position = mode.BlueFlag.Position;
                     TestGame.Step(game, 1);
                 }
+                Assert.Same(player, mode.BlueFlag.Carrier);
+
+                // On a client, the host's drop packet drops the carried flag where it says.
+                PacketWriter writer = new PacketWriter();
+                writer.Write((byte)Team.Blue);
+                writer.WritePosition(mode.BlueFlag.Position);
+                PacketReader reader = new PacketReader();
+                ((MemoryStream)writer.BaseStream).WriteTo(reader.BaseStream);
+                reader.BaseStream.Position = 0;
+                mode.ReceivePacket(PacketType.CtfFlagDropped, reader);
+                Assert.True(mode.BlueFlag.IsDropped);
+                mode.OnFlagContact(player, mode.BlueFlag);
                 Assert.Same(player, mode.BlueFlag.Carrier);
 
                 // A carrier's death drops the flag; a teammate returns it.
