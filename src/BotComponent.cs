@@ -324,30 +324,29 @@ namespace Sollevia
                     continue;
                 }
 
-                // Despite the variable's name, this is the plain distance truncated to an integer,
-                // not its square.
-                int distanceSquared = (int)(self.Position - itemSpawn.SpawnPosition).Length();
+                // The plain distance, truncated to an integer.
+                int distance = (int)(self.Position - itemSpawn.SpawnPosition).Length();
                 worldState[AIStateKey.DistanceToClosestItem] = Math.Min((int)worldState[AIStateKey.DistanceToClosestItem],
-                                                                        distanceSquared);
+                                                                        distance);
                 switch (itemSpawn.ItemType)
                 {
                     case ItemType.MachineGun:
-                        worldState[AIStateKey.DistanceToMachineGun] = Math.Min((int)worldState[AIStateKey.DistanceToMachineGun], distanceSquared);
+                        worldState[AIStateKey.DistanceToMachineGun] = Math.Min((int)worldState[AIStateKey.DistanceToMachineGun], distance);
                         break;
                     case ItemType.Shotgun:
-                        worldState[AIStateKey.DistanceToShotgun] = Math.Min((int)worldState[AIStateKey.DistanceToShotgun], distanceSquared);
+                        worldState[AIStateKey.DistanceToShotgun] = Math.Min((int)worldState[AIStateKey.DistanceToShotgun], distance);
                         break;
                     case ItemType.BananaCocktail:
-                        worldState[AIStateKey.DistanceToBananaCocktail] = Math.Min((int)worldState[AIStateKey.DistanceToBananaCocktail], distanceSquared);
+                        worldState[AIStateKey.DistanceToBananaCocktail] = Math.Min((int)worldState[AIStateKey.DistanceToBananaCocktail], distance);
                         break;
                     case ItemType.RocketLauncher:
-                        worldState[AIStateKey.DistanceToRocketLauncher] = Math.Min((int)worldState[AIStateKey.DistanceToRocketLauncher], distanceSquared);
+                        worldState[AIStateKey.DistanceToRocketLauncher] = Math.Min((int)worldState[AIStateKey.DistanceToRocketLauncher], distance);
                         break;
                     case ItemType.ShockRifle:
-                        worldState[AIStateKey.DistanceToShockRifle] = Math.Min((int)worldState[AIStateKey.DistanceToShockRifle], distanceSquared);
+                        worldState[AIStateKey.DistanceToShockRifle] = Math.Min((int)worldState[AIStateKey.DistanceToShockRifle], distance);
                         break;
                     case ItemType.CocoFlash:
-                        worldState[AIStateKey.DistanceToCocoFlash] = Math.Min((int)worldState[AIStateKey.DistanceToCocoFlash], distanceSquared);
+                        worldState[AIStateKey.DistanceToCocoFlash] = Math.Min((int)worldState[AIStateKey.DistanceToCocoFlash], distance);
                         break;
                     case ItemType.SmallHealthPack:
                     case ItemType.MediumHealthPack:
@@ -356,7 +355,7 @@ namespace Sollevia
                     case ItemType.ArmoredVest:
                     case ItemType.ArmorRepair:
                         worldState[AIStateKey.DistanceToHealthOrArmorItem] = Math.Min((int)worldState[AIStateKey.DistanceToHealthOrArmorItem],
-                                                                                      distanceSquared);
+                                                                                      distance);
                         break;
                 }
             }

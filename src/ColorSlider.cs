@@ -182,14 +182,13 @@ namespace Sollevia
         /// </summary>
         private void UpdateRectangles()
         {
-            // This local scale shadows the field and holds the hue as a fraction, 0 to 1.
-            float scale = hue / 360.0f;
+            float fraction = hue / 360.0f;
 
             float minShift = 0.03f * bounds.Width;
             float maxShift = 0.97f * bounds.Width;
             // The marker travels between 3% and 97% of the width. For a width of 300 and hue 180:
             // 9 + 282 × 0.5 = 150.
-            float shift = minShift + (maxShift - minShift) * scale;
+            float shift = minShift + (maxShift - minShift) * fraction;
 
             // Subtracting half the marker width centres it on the shift. The halving uses integer
             // division.

@@ -132,9 +132,9 @@ namespace Sollevia
       model.BoundingBox.GetCorners(cornersArray);
       // The flag tells Util.Expand to start a fresh box on the first corner instead of growing the
       // previous frame's bounds.
-      bool expandedBoundingBox = true;
+      bool firstCorner = true;
       foreach(Vector3 corner in cornersArray)
-        Util.Expand(ref worldBoundingBox, Vector3.Transform(corner, worldMatrix), ref expandedBoundingBox);
+        Util.Expand(ref worldBoundingBox, Vector3.Transform(corner, worldMatrix), ref firstCorner);
       
       poseChanged=false;
     }

@@ -279,16 +279,15 @@ namespace Sollevia
             position.X += columnWidths[column++];
             Util.DrawShadowedString(spriteBatch, GuiManager.Instance.MenuFont, "Ping", position, Color.White);
 
-            // Despite its name, this is the destination rectangle: a divider drawn 30 pixels down
-            // across the full window width.
-            Rectangle sourceRectangle = new Rectangle
+            // A divider drawn 30 pixels down across the full window width.
+            Rectangle destinationRectangle = new Rectangle
             (
                 0,
                 30,
                 Width,
                 horizontalLine.Height
             );
-            spriteBatch.Draw(spriteSheet.Texture, sourceRectangle, horizontalLine, Color.White);
+            spriteBatch.Draw(spriteSheet.Texture, destinationRectangle, horizontalLine, Color.White);
 
             yPosition += 40.0f;
 
@@ -314,7 +313,7 @@ namespace Sollevia
 
                     if (selectedSession == i)
                     {
-                        sourceRectangle = new Rectangle
+                        destinationRectangle = new Rectangle
                         {
                             Height = 28,
                             Width = Width,
@@ -322,7 +321,7 @@ namespace Sollevia
                             X = 0,
                         };
 
-                        spriteBatch.Draw(spriteSheet.Texture, sourceRectangle, panelCenter, Color.White);
+                        spriteBatch.Draw(spriteSheet.Texture, destinationRectangle, panelCenter, Color.White);
                     }
 
                     AvailableNetworkSession availableSession = availableSessions[i];

@@ -326,14 +326,12 @@ namespace Sollevia
 
             iconPosition.Y -= ComponentBase<HudManager>.Instance.armorIcon.Height;
 
-            Microsoft.Xna.Framework.Vector2 armorPosition = iconPosition;
+            Microsoft.Xna.Framework.Vector2 healthIconPosition = iconPosition;
             // The health row sits 35 pixels above the armor row, which rests on the bottom of the
             // safe region.
-            armorPosition.Y -= 35;
+            healthIconPosition.Y -= 35;
 
-            // armorPosition holds the upper row, so the health icon is drawn there and the armor
-            // icon on the lower row, matching the text placement below.
-            spriteBatch.Draw(spriteSheet.Texture, armorPosition, ComponentBase<HudManager>.Instance.healthIcon, indicatorColor);
+            spriteBatch.Draw(spriteSheet.Texture, healthIconPosition, ComponentBase<HudManager>.Instance.healthIcon, indicatorColor);
             spriteBatch.Draw(spriteSheet.Texture, iconPosition, ComponentBase<HudManager>.Instance.armorIcon, indicatorColor);
 
             StringBuilder health = HealthString;
@@ -343,7 +341,7 @@ namespace Sollevia
             Microsoft.Xna.Framework.Vector2 healthSize = font.MeasureString(health);
             Microsoft.Xna.Framework.Vector2 armorSize = font.MeasureString(armor);
 
-            Microsoft.Xna.Framework.Vector2 healthTextPosition = armorPosition;
+            Microsoft.Xna.Framework.Vector2 healthTextPosition = healthIconPosition;
             // The number is right-aligned so that it ends where its icon begins.
             healthTextPosition.X -= healthSize.X;
             healthTextPosition.Y -= 4;

@@ -70,11 +70,9 @@ namespace Sollevia
 
             BoundingBox boundingBox = Util.CreateBoundingBoxFromPoints(frustumCorners);
             Vector3 delta = boundingBox.Max - boundingBox.Min;
-            // This is half the extent rather than a position; adding it to Min gives the middle of
-            // the box.
-            Vector3 center = 0.5f * delta;
+            Vector3 halfExtent = 0.5f * delta;
 
-            Vector3 viewPosition = boundingBox.Min + center;
+            Vector3 viewPosition = boundingBox.Min + halfExtent;
             // The eye sits on the box face nearest the light, so depth runs across the whole box.
             viewPosition.Z = boundingBox.Min.Z;
             viewPosition = Vector3.Transform(viewPosition, Matrix.Invert(lightView));
