@@ -71,9 +71,9 @@ namespace Sollevia
 
             if (fuseEffect == null)
             {
-                Vector3 fusePos, unused;
-                GetFusePosition(explosionCountdown.TimeLeftFraction, out fusePos, out unused);
-                this.fuseEffect = ParticleManager.Instance.CreateFuseEffect(this, fusePos, unused);
+                Vector3 fusePos, tangent;
+                GetFusePosition(explosionCountdown.TimeLeftFraction, out fusePos, out tangent);
+                this.fuseEffect = ParticleManager.Instance.CreateFuseEffect(this, fusePos, tangent);
             }
             else
             {

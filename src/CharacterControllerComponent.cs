@@ -323,10 +323,10 @@ namespace Sollevia
                         float scale = velocity.X * velocity.X + velocity.Z * velocity.Z;
                         if (scale > max)
                         {
-                            float roll = (float)Math.Sqrt(scale);
+                            float length = (float)Math.Sqrt(scale);
                             float targetLength = (float)Math.Sqrt(max);
-                            velocity.X *= targetLength / roll;
-                            velocity.Z *= targetLength / roll;
+                            velocity.X *= targetLength / length;
+                            velocity.Z *= targetLength / length;
                         }
 
                         // wall jump

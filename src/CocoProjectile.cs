@@ -73,18 +73,18 @@ namespace Sollevia
 			{
 				Player player = (Player)body.Entity;
 
-				Vector3 eyeToCoco = player.Position - blastPos;
+				Vector3 cocoToPlayer = player.Position - blastPos;
 
-				float dist = eyeToCoco.Length();
+				float dist = cocoToPlayer.Length();
 				float interpolant = ((blastRadius - dist) / blastRadius);
 
 				// Bodies at or beyond blastRadius are skipped.
 				if (interpolant > 0.0f)
 				{
-					eyeToCoco /= dist;
+					cocoToPlayer /= dist;
 					Vector3 lookDir = player.LookDirection;
-					float dot = Vector3.Dot(lookDir, eyeToCoco);
-					// This is the facing factor. eyeToCoco points from the coco to the player, so
+					float dot = Vector3.Dot(lookDir, cocoToPlayer);
+					// This is the facing factor. cocoToPlayer points from the coco to the player, so
 					// looking at the coco gives dot -1 and a factor of 1, while looking away gives
 					// 0.5. At 25 of 50 units that is 0.5 facing and 0.25 facing away.
 					interpolant *= (-dot + 3.0f) * 0.25f;

@@ -243,10 +243,9 @@ namespace Sollevia
 
             Vector3 unit = p2 - p1;
             unit.Normalize();
-            Matrix rotach = Matrix.CreateFromQuaternion(Util.GetRotationTo(Vector3.UnitZ, unit));
-            Matrix transpose = Matrix.Transpose(rotach);
+            Matrix rotationMatrix = Matrix.CreateFromQuaternion(Util.GetRotationTo(Vector3.UnitZ, unit));
             // Rotates the diagonal local tensor so its Z axis follows the capsule axis.
-            inertiaTensor = transpose * local * rotach;
+            inertiaTensor = Matrix.Transpose(rotationMatrix) * local * rotationMatrix;
         }
     }
 }

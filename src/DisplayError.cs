@@ -33,16 +33,16 @@ namespace Sollevia
 
             Content.RootDirectory = "Content";
 
-            var fullname = this.GetType().Assembly;
+            var assembly = this.GetType().Assembly;
 
-            var asmName = fullname.GetCustomAttributes(typeof(System.Reflection.AssemblyTitleAttribute), false);
+            var titleAttributes = assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyTitleAttribute), false);
             string name = string.Empty;
 
             // The title is used only when exactly one AssemblyTitle attribute exists; otherwise
             // the message starts with " has crashed".
-            if (asmName.Length == 1)
+            if (titleAttributes.Length == 1)
             {
-                name = ((System.Reflection.AssemblyTitleAttribute)asmName[0]).Title;
+                name = ((System.Reflection.AssemblyTitleAttribute)titleAttributes[0]).Title;
             }
 
             message = name + " has crashed.\nPlease report the information below to help identify the cause.\n\n";

@@ -269,7 +269,7 @@ namespace Sollevia
         {
         }
 
-        public virtual void OnEntityHitJumpPad(JumpPad portal, Entity entity)
+        public virtual void OnEntityHitJumpPad(JumpPad jumpPad, Entity entity)
         {
         }
 

@@ -202,8 +202,8 @@ namespace Sollevia
             }
 
             // Only theme indexes 0 and 1 are offered, in the same order as the Theme enum.
-            for (int teamIndex = 0; teamIndex < 2; teamIndex++)
-                themeCombo.AddValue(((Theme)teamIndex).Description());
+            for (int themeIndex = 0; themeIndex < 2; themeIndex++)
+                themeCombo.AddValue(((Theme)themeIndex).Description());
             themeCombo.SelectedIndex = Util.Random.Next(themeCombo.NumValues);
 
             // The first three modes are added here. UpdateVisibleGameModes later rebuilds this

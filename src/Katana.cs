@@ -13,7 +13,7 @@ namespace Sollevia
         /// prevent inexact clock synchronisation from causing rapid flickering of the katana
         /// trail.
         /// </summary>
-        static readonly TimeSpan trailSegmentFrequency = TimeSpan.FromSeconds(0.01);
+        static readonly TimeSpan trailSegmentInterval = TimeSpan.FromSeconds(0.01);
 
         /// <summary>
         /// The amount of time an individual segment lasts for.
@@ -124,7 +124,7 @@ namespace Sollevia
             // segment being overwritten each frame and one about to expire, so the vertex array
             // always fits the largest trail. Changing either timing constant resizes the array
             // here, once, for all katanas.
-            int totalSegments = (int)trailSegmentDuration.Ticks / (int)trailSegmentFrequency.Ticks;
+            int totalSegments = (int)trailSegmentDuration.Ticks / (int)trailSegmentInterval.Ticks;
             totalSegments += 2;
 
             // Two vertices per segment, one at the blade base and one at the tip, so the trail can
@@ -428,7 +428,7 @@ namespace Sollevia
                     // newest one is overwritten in place, which keeps the segment count within the
                     // vertex array.
                     if (trailPoints[trailPoints.Count - 1].timeLeft -
-                        trailPoints[trailPoints.Count - 2].timeLeft > trailSegmentFrequency)
+                        trailPoints[trailPoints.Count - 2].timeLeft > trailSegmentInterval)
                     {
                         createNewSegment = true;
                     }

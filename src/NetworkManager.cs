@@ -1132,17 +1132,17 @@ namespace Sollevia
                 case ProjectileType.ShockBall:
                 {
                     Vector3 position = packetReader.ReadPosition();
-                    Vector3 position2 = packetReader.ReadPosition();
+                    Vector3 targetPosition = packetReader.ReadPosition();
                     Vector3 normal = packetReader.ReadNormal();
-                    float speedMultiplier = packetReader.ReadSingle();
+                    float speed = packetReader.ReadSingle();
 
                     if (projectileType == ProjectileType.Rocket)
                     {
-                        projectile = EntityManager.Instance.CreateRocket(owner, position, position2, normal, speedMultiplier);
+                        projectile = EntityManager.Instance.CreateRocket(owner, position, targetPosition, normal, speed);
                     }
                     else
                     {
-                        projectile = EntityManager.Instance.CreateShockBall(owner, position, position2, normal, speedMultiplier);
+                        projectile = EntityManager.Instance.CreateShockBall(owner, position, targetPosition, normal, speed);
                     }
 
                     break;
@@ -1161,8 +1161,8 @@ namespace Sollevia
                     }
                     else
                     {
-                        TimeSpan timerTick = TimeSpan.FromSeconds(packetReader.ReadSingle());
-                        projectile = EntityManager.Instance.CreateBananaProjectile(owner, position, rotation, velocity, angularVelocity, timerTick, null, null, false);
+                        TimeSpan explosionTime = TimeSpan.FromSeconds(packetReader.ReadSingle());
+                        projectile = EntityManager.Instance.CreateBananaProjectile(owner, position, rotation, velocity, angularVelocity, explosionTime, null, null, false);
                     }
 
                     break;

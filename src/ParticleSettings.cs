@@ -420,13 +420,13 @@ namespace Sollevia
                     // The interpolated value acts as a factor on the initial velocity; multiplying
                     // by new over old moves the direction from the old factor to the new one, e.g.
                     // 2 to 1 halves the speed.
-                    float newVelocity = relativeVelocity.GetValue(oldTime);
+                    float oldVelocity = relativeVelocity.GetValue(oldTime);
 
                     // A near-zero old factor would give a huge or infinite ratio, so the velocity
                     // is left unchanged then, and it cannot recover from zero.
-                    if (newVelocity > 1.0e-6)
+                    if (oldVelocity > 1.0e-6)
                         particle.direction *= relativeVelocity.GetValue(newTime) / 
-                            newVelocity;
+                            oldVelocity;
                 }
 
                 // rotation speed

@@ -226,7 +226,7 @@ namespace Sollevia
         const float torsoRotationLimit = MathHelper.PiOver4;
 
         // Maximum downward bend of the spine
-        const float torsoShadowLimit = 0.5235988f;
+        const float torsoBendLimit = 0.5235988f;
 
         // The following bones are used to articulate the player
         int hipBone = -1;
@@ -943,10 +943,10 @@ namespace Sollevia
             }
 
             // Calculate the feet's orientation
-            float floatAngle = (float)Math.Atan2((double)flatten.X, (double)flatten.Z);
+            float feetAngle = (float)Math.Atan2((double)flatten.X, (double)flatten.Z);
 
             // Calculate the angle between the player's torso and feet
-            float angleDiff = lookAngle - floatAngle;
+            float angleDiff = lookAngle - feetAngle;
             feetAnim = 0;
             // The difference is folded into (-π/2, π/2) in steps of π. Each fold flips the feet
             // between facing forward and running backwards.
@@ -1042,16 +1042,16 @@ namespace Sollevia
                 Vector3 perpendicular = Vector3.Cross(currentUpAxis, groundNormal);
                 // For unit vectors the cross product's length is the sine of the angle between
                 // them.
-                float overExtended = perpendicular.Length();
+                float sinAngle = perpendicular.Length();
 
                 // Only if the angle between the up axis and ground normal is big enough
-                if (overExtended > 0.001)
+                if (sinAngle > 0.001)
                 {
                     // The axis is normalized, and the length is clamped so rounding cannot push
                     // Asin above 1.
-                    perpendicular /= overExtended;
-                    overExtended = MathHelper.Clamp(overExtended, -1.0f, 1.0f);
-                    float angle = (float)Math.Asin((double)overExtended);
+                    perpendicular /= sinAngle;
+                    sinAngle = MathHelper.Clamp(sinAngle, -1.0f, 1.0f);
+                    float angle = (float)Math.Asin((double)sinAngle);
 
                     // Restrict by the distance between both vectors
                     if (angle > maxUpRotation)
@@ -1109,11 +1109,11 @@ namespace Sollevia
             float thirdBoneAngle = pitchAngle * 1.0f / 3.0f;
 
             // Restrict angle so that the torso does not form a concave appearance
-            if (secondBoneAngle < -torsoShadowLimit)
+            if (secondBoneAngle < -torsoBendLimit)
             {
                 // The spine bend stops at -30°, and the excess moves to the arms. A pitch of -1.2
                 // gives spine -0.524 and arms about -0.676.
-                float diff = secondBoneAngle + torsoShadowLimit;
+                float diff = secondBoneAngle + torsoBendLimit;
                 secondBoneAngle -= diff;
                 thirdBoneAngle += diff;
             }

@@ -129,7 +129,7 @@ namespace Sollevia
             if (player != null && player.ControlStyle == ControlStyle.Chasecam)
             {
                 // Rotate the chasecam's X & Y.
-                double interpHalf = elapsedTime.TotalSeconds / transitTime.TimerInterval.TotalSeconds;
+                double frameFraction = elapsedTime.TotalSeconds / transitTime.TimerInterval.TotalSeconds;
                 Vector2 crosshairPos = player.CrosshairNormalisedPosition;
                 double theta = System.Math.Atan2(crosshairPos.Y, crosshairPos.X);
                 double r = crosshairPos.Length();
@@ -145,7 +145,7 @@ namespace Sollevia
                 // Each frame adds the share of the total turn that matches this frame's share of
                 // the transit time, so the crosshair has made the full turn by the time the timer
                 // ends.
-                theta += interpHalf * (rotateCount * MathHelper.PiOver2);
+                theta += frameFraction * (rotateCount * MathHelper.PiOver2);
 
                 crosshairPos.X = (float)(System.Math.Cos(theta) * r);
                 crosshairPos.Y = (float)(System.Math.Sin(theta) * r);

@@ -153,15 +153,15 @@ namespace Sollevia
         private Vector3 lastContactNormal;
 
 
-        ContactEventHandler bc;
+        ContactEventHandler contactEvent;
 
         /// <summary>
         /// Invoked when there is a contact event query.
         /// </summary>
         public event ContactEventHandler ContactEvent
         {
-            add { bc += value; }
-            remove { bc -= value; }
+            add { contactEvent += value; }
+            remove { contactEvent -= value; }
         }
 
         /// <summary>
@@ -537,9 +537,9 @@ namespace Sollevia
             
             // The notification query runs only if the filter selects some layer and someone is
             // subscribed.
-            if (contactNotificationFilter.LayerFlags != 0 && bc != null && PhysicsManager.Instance.RigidBodyIntersection(this, contactNotificationFilter, out info, out maybeBody))
+            if (contactNotificationFilter.LayerFlags != 0 && contactEvent != null && PhysicsManager.Instance.RigidBodyIntersection(this, contactNotificationFilter, out info, out maybeBody))
             {
-                bc(info, maybeBody);
+                contactEvent(info, maybeBody);
             }
         }
 
@@ -711,9 +711,9 @@ namespace Sollevia
                 // Rectify the contact
                 Position = Position + info.Normal * info.Depth;
                 
-                if (bc != null)
+                if (contactEvent != null)
                 {
-                    bc(info, maybeBody);
+                    contactEvent(info, maybeBody);
                 }
 
                 if (--maxCollisions <= 0)

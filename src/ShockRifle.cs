@@ -106,7 +106,7 @@ namespace Sollevia
             // The beam always starts at the muzzle, whichever ray decided the hit point.
             ComponentBase<ParticleManager>.Instance.CreateShockBeam(LocalToGlobalPosition(weaponTipLocator), finalHitPos);
 
-            bool particleImpactEffect = true;
+            bool skipImpactEffect = true;
             const int damage = 40;
 
             if (result.hitBody != null)
@@ -144,11 +144,11 @@ namespace Sollevia
                 }
                 else
                 {
-                    particleImpactEffect = false;
+                    skipImpactEffect = false;
                 }
             }
 
-            if (!particleImpactEffect)
+            if (!skipImpactEffect)
             {
                 ComponentBase<ParticleManager>.Instance.CreateShockImpact(finalHitPos, result.hitNormal);
             }

@@ -253,14 +253,14 @@ namespace Sollevia
                 }
                 else if (vertexStride == 24 /*(position, normal)*/)
                 {
-                    VertexPositionNormal[] uncomptangentVertices = new VertexPositionNormal[numPartVerteces];
+                    VertexPositionNormal[] positionNormalVertices = new VertexPositionNormal[numPartVerteces];
                     for (int j = 0; j < vertices.Length; ++j)
                     {
-                        uncomptangentVertices[j].Position = vertices[j].Position;
-                        uncomptangentVertices[j].Normal = vertices[j].Normal;
+                        positionNormalVertices[j].Position = vertices[j].Position;
+                        positionNormalVertices[j].Normal = vertices[j].Normal;
                     }
 
-                    newPart.VertexBuffer.SetData(baseVertex * vertexStride, uncomptangentVertices, 0, numPartVerteces, vertexStride);
+                    newPart.VertexBuffer.SetData(baseVertex * vertexStride, positionNormalVertices, 0, numPartVerteces, vertexStride);
                 }
 
                 // Source indices are read as 16-bit, so every source part must use 16-bit indices.

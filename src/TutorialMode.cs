@@ -643,7 +643,7 @@ namespace Sollevia
         /// <summary>
         /// Called when a player hits a jump pad.
         /// </summary>
-        public override void OnEntityHitJumpPad(JumpPad portal, Entity entity)
+        public override void OnEntityHitJumpPad(JumpPad jumpPad, Entity entity)
         {
             // Any entity hitting any jump pad completes this objective, whatever the current
             // section.
@@ -811,13 +811,11 @@ namespace Sollevia
                                 this.flashBangObjectives[0].Complete = true;
 
                             // Check whether there are any incomplete objectives.
-                            var completedObjectiveCount = 0;
-                            // Despite its name, this counts incomplete objectives. Zero means
-                            // every flash bang objective is done.
+                            var incompleteObjectiveCount = 0;
                             foreach (var objective in this.currentObjectives)
-                                if (!objective.Complete) completedObjectiveCount++;
+                                if (!objective.Complete) incompleteObjectiveCount++;
 
-                            if (completedObjectiveCount == 0 &&    // All objectives must be completed to advance.
+                            if (incompleteObjectiveCount == 0 &&  // All objectives must be completed to advance.
                                 !GuiManager.Instance.HasFocus)     // Can't advance while a menu window is open, it looks funky.
                             {
                                 ShowMessageBox(this.tutorialEndWindow);

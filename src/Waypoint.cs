@@ -164,11 +164,11 @@ namespace Sollevia
 
             // This is the straight part left after the diagonal steps, i.e. the larger of the two
             // distances minus the smaller.
-            float diagonalDistance = distX + distZ - (2 * minXZ);
+            float straightDistance = distX + distZ - (2 * minXZ);
 
             // Diagonal steps cost the square root of 2. For example, distX 3 and distZ 1 gives
             // 1.414 + 2 = 3.414.
-            float distance = (1.4142135f * minXZ) + (diagonalDistance);
+            float distance = (1.4142135f * minXZ) + (straightDistance);
 
             // The 1% increase breaks ties between equal-cost paths toward the goal, at the risk of
             // slightly overestimating the cost.
