@@ -21,7 +21,7 @@ namespace SolleviaContent
             new Color(130, 90, 230), new Color(150, 100, 60), new Color(110, 180, 255), new Color(240, 200, 160),
             new Color(90, 90, 95), new Color(200, 200, 210), new Color(230, 160, 40), new Color(30, 120, 40),
         };
-        const int Magenta = 0, Dark = 1, Grey = 2, Wood = 3, White = 4, Red = 5, Yellow = 6, Blue = 7,
+        internal const int Magenta = 0, Dark = 1, Grey = 2, Wood = 3, White = 4, Red = 5, Yellow = 6, Blue = 7,
             Purple = 8, Brown = 9, Glow = 10, Skin = 11, Trousers = 12, Shirt = 13, Orange = 14, Green = 15;
 
         public static void Build(string contentDir)

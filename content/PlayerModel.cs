@@ -47,25 +47,25 @@ namespace SolleviaContent
                 Bone("cheville_" + side, model.Bones.Count - 1, Matrix.CreateTranslation(-1.6f, 0, 0));
             }
 
-            var body = Models.Box(13, -0.7f, 3.0f, -0.4f, 0.7f, 3.8f, 0.4f);
+            var body = Models.Box(Models.Shirt, -0.7f, 3.0f, -0.4f, 0.7f, 3.8f, 0.4f);
             body.BoneIndices = new List<byte>();
             for (int i = 0; i < body.Vertices.Count; i++)
                 body.BoneIndices.Add(Vertebre1);
-            Models.Add(body, 13, -0.65f, 3.8f, -0.38f, 0.65f, 4.8f, 0.38f, Vertebre3);
-            Models.Add(body, 13, -0.85f, 4.8f, -0.45f, 0.85f, 5.8f, 0.45f, Vertebre5);
-            Models.Add(body, 11, -0.2f, 5.7f, -0.2f, 0.2f, 6.2f, 0.2f, Cou);
-            Models.Add(body, 11, -0.45f, 6.1f, -0.45f, 0.45f, 7.0f, 0.5f, Tete);
-            Models.Add(body, 1, -0.3f, 6.5f, 0.5f, 0.3f, 6.65f, 0.55f, Tete);
+            Models.Add(body, Models.Shirt, -0.65f, 3.8f, -0.38f, 0.65f, 4.8f, 0.38f, Vertebre3);
+            Models.Add(body, Models.Shirt, -0.85f, 4.8f, -0.45f, 0.85f, 5.8f, 0.45f, Vertebre5);
+            Models.Add(body, Models.Skin, -0.2f, 5.7f, -0.2f, 0.2f, 6.2f, 0.2f, Cou);
+            Models.Add(body, Models.Skin, -0.45f, 6.1f, -0.45f, 0.45f, 7.0f, 0.5f, Tete);
+            Models.Add(body, Models.Dark, -0.3f, 6.5f, 0.5f, 0.3f, 6.65f, 0.55f, Tete);
             foreach (int s in new[] { 1, -1 })
             {
                 int b = s > 0 ? EpauleG : EpauleD;
-                Models.Add(body, 13, s * 0.9f - 0.2f, 4.2f, -0.2f, s * 0.9f + 0.2f, 5.7f, 0.2f, (byte)b);
-                Models.Add(body, 13, s * 0.9f - 0.18f, 4.1f, -0.2f, s * 0.9f + 0.18f, 4.5f, 1.0f, (byte)(b + 1));
-                Models.Add(body, 11, s * 0.9f - 0.15f, 4.1f, 0.95f, s * 0.9f + 0.15f, 4.5f, 1.35f, (byte)(b + 2));
+                Models.Add(body, Models.Shirt, s * 0.9f - 0.2f, 4.2f, -0.2f, s * 0.9f + 0.2f, 5.7f, 0.2f, (byte)b);
+                Models.Add(body, Models.Shirt, s * 0.9f - 0.18f, 4.1f, -0.2f, s * 0.9f + 0.18f, 4.5f, 1.0f, (byte)(b + 1));
+                Models.Add(body, Models.Skin, s * 0.9f - 0.15f, 4.1f, 0.95f, s * 0.9f + 0.15f, 4.5f, 1.35f, (byte)(b + 2));
                 b = s > 0 ? HancheG : HancheD;
-                Models.Add(body, 12, s * 0.5f - 0.3f, 1.9f, -0.3f, s * 0.5f + 0.3f, 3.2f, 0.3f, (byte)b);
-                Models.Add(body, 12, s * 0.5f - 0.25f, 0.3f, -0.25f, s * 0.5f + 0.25f, 1.95f, 0.25f, (byte)(b + 1));
-                Models.Add(body, 1, s * 0.5f - 0.3f, 0, -0.3f, s * 0.5f + 0.3f, 0.35f, 0.6f, (byte)(b + 2));
+                Models.Add(body, Models.Trousers, s * 0.5f - 0.3f, 1.9f, -0.3f, s * 0.5f + 0.3f, 3.2f, 0.3f, (byte)b);
+                Models.Add(body, Models.Trousers, s * 0.5f - 0.25f, 0.3f, -0.25f, s * 0.5f + 0.25f, 1.95f, 0.25f, (byte)(b + 1));
+                Models.Add(body, Models.Dark, s * 0.5f - 0.3f, 0, -0.3f, s * 0.5f + 0.3f, 0.35f, 0.6f, (byte)(b + 2));
             }
             model.Parts.Add(body);
 

@@ -8,10 +8,9 @@ namespace Sollevia
     {
         WeaponType weaponType;
         /// <summary>
-        /// Costs indexed by weapon type value and target range value; the bounds of 7 and 4 limit
-        /// how many values each enum may have.
+        /// Costs indexed by weapon type value and target range value.
         /// </summary>
-        float[,] attackCosts = new float[7, 4];
+        float[,] attackCosts = new float[(int)WeaponType.Count, (int)TargetRange.Count];
 
         public AttackAction(WeaponType weaponType)
         {
@@ -47,9 +46,9 @@ namespace Sollevia
             }
 
             // All entries default to 1 so pairs not set below still cost something.
-            for (int i = 0; i < 7; ++i)
+            for (int i = 0; i < (int)WeaponType.Count; ++i)
             {
-                for (int j = 0; j < 4; ++j)
+                for (int j = 0; j < (int)TargetRange.Count; ++j)
                 {
                     attackCosts[i, j] = 1.0f;
                 }

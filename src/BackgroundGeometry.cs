@@ -46,42 +46,42 @@ namespace Sollevia
 
             // add floor
             AddQuad(vertices, indices, Vector3.Zero,
-                Grid.Instance.Width * 10, Grid.Instance.Height * 10,
+                Grid.Instance.Width * Grid.SectionSize, Grid.Instance.Height * Grid.SectionSize,
                 10.0f, Quaternion.Identity);
 
             // add side walls
             AddQuad(vertices, indices, new Vector3(0.0f, WallHeight, 0.0f),
-                Grid.Instance.Width * 10, WallHeight, 10.0f,
+                Grid.Instance.Width * Grid.SectionSize, WallHeight, 10.0f,
                 Util.GetRotationTo(Vector3.UnitY, Vector3.UnitZ));
             // The origin Y is WallHeight for one wall of each pair and 0 for the other. This
             // matches which way the rotation turns the quad's local Z axis, so every wall spans
             // from the floor up to WallHeight.
-            AddQuad(vertices, indices, new Vector3(0.0f, 0.0f, Grid.Instance.Height * 10),
-                Grid.Instance.Width * 10, WallHeight, 10.0f,
+            AddQuad(vertices, indices, new Vector3(0.0f, 0.0f, Grid.Instance.Height * Grid.SectionSize),
+                Grid.Instance.Width * Grid.SectionSize, WallHeight, 10.0f,
                 Util.GetRotationTo(Vector3.UnitY, -Vector3.UnitZ));
             AddQuad(vertices, indices, new Vector3(0.0f, WallHeight, 0.0f),
-                WallHeight, Grid.Instance.Height * 10, 10.0f, 
+                WallHeight, Grid.Instance.Height * Grid.SectionSize, 10.0f, 
                 Util.GetRotationTo(Vector3.UnitY, Vector3.UnitX));
-            AddQuad(vertices, indices, new Vector3(Grid.Instance.Width * 10, 0.0f, 0.0f),
-                WallHeight, Grid.Instance.Height * 10, 10.0f,
+            AddQuad(vertices, indices, new Vector3(Grid.Instance.Width * Grid.SectionSize, 0.0f, 0.0f),
+                WallHeight, Grid.Instance.Height * Grid.SectionSize, 10.0f,
                 Util.GetRotationTo(Vector3.UnitY, -Vector3.UnitX));
 
             // add border
             AddQuad(vertices, indices, new Vector3(-BorderSize, WallHeight, -BorderSize),
-                Grid.Instance.Width * 10 + 2 * BorderSize, BorderSize, 10.0f,
+                Grid.Instance.Width * Grid.SectionSize + 2 * BorderSize, BorderSize, 10.0f,
                 Quaternion.Identity);
             // Border lids lie flat at WallHeight and reach BorderSize past each side. For example,
             // a Grid Width of 20 gives 200 + 2 * 100 = 400 units.
-            AddQuad(vertices, indices, new Vector3(-BorderSize, WallHeight, Grid.Instance.Height * 10),
-                Grid.Instance.Width * 10 + 2 * BorderSize, BorderSize, 10.0f,
+            AddQuad(vertices, indices, new Vector3(-BorderSize, WallHeight, Grid.Instance.Height * Grid.SectionSize),
+                Grid.Instance.Width * Grid.SectionSize + 2 * BorderSize, BorderSize, 10.0f,
                 Quaternion.Identity);
             // The left and right strips cover only the floor's depth, because the front and back
             // strips already cover the corners.
             AddQuad(vertices, indices, new Vector3(-BorderSize, WallHeight, 0),
-                BorderSize, Grid.Instance.Height * 10, 10.0f, 
+                BorderSize, Grid.Instance.Height * Grid.SectionSize, 10.0f, 
                 Quaternion.Identity);
-            AddQuad(vertices, indices, new Vector3(Grid.Instance.Width * 10, WallHeight, 0),
-                BorderSize, Grid.Instance.Height * 10, 10.0f, 
+            AddQuad(vertices, indices, new Vector3(Grid.Instance.Width * Grid.SectionSize, WallHeight, 0),
+                BorderSize, Grid.Instance.Height * Grid.SectionSize, 10.0f, 
                 Quaternion.Identity);
 
             model = new SolleviaModel();

@@ -31,11 +31,7 @@ namespace Sollevia
     public List<Projectile> ProjectileEntities { get { return projectileEntities; } }
 
     private int entityCounter = 1;
-    /// <summary>
-    /// The size must equal MaxEntities; the literal 1024 matches 1 &lt;&lt; 10 and has to change
-    /// together with EntityArrayIndexBits.
-    /// </summary>
-    private Entity[] entities = new Entity[1024];
+    private Entity[] entities = new Entity[MaxEntities];
     private List<Entity> drawEntities   = new List<Entity>(MaxEntities);
     private List<Entity> updateEntities = new List<Entity>(MaxEntities);
     private List<Entity> visibleEntities = new List<Entity>();

@@ -202,7 +202,7 @@ namespace Sollevia
             }
 
             // Only theme indexes 0 and 1 are offered, in the same order as the Theme enum.
-            for (int themeIndex = 0; themeIndex < 2; themeIndex++)
+            for (int themeIndex = 0; themeIndex < (int)Theme.Count; themeIndex++)
                 themeCombo.AddValue(((Theme)themeIndex).Description());
             themeCombo.SelectedIndex = Util.Random.Next(themeCombo.NumValues);
 
@@ -212,7 +212,7 @@ namespace Sollevia
                 gameModeCombo.AddValue(((GameModeType)gameModeIndex).Description());
             gameModeCombo.SelectedIndex = Util.Random.Next(gameModeCombo.NumValues);
 
-            for (int difficultyIndex = 0; difficultyIndex < 4; difficultyIndex++)
+            for (int difficultyIndex = 0; difficultyIndex < (int)BotSkill.Count; difficultyIndex++)
                 botSkillCombo.AddValue(((BotSkill)difficultyIndex).Description());
             botSkillCombo.SelectedIndex = 1;
 

@@ -17,8 +17,8 @@ namespace Sollevia
         private int yIndex;
         public int YIndex { get { return yIndex; } }
 
-        public Vector3 Position { get { return new Vector3(xIndex * 10.0f, 0.0f, yIndex * 10.0f); } }
-        public Vector3 Center { get { return new Vector3(xIndex * 10.0f + 5.0f, 0.0f, yIndex * 10.0f + 5.0f); } }
+        public Vector3 Position { get { return new Vector3(xIndex * Grid.SectionSize, 0.0f, yIndex * Grid.SectionSize); } }
+        public Vector3 Center { get { return new Vector3(xIndex * Grid.SectionSize + Grid.SectionSize / 2, 0.0f, yIndex * Grid.SectionSize + Grid.SectionSize / 2); } }
 
         private List<BlockSection> blockSections = new List<BlockSection>();
         public List<BlockSection> BlockSections { get { return blockSections; } }
@@ -30,7 +30,7 @@ namespace Sollevia
         private SectionLevels levels = new SectionLevels();
         public SectionLevels Levels { get { return levels; } }
 
-        private GridSquare[] neighbors = new GridSquare[8];
+        private GridSquare[] neighbors = new GridSquare[(int)NeighborDirection.Count];
 
         public GridSquare(int x, int y)
         {

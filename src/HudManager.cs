@@ -146,14 +146,14 @@ namespace Sollevia
 
             // Maps damage type numbers to kill-feed icons by reusing the weapon icons loaded
             // above, so these must be set after weaponIcons.
-            deathIcons[1] = weaponIcons[typeof(Katana)];
-            deathIcons[2] = weaponIcons[typeof(MachineGun)];
-            deathIcons[3] = weaponIcons[typeof(Shotgun)];
-            deathIcons[4] = weaponIcons[typeof(BananaCocktail)];
-            deathIcons[5] = weaponIcons[typeof(RocketLauncher)];
-            deathIcons[6] = weaponIcons[typeof(ShockRifle)];
-            deathIcons[7] = weaponIcons[typeof(ShockRifle)];
-            deathIcons[8] = weaponIcons[typeof(ShockRifle)];
+            deathIcons[(int)DamageType.Katana] = weaponIcons[typeof(Katana)];
+            deathIcons[(int)DamageType.MachineGun] = weaponIcons[typeof(MachineGun)];
+            deathIcons[(int)DamageType.Shotgun] = weaponIcons[typeof(Shotgun)];
+            deathIcons[(int)DamageType.BananaCocktail] = weaponIcons[typeof(BananaCocktail)];
+            deathIcons[(int)DamageType.RocketLauncher] = weaponIcons[typeof(RocketLauncher)];
+            deathIcons[(int)DamageType.ShockRifle] = weaponIcons[typeof(ShockRifle)];
+            deathIcons[(int)DamageType.ShockBall] = weaponIcons[typeof(ShockRifle)];
+            deathIcons[(int)DamageType.ShockCombo] = weaponIcons[typeof(ShockRifle)];
 
             minimapDot = spriteSheet.SourceRectangle("minimap_dot");
             minimapTriangle = spriteSheet.SourceRectangle("minimap_triangle");
@@ -214,7 +214,7 @@ namespace Sollevia
                 // Converts world units into minimap pixels. In the 30x20 example this is 250 / 300
                 // ≈ 0.833. The X axis is used for the height as well, which is only right because
                 // width and height keep the grid's aspect ratio.
-                minimapScale = width / (Grid.Instance.Width * 10.0f);
+                minimapScale = width / (Grid.Instance.Width * Grid.SectionSize);
                 // Anchors the minimap to the top-right corner of the title-safe area. On the
                 // tutorial map none of this runs, so minimapRectangle and minimapScale keep their
                 // earlier values.
@@ -251,8 +251,8 @@ namespace Sollevia
         {
             GraphicsDevice graphicsDevice = Game.Instance.GraphicsDevice;
             Camera camera = new Camera(CameraManager.Instance.DefaultViewPort, false);
-            float minimapWidth = Grid.Instance.Width * 10;
-            float minimapHeight = Grid.Instance.Height * 10;
+            float minimapWidth = Grid.Instance.Width * Grid.SectionSize;
+            float minimapHeight = Grid.Instance.Height * Grid.SectionSize;
 
             // Setup a camera that's looking down onto the grid entirely
             Vector3 cameraPosition = new Vector3(minimapWidth / 2, 0, minimapHeight / 2);

@@ -63,7 +63,7 @@ namespace Sollevia
             loadingName = "Input Manager";
 
             // Every pad slot needs its own list before UpdateRumble walks all four.
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < NumGamePads; i++)
             {
                 padRumbleSettings[i] = new List<PadRumble>();
             }
@@ -223,7 +223,7 @@ namespace Sollevia
                     else
                     {
                         // Look for new inputs from all controllers to control this player
-                        for (int pi = 0; pi < 4; pi++)
+                        for (int pi = 0; pi < NumGamePads; pi++)
                         {
                             // The first pad that presses Start and is not taken binds to this
                             // player; break stops a second pad claiming it in the same frame.
@@ -331,7 +331,7 @@ namespace Sollevia
         
         private void UpdateRumble(TimeSpan elapsedTime)
         {
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < NumGamePads; i++)
             {
                 var rumbles = padRumbleSettings[i];
 

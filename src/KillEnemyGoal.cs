@@ -6,8 +6,7 @@ namespace Sollevia
 
         public KillEnemyGoal()
         {
-            // This sets only flag 1 of the inherited goals array.
-            goals[1] = true;
+            goals[(int)AIStateKey.TargetDead] = true;
         }
     }
 }

@@ -318,7 +318,7 @@ namespace Sollevia
             // Create a game session
             try
             {
-                networkSession = NetworkSession.Create(networkType, new List<SignedInGamer>(){gamer}, 8, 0, null);
+                networkSession = NetworkSession.Create(networkType, new List<SignedInGamer>(){gamer}, MaxPlayers, 0, null);
 
                 OnSessionInitialized();
             }
@@ -386,7 +386,7 @@ namespace Sollevia
 
         public void JoinSession(AvailableNetworkSession session)
         {
-            int? protocolVersion = session.SessionProperties[2];
+            int? protocolVersion = session.SessionProperties[(int)SessionProperty.Version];
             if (protocolVersion == null || protocolVersion.Value != NetworkManager.Version)
             {
                 string errorMessage = "";
@@ -943,11 +943,11 @@ namespace Sollevia
 
                 if (mapIndex >= 0)
                 {
-                    networkSession.SessionProperties[0] = mapIndex;
+                    networkSession.SessionProperties[(int)SessionProperty.Map] = mapIndex;
                 }
 
-                networkSession.SessionProperties[1] = (int)window.GameMode;
-                networkSession.SessionProperties[2] = NetworkManager.Version;
+                networkSession.SessionProperties[(int)SessionProperty.GameMode] = (int)window.GameMode;
+                networkSession.SessionProperties[(int)SessionProperty.Version] = NetworkManager.Version;
             }
         }
         #endregion

@@ -77,8 +77,8 @@ namespace Sollevia
         {
             // The reader computes these same ranges, so both ends must have the same grid size or
             // positions decode wrongly.
-            float width = ComponentBase<Grid>.Instance.Width * maximumAngularSpeed;
-            float height = ComponentBase<Grid>.Instance.Height * maximumAngularSpeed;
+            float width = ComponentBase<Grid>.Instance.Width * Grid.SectionSize;
+            float height = ComponentBase<Grid>.Instance.Height * Grid.SectionSize;
             packetWriter.WriteShortFloat(position.X, -worldSizeBuffer, width + worldSizeBuffer);
             packetWriter.WriteShortFloat(position.Y, -worldSizeBuffer, worldSizeBuffer);
             packetWriter.WriteShortFloat(position.Z, -worldSizeBuffer, height + worldSizeBuffer);
@@ -92,8 +92,8 @@ namespace Sollevia
         public static Vector3 ReadPosition(this PacketReader packetReader)
         {
             // Must match the ranges in WritePosition exactly.
-            float width = ComponentBase<Grid>.Instance.Width * maximumAngularSpeed;
-            float height = ComponentBase<Grid>.Instance.Height * maximumAngularSpeed;
+            float width = ComponentBase<Grid>.Instance.Width * Grid.SectionSize;
+            float height = ComponentBase<Grid>.Instance.Height * Grid.SectionSize;
             return new Vector3(
                 x: packetReader.ReadShortFloat(-worldSizeBuffer, width + worldSizeBuffer),
                 y: packetReader.ReadShortFloat(-worldSizeBuffer, worldSizeBuffer),

@@ -297,7 +297,7 @@ namespace Sollevia
                 // This assumes the boost's Z component is negative, which gives a positive time.
                 // Gravity is 98 units per second squared.
                 intersectTime = distance / -v.Z;
-                intersectHeight = squareTopHeight + v.Y * intersectTime - 0.5f * 98.0f * intersectTime * intersectTime;
+                intersectHeight = squareTopHeight + v.Y * intersectTime - 0.5f * PhysicsManager.Gravity * intersectTime * intersectTime;
                 // Stops at the first square whose near edge is at or above the arc's height at
                 // that boundary.
                 if (!(nextOppositeLevel < intersectHeight))
@@ -305,13 +305,13 @@ namespace Sollevia
                     break;
                 }
 
-                distance += 10.0f;
+                distance += Grid.SectionSize;
 
                 current = next;
                 // Recalculate as current has changed
                 nextOppositeLevel = next.Levels[direction];
                 intersectTime = distance / -v.Z;
-                intersectHeight = squareTopHeight + v.Y * intersectTime - 0.5f * 98.0f * intersectTime * intersectTime;
+                intersectHeight = squareTopHeight + v.Y * intersectTime - 0.5f * PhysicsManager.Gravity * intersectTime * intersectTime;
             }
             while (nextOppositeLevel < intersectHeight);
 
@@ -636,8 +636,8 @@ namespace Sollevia
         /// </summary>
         public Waypoint GetClosestWaypoint(Vector3 position)
         {
-            int x = (int)(position.X / 10.0f);
-            int z = (int)(position.Z / 10.0f);
+            int x = (int)(position.X / Grid.SectionSize);
+            int z = (int)(position.Z / Grid.SectionSize);
             x = Util.Clamp(x, 0, waypoints.GetLength(0) - 1);
             z = Util.Clamp(z, 0, waypoints.GetLength(1) - 1);
 
@@ -665,8 +665,8 @@ namespace Sollevia
             int numAreas = 30;
             for (int n = 0; n < numAreas; ++n)
             {
-                position.X = Util.NextFloat(Util.Random, 0, width * 10.0f);
-                position.Z = Util.NextFloat(Util.Random, 0, height * 10.0f);
+                position.X = Util.NextFloat(Util.Random, 0, width * Grid.SectionSize);
+                position.Z = Util.NextFloat(Util.Random, 0, height * Grid.SectionSize);
                 AddAdditionalAreaCost(position, 10.0f);
             }
         }

@@ -47,10 +47,10 @@ namespace Sollevia
         }
 
         /// <summary>
-        /// There is one list per physics layer, indexed by (int)PhysicsLayer. The size of 7 must
-        /// match the loops below and the bits tested in GetFilteredRigidBodies.
+        /// There is one list per physics layer, indexed by (int)PhysicsLayer. The layers must
+        /// match the bits tested in GetFilteredRigidBodies.
         /// </summary>
-        List<RigidBody>[] rigidBodies = new List<RigidBody>[7];
+        List<RigidBody>[] rigidBodies = new List<RigidBody>[(int)PhysicsLayer.Count];
 
         public List<RigidBody>[] RigidBodies
         {
@@ -70,7 +70,7 @@ namespace Sollevia
 
             // Every layer must have a list before any body is added, including the world bodies
             // just below.
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < (int)PhysicsLayer.Count; i++)
             {
                 rigidBodies[i] = new List<RigidBody>();
             }
@@ -130,7 +130,7 @@ namespace Sollevia
 
             // Only layer lists 3 to 6 are emptied. Lists below 3 keep their bodies, and the world
             // bodies among them have just had their shapes cleared.
-            for (int i = 3; i < 7; i++)
+            for (int i = (int)PhysicsLayer.Dynamic; i < (int)PhysicsLayer.Count; i++)
             {
                 rigidBodies[i].Clear();
             }
@@ -817,7 +817,7 @@ namespace Sollevia
         List<RigidBody> GetFilteredRigidBodies(CollisionFilter collisionFilter)
         {
             cachedFilteredRigidBodies.Clear();
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < (int)PhysicsLayer.Count; i++)
             {
                 // Bit i of LayerFlags selects layer list i. For example, flags 0b101 select layers
                 // 0 and 2.

@@ -274,7 +274,7 @@ namespace Sollevia
                 // Bodies from rigid body list 4 are appended after the player positions. The list
                 // is only cleared in Synchronize, so these are added again on each update between
                 // syncs.
-                foreach (RigidBody body in PhysicsManager.Instance.RigidBodies[4])
+                foreach (RigidBody body in PhysicsManager.Instance.RigidBodies[(int)PhysicsLayer.Projectile])
                 {
                     snapPositions.Add(body.Position);
                 }

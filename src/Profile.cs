@@ -156,8 +156,8 @@ namespace Sollevia
                 {
                     // Absolute mode: 1/30 s spans the full rectangle width, so a 33.3 ms segment
                     // fills the row.
-                    minX *= 30f;
-                    maxX *= 30f;
+                    minX *= ProfileManager.FrameRateWidth;
+                    maxX *= ProfileManager.FrameRateWidth;
                 }
 
                 Vector2 a = new Vector2(profileRectangle.X + (minX * profileRectangle.Width), profileRectangle.Y + (20f * position));

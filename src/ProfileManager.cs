@@ -200,7 +200,7 @@ namespace Sollevia
         {
             // The full rectangle width stands for one frame at 30 frames per second, 1000 / 30 ≈
             // 33.3ms.
-            const float maxMilliseconds = 1000.0f / 30;
+            const float maxMilliseconds = 1000.0f / FrameRateWidth;
 
             DebugDraw.Instance.Begin2D(PrimitiveType.LineList);
             {

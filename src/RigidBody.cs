@@ -441,9 +441,7 @@ namespace Sollevia
         /// </summary>
         public float GetPotentialEnergy()
         {
-            // Gravity here is 98 units/s², the same constant used in UpdateExternalForces;
-            // changing one means changing the other.
-            return mass * 98.0f * worldCentreOfMass.Y;
+            return mass * PhysicsManager.Gravity * worldCentreOfMass.Y;
         }
 
         /// <summary>
@@ -550,7 +548,7 @@ namespace Sollevia
         {
             if (applyGravity)
             {
-                force = mass * 98.0f * Vector3.Down;
+                force = mass * PhysicsManager.Gravity * Vector3.Down;
             }
             else
             {

@@ -90,7 +90,7 @@ namespace Sollevia
             float playerSpeed = Math.Max(0.75f * Vector3.Dot(owner.Velocity, rocketDir), 0.0f);
 
             EntityManager.Instance.CreateRocket(owner, start, target, normal,
-                65.0f + playerSpeed);
+                RocketProjectile.RocketSpeed + playerSpeed);
 
             barrelNumber++;
             if (barrelNumber >= 4)

@@ -8,7 +8,7 @@ namespace Sollevia
     /// </summary>
     public class SectionLevels
     {
-        float[] levels = new float[8];
+        float[] levels = new float[(int)NeighborDirection.Count];
 
         // Interpolates edge values, if we have a 3x3 grid, we will only update the midpoints 
         public void InterpLevels()
@@ -39,7 +39,7 @@ namespace Sollevia
 
         public void AddLevels(SectionLevels other)
         {
-            for (int i = 0; i < 8; ++i)
+            for (int i = 0; i < (int)NeighborDirection.Count; ++i)
             {
                 levels[i] += other.levels[i];
             }
@@ -49,7 +49,7 @@ namespace Sollevia
         public SectionLevels Clone()
         {
             SectionLevels clone = new SectionLevels();
-            for (int i = 0; i < 8; ++i)
+            for (int i = 0; i < (int)NeighborDirection.Count; ++i)
             {
                 clone[(NeighborDirection)i] = this[(NeighborDirection)i];
             }

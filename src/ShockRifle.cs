@@ -214,13 +214,12 @@ namespace Sollevia
             Vector3 direction = hitPos - startPos;
             direction.Normalize();
             const float inheritedSpeedModifier = 0.75f;
-            const float baseSpeed = 30f;
             // Only the part of the shooter's velocity along the firing direction is added, at 75%
             // and never negative, so backing away does not slow the ball below 30.
             float inheritedSpeed = Math.Max(inheritedSpeedModifier * Vector3.Dot(user.Velocity, direction), 0);
 
             ComponentBase<EntityManager>.Instance.CreateShockBall(user, startPos, hitPos, hitNormal,
-                baseSpeed + inheritedSpeed);
+                ShockProjectile.ShockSpeed + inheritedSpeed);
         }
     }
 }

@@ -98,7 +98,7 @@ namespace Sollevia
 
         public void Create(Entity followEntity)
         {
-            Color color = new Color(1.0f, 1.0f, 1.0f, 1.0f);
+            Color color = smokeColor;
 
             // Create a colour with the same R, G and B as the original colour and which is
             // invisible. This will be used at the start of the trail to ensure that it fades
@@ -111,8 +111,8 @@ namespace Sollevia
             // Add elements. The first has invisible colouring (alpha = 0), while the
             // second has full alpha.
             smoke.ClearElements();
-            smoke.AddElement(followEntity.Position, 2.0f, 0.0f, invisibleColor);
-            smoke.AddElement(followEntity.Position, 2.0f, 0.0f, color);
+            smoke.AddElement(followEntity.Position, initialWidth, 0.0f, invisibleColor);
+            smoke.AddElement(followEntity.Position, initialWidth, 0.0f, color);
             headSegmentLength = 0.0f;
             this.followEntity.Target = followEntity;
 

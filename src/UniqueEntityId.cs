@@ -16,18 +16,18 @@ namespace Sollevia
         {
             // For example index 5 with counter 3 gives 5 | 3072 = 3077. Indices above 1023 spill
             // into the counter bits, and index 0 with counter 0 equals Null.
-            id = (uint)(arrayIndex | (entityCounter << 10));
+            id = (uint)(arrayIndex | (entityCounter << EntityManager.EntityArrayIndexBits));
         }
 
 
         public int ArrayIndex
         {
-            get { return (int)(id & 1023); }
+            get { return (int)(id & EntityManager.EntityArrayMask); }
         }
 
         public int EntityCounter
         {
-            get { return (int)(id >> 10); }
+            get { return (int)(id >> EntityManager.EntityArrayIndexBits); }
         }
 
         public bool IsNull

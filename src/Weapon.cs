@@ -594,7 +594,7 @@ namespace Sollevia
             // Solves d = 98·t²/2 for t. For example, a 4.9 unit drop takes sqrt(0.1), about 0.32
             // s.
             float dropTime = (float)Math.Sqrt(
-                2f * dropDist / 98f);
+                2f * dropDist / PhysicsManager.Gravity);
 
             SetDropTarget(position, rot, dropTime);
 
