@@ -99,8 +99,6 @@ namespace Sollevia
         /// </summary>
         void OnClipStarted(int clipIndex)
         {
-            AnimationClipState animationClipState = animationClipStates[clipIndex];
-
             for (int i = 0; i < enabledAnimationClips.Count; i++)
             {
                 int enabledClip = enabledAnimationClips[i];

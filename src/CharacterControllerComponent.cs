@@ -142,7 +142,7 @@ namespace Sollevia
             {
                 if (!player.OnGround && collisionState == CollisionState.OnGround)
                 {
-                    // Reads the entity's vertical speed before line 129 overwrites it with the
+                    // Reads the entity's vertical speed before entity.Velocity below is set to the
                     // simulated one.
                     player.OnHitGround(Math.Abs(player.Velocity.Y));
                 }

@@ -33,8 +33,6 @@ namespace Sollevia
             Player owner = Owner;
             if (owner != null)
             {
-                Matrix ownerTransform;
-
                 Matrix localTransform;
                 if (inHand)
                 {
@@ -49,8 +47,7 @@ namespace Sollevia
                     localTransform *= owner.GetComponent<PlayerAnimationComponent>().WorldTransforms[owner.NeckBone];
                 }
 
-                ownerTransform = localTransform * owner.WorldMatrix;
-                WorldMatrix = ownerTransform;
+                WorldMatrix = localTransform * owner.WorldMatrix;
                 // Follows the owner's visibility, so the cigar also disappears while the owner is
                 // inside a portal.
                 Visible = owner.Visible;

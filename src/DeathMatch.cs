@@ -147,15 +147,13 @@ namespace Sollevia
                 // Draw winner text
                 Rectangle titleSafeArea = Game.Instance.TitleSafeArea;
                 SpriteFont font = HudManager.Instance.HudBigFont;
-                string text = str;
-                Color textColor = strColor;
-                Vector2 size = font.MeasureString(text);
+                Vector2 size = font.MeasureString(str);
                 // The text is centred horizontally 80 px below the top of the title-safe area.
                 // Rounding keeps it on whole pixels.
                 Vector2 pos = new Vector2(titleSafeArea.Center.X, titleSafeArea.Top + 80);
                 pos.X -= size.X / 2;
                 Util.Round(ref pos);
-                spriteBatch.DrawString(font, text, pos, textColor);
+                spriteBatch.DrawString(font, str, pos, strColor);
             }
             base.DrawGameModeHudElements(spriteBatch);
         }

@@ -56,8 +56,7 @@ namespace Sollevia
             if (range == TargetRange.None || current == TargetRange.None)
                 return int.MaxValue;
 
-            float cost = rangeCosts[(int)range, (int)current];
-            return cost;
+            return rangeCosts[(int)range, (int)current];
         }
 
         public override string ToString() { return "Get within " + range; }

@@ -1254,7 +1254,7 @@ namespace Sollevia
             packetWriter.Write((byte)damageType);
             packetWriter.WriteNormal(damageDirection);
 
-            LocalNetworkGamer localGamer = (LocalNetworkGamer)aggressor.GetComponent<LocalPlayerNetworkComponent>().NetworkGamer;
+            LocalNetworkGamer localGamer = aggressor.GetComponent<LocalPlayerNetworkComponent>().NetworkGamer;
             localGamer.SendData(packetWriter, SendDataOptions.Reliable);
         }
 
@@ -1287,7 +1287,7 @@ namespace Sollevia
             packetWriter.Write((sbyte)deathAnimation);
             packetWriter.Write(weaponId);
 
-            LocalNetworkGamer localGamer = (LocalNetworkGamer)victim.GetComponent<LocalPlayerNetworkComponent>().NetworkGamer;
+            LocalNetworkGamer localGamer = victim.GetComponent<LocalPlayerNetworkComponent>().NetworkGamer;
             localGamer.SendData(packetWriter, SendDataOptions.ReliableInOrder);
         }
 

@@ -236,7 +236,7 @@ namespace Sollevia
 				Vector3 velocity = Velocity;
 				// Only the speed along the contact normal counts, so sliding contacts stay under
 				// the 5.0 threshold.
-				float speed = (float)Math.Abs(Vector3.Dot(velocity, contactInfo.Normal));
+				float speed = Math.Abs(Vector3.Dot(velocity, contactInfo.Normal));
 				if (speed > 5.0f)
 				{
 					Microsoft.Xna.Framework.Audio.Cue cue = ComponentBase<SoundManager>.Instance.Play3DCue(bounceCueName, Position);

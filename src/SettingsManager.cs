@@ -46,8 +46,7 @@ namespace Sollevia
             {
                 playerSettings[i] = new PlayerSettings();
 
-                PlayerIndex pIndex = (PlayerIndex)i;
-                SetDefaultSettings(pIndex);
+                SetDefaultSettings((PlayerIndex)i);
             }
 
             // A signing-out player goes back to defaults and loses their device, so the next

@@ -27,9 +27,8 @@ namespace Sollevia
 				pp.MultiSampleCount, Microsoft.Xna.Framework.Graphics.RenderTargetUsage.DiscardContents);
 
 
-			Microsoft.Xna.Framework.Graphics.EffectParameterCollection param = toonEffect.Parameters;
 			// The parameter is looked up once and reused every frame.
-			screenResolutionParameter = param["ScreenResolution"];
+			screenResolutionParameter = toonEffect.Parameters["ScreenResolution"];
 		}
 
 		///<summary>
