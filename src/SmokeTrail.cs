@@ -118,10 +118,10 @@ namespace Sollevia
 
             // Particles are aimed opposite to the velocity; a zero velocity would make Normalize
             // produce NaN.
-            Vector3 forwardsParticleDirection = -followEntity.Velocity;
-            forwardsParticleDirection.Normalize();
+            Vector3 backwardsParticleDirection = -followEntity.Velocity;
+            backwardsParticleDirection.Normalize();
 
-            particles.Create(followEntity.Position, forwardsParticleDirection);
+            particles.Create(followEntity.Position, backwardsParticleDirection);
 
             position = followEntity.Position;
         }

@@ -578,9 +578,9 @@ namespace Sollevia
             // Orient the weapon to the ground
             Quaternion rot = Rotation;
 
-            Vector3 forward = Vector3.Transform(Vector3.UnitY, rot);
+            Vector3 up = Vector3.Transform(Vector3.UnitY, rot);
 
-            Quaternion quat = Util.GetRotationTo(forward, result.hitNormal);
+            Quaternion quat = Util.GetRotationTo(up, result.hitNormal);
             rot = quat * rot;
 
             // Set the target position
