@@ -46,6 +46,14 @@ namespace Sollevia
             }
         }
 
+        /// <summary>
+        /// The answer given when the box was closed: true for Yes (or OK), false for No.
+        /// </summary>
+        public bool AnsweredYes
+        {
+            get { return answeredYes; }
+        }
+
         public Color TextColor
         {
             get { return textColor; }
@@ -83,6 +91,7 @@ namespace Sollevia
         MessageBoxButtons messageBoxButtons = MessageBoxButtons.OK;
         List<Button> buttons = new List<Button>();
         int textHeight;
+        bool answeredYes;
 
         string okText = "Continue";
         string yesText = "Yes";
@@ -122,10 +131,18 @@ namespace Sollevia
         #region Update
         public override void Update(TimeSpan elapsedTime)
         {
-            // Pressing A or Enter closes the box whatever the button style, including YesNo; B is
-            // not checked here.
+            // Pressing A or Enter answers Yes (or OK) and closes the box; in a YesNo box, B or
+            // Escape answers No and closes it.
             if (IsButtonPressed(Buttons.A) || IsKeyPressed(Keys.Enter))
+            {
+                answeredYes = true;
                 GuiManager.Instance.RemoveWindow();
+            }
+            else if (messageBoxButtons == MessageBoxButtons.YesNo && (IsButtonPressed(Buttons.B) || IsKeyPressed(Keys.Escape)))
+            {
+                answeredYes = false;
+                GuiManager.Instance.RemoveWindow();
+            }
         }
 
         private void UpdateSizeFromText()
