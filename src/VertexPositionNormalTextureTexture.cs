@@ -5,8 +5,8 @@ namespace Sollevia
 {
     /// <summary>
     /// The element offsets follow the field order: 12 bytes for Position, 12 for Normal, then two
-    /// 8-byte Vector2 fields, for a 40-byte stride. The second coordinate set is declared with
-    /// Tangent usage, so shaders must read it as a tangent input.
+    /// 8-byte Vector2 fields, for a 40-byte stride. The second coordinate set is texture
+    /// coordinate 1.
     /// </summary>
     struct VertexPositionNormalTextureTexture : IVertexType
     {
@@ -33,7 +33,7 @@ namespace Sollevia
             new VertexElement(0, VertexElementFormat.Vector3, VertexElementUsage.Position, 0),
             new VertexElement(12, VertexElementFormat.Vector3, VertexElementUsage.Normal, 0),
             new VertexElement(24, VertexElementFormat.Vector2, VertexElementUsage.TextureCoordinate, 0),
-            new VertexElement(32, VertexElementFormat.Vector2, VertexElementUsage.Tangent, 0)
+            new VertexElement(32, VertexElementFormat.Vector2, VertexElementUsage.TextureCoordinate, 1)
         );
     }
 }
