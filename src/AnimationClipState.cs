@@ -180,7 +180,7 @@ namespace Sollevia
 
                     if (endBehaviour == AnimationEndBehaviour.Loop)
                     {
-                        // Repeat keeps the overshoot; for example 1.05 s into a 1 s clip continues
+                        // Loop keeps the overshoot; for example 1.05 s into a 1 s clip continues
                         // at 0.05 s.
                         currentTime = new TimeSpan(currentTime.Ticks % animationClip.Duration.Ticks);
                     }
